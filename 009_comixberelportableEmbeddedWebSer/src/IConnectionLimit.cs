@@ -1,0 +1,7 @@
+namespace com.ixberel.portable.EmbeddedWebServer
+{
+    public interface IConnectionLimit
+    {
+        void SetConnectionLimit(string uri, int connectionLimit);
+    }
+}

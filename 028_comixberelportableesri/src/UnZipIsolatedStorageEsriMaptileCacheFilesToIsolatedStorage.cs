@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using com.ixberel.portable.IsolatedStorage;
+
+namespace com.ixberel.portable.esri
+{
+  public class UnZipIsolatedStorageEsriMaptileCacheFilesToIsolatedStorage : EsriMaptileCacheImporterBase
+  {
+    private readonly IIsolatedAppStorage appStorage;
+    private readonly string isolatedStorageUnzippedEsriCacheFilesBasePath;
+    private readonly string isolatedStorageEsriTpkFilesFolder;
+
+    public UnZipIsolatedStorageEsriMaptileCacheFilesToIsolatedStorage(
+      IIsolatedAppStorage appStorage,
+      string isolatedStorageEsriTpkFilesFolder,
+      string isolatedStorageUnzippedEsriCacheFilesBasePath)
+    {
+      this.isolatedStorageUnzippedEsriCacheFilesBasePath = isolatedStorageUnzippedEsriCacheFilesBasePath;
+      this.isolatedStorageEsriTpkFilesFolder = isolatedStorageEsriTpkFilesFolder;
+      this.appStorage = appStorage;
+    }
+
+    /// <summary>
+    /// Only ensures the destination folder exists when the source folder does; the result list is
+    /// always empty.
+    /// </summary>
+    public IEnumerable<UnZipResult> UnZip()
+    {
+      var results = new List<UnZipResult>();
+
+      try
+      {
+        var tpkFiles = new List<string>();
+
+        if (appStorage.DirectoryExists(isolatedStorageEsriTpkFilesFolder))
+        {
+          appStorage.CreateDirectory(isolatedStorageUnzippedEsriCacheFilesBasePath);
+        }
+      }
+      catch (Exception e)
+      {
+        Logger.Instance.LogException(e);
+      }
+      return results;
+    }
+
+    /// <summary>
+    /// Copies one archive entry to path, then reads it back byte by byte against a fresh entry
+    /// stream. Returns false on any mismatch or exception.
+    /// </summary>
+    protected bool CopyFromZipArchiveToIsolatedStorageAndVerify(IIsolatedAppStorage isolatedStorage, ZipArchiveEntry entry, string path)
+    {
+      var rv = false;
+
+      try
+      {
+        // An existing file is opened with Create so it is truncated, not appended to.
+        var inStream = isolatedStorage.FileExists(path) ? isolatedStorage.OpenFile(path, EnumFileMode.Create) : isolatedStorage.CreateFile(path);
+
+        if (inStream == null)
+          throw new ArgumentNullException();
+
+        var sourceEntryStream = entry.Open();
+
+        if (sourceEntryStream == null)
+          throw new ArgumentNullException();
+
+        // Uncompressed size, used to check the written file before comparing bytes.
+        var length = entry.Length;
+
+        sourceEntryStream.CopyTo(inStream);
+        sourceEntryStream.Dispose();
+
+        inStream.Flush();
+        inStream.Dispose();
+
+        if (isolatedStorage.FileExists(path))
+        {
+          var inStreamInf = isolatedStorage.OpenFile(path, EnumFileMode.Open);
+          var lenInStream = inStreamInf.Length;
+
+          if (inStreamInf.Length == length)
+          {
+            sourceEntryStream = entry.Open();
+
+            if (sourceEntryStream == null)
+              throw new ArgumentNullException();
+
+
+            int i;
+            for (i = 0; i < lenInStream; i++)
+            {
+              var byteSrcFromFile = sourceEntryStream.ReadByte();
+              var byteDstFromInStream = inStreamInf.ReadByte();
+
+              // ReadByte returns -1 at end, so a short source also counts as a mismatch.
+              if (byteSrcFromFile != byteDstFromInStream) break;
+            }
+
+
+            inStreamInf.Dispose();
+            sourceEntryStream.Dispose();
+
+            // True only when every byte matched.
+            if (i == lenInStream)
+            {
+              rv = true;
+            }
+          }
+        }
+      }
+      catch (Exception e)
+      {
+        Logger.Instance.LogException(e);
+        rv = false;
+      }
+
+      return rv;
+    }
+  }
+}
