@@ -33,8 +33,6 @@ namespace com.ixberel.portable.sockets
             this.backingTcpClient.ReceiveTimeout = RECEIVE_TIMEOUT_DEFAULT;
             this.backingTcpClient.SendTimeout = SEND_TIMEOUT_DEFAULT;
             this.backingTcpClient.NoDelay = true;
-
-            this.backingTcpClient.ExclusiveAddressUse = false;
         }
 
         public TcpClientSocket(INetworkIPAddress ipAddress, ushort port)
@@ -51,8 +49,6 @@ namespace com.ixberel.portable.sockets
             this.backingTcpClient.ReceiveTimeout = RECEIVE_TIMEOUT_DEFAULT;
             this.backingTcpClient.SendTimeout = SEND_TIMEOUT_DEFAULT;
             this.backingTcpClient.NoDelay = true;
-
-            this.backingTcpClient.ExclusiveAddressUse = false;
         }
 
         public ushort Port

@@ -98,12 +98,7 @@ namespace com.ixberel.portable.sockets
         {
             try
             {
-                // A listening socket is not itself connected, so this check decides whether Stop
-                // is reached at all.
-                if (this.backingTcpServer.Server.Connected)
-                {
-                    this.backingTcpServer.Stop();
-                }
+                this.backingTcpServer.Stop();
             }
             catch (SocketException) {}
         }

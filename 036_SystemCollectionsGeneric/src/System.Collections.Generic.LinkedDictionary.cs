@@ -24,7 +24,7 @@ namespace System.Collections.Generic {
     }
 
     public ICollection<TKey> Keys {
-      get { return datas.Keys; }
+      get { return new List<TKey>(keys); }
     }
 
     public bool Remove(TKey key) {
@@ -37,7 +37,7 @@ namespace System.Collections.Generic {
     }
 
     public ICollection<TValue> Values {
-      get { return datas.Values; }
+      get { return new List<TKey>(keys).ConvertAll(k => datas[k]); }
     }
 
     public TValue this[TKey key] {
@@ -82,8 +82,8 @@ namespace System.Collections.Generic {
     }
 
     public bool Remove(KeyValuePair<TKey, TValue> item) {
-      keys.Remove(item.Key);
-      return datas.Remove(item);
+      if (!datas.Remove(item)) return false;
+      return keys.Remove(item.Key);
     }
 
     public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() {

@@ -1,0 +1,12 @@
+namespace com.ixberel.portable.IsolatedStorage
+{
+	public enum EnumFileMode
+	{
+		Append,
+		Create,
+		CreateNew,
+		Open,
+		OpenOrCreate,
+		Truncate
+	}
+}

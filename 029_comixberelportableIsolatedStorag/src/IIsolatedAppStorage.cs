@@ -1,0 +1,17 @@
+using System;
+using System.IO;
+
+namespace com.ixberel.portable.IsolatedStorage
+{
+	public interface IIsolatedAppStorage
+	{
+		void CreateDirectory(string path);
+		Stream CreateFile(string path);
+		void DeleteDirectory(string path);
+		void DeleteFile(string path);
+		bool FileExists(string path);
+		bool DirectoryExists(string path);
+		Stream OpenFile(string path, EnumFileMode fileMode);
+		DateTimeOffset GetLastWriteTime(string path);
+	}
+}
