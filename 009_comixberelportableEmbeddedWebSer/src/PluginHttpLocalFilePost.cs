@@ -73,7 +73,7 @@ namespace com.ixberel.portable.EmbeddedWebServer
         }
         protected bool IsSimplePostFileRequest(ISimpleWebRequest simpleWebRequest)
         {
-            if (!simpleWebRequest.Host.Contains("Localhost") &&
+            if (!simpleWebRequest.Host.ToLower().Contains("Localhost".ToLower()) &&
                 !(simpleWebRequest.Host.Contains("127.0.0.1") && !GetContentTypeFromUrlExtension(simpleWebRequest).Equals("application/json")))
             {
                 return false;

@@ -31,7 +31,7 @@ namespace com.ixberel.portable.EmbeddedWebServer
                 return;
             }
 
-            string[] rawSplit = WebUtility.UrlDecode(rawHttpRequest).Split(' ');
+            string[] rawSplit = rawHttpRequest.Split(' ');
             if (rawSplit.Length != 3)
             {
                 Logger.Instance.LogMessage("Bad Request: " + rawHttpRequest);
@@ -60,19 +60,19 @@ namespace com.ixberel.portable.EmbeddedWebServer
                 }
 
                 string requestType = rawSplit[0].ToUpper();
-                if (requestType.Equals(EnumRequestType.GET.ToString()))
+                if (requestType.Equals(nameof(EnumRequestType.GET)))
                 {
                     webRequest.RequestType = EnumRequestType.GET;
                 }
-                else if (requestType.Equals(EnumRequestType.POST.ToString()))
+                else if (requestType.Equals(nameof(EnumRequestType.POST)))
                 {
                     webRequest.RequestType = EnumRequestType.POST;
                 }
-                else if (requestType.Equals(EnumRequestType.HEAD.ToString()))
+                else if (requestType.Equals(nameof(EnumRequestType.HEAD)))
                 {
                     webRequest.RequestType = EnumRequestType.HEAD;
                 }
-                else if (requestType.Equals(EnumRequestType.OPTIONS.ToString()))
+                else if (requestType.Equals(nameof(EnumRequestType.OPTIONS)))
                 {
                     webRequest.RequestType = EnumRequestType.OPTIONS;
                 }
@@ -84,8 +84,8 @@ namespace com.ixberel.portable.EmbeddedWebServer
 
                 if (webRequest.ParseResult == EnumHttpStatusCode.OK)
                 {
-                    webRequest.RawUrl = rawSplit[1];
-                    webRequest.UrlStrippedOfGetParams = rawSplit[1];
+                    webRequest.RawUrl = WebUtility.UrlDecode(rawSplit[1]);
+                    webRequest.UrlStrippedOfGetParams = webRequest.RawUrl;
 
                     if (string.IsNullOrEmpty(webRequest.UrlStrippedOfGetParams))
                     {
@@ -94,7 +94,7 @@ namespace com.ixberel.portable.EmbeddedWebServer
                     else if (webRequest.RequestType == EnumRequestType.GET || webRequest.RequestType == EnumRequestType.POST)
                     {
                         string[] rawSplit2 = rawSplit[1].Trim().Split('?');
-                        webRequest.UrlStrippedOfGetParams = rawSplit2[0];
+                        webRequest.UrlStrippedOfGetParams = WebUtility.UrlDecode(rawSplit2[0]);
 
                         switch (rawSplit2.Length)
                         {
@@ -111,7 +111,7 @@ namespace com.ixberel.portable.EmbeddedWebServer
                                     string[] rawSplit4 = t.Trim().Split('=');
                                     if (rawSplit4.Length == 2)
                                     {
-                                        getparams.Add(rawSplit4[0].Trim(), rawSplit4[1].Trim());
+                                        getparams.Add(WebUtility.UrlDecode(rawSplit4[0].Trim()), WebUtility.UrlDecode(rawSplit4[1].Trim()));
                                     }
                                     else
                                     {
@@ -129,7 +129,7 @@ namespace com.ixberel.portable.EmbeddedWebServer
                 }
             }
 
-            webRequest.IsParameterlessGet = webRequest.RequestType == EnumRequestType.GET
+            webRequest.IsParameterlessGet = (webRequest.RequestType == EnumRequestType.GET || webRequest.RequestType == EnumRequestType.HEAD)
                 && webRequest.UrlStrippedOfGetParams.Equals(webRequest.RawUrl);
 
             if (webRequest.ParseResult == EnumHttpStatusCode.OK)
@@ -251,7 +251,7 @@ namespace com.ixberel.portable.EmbeddedWebServer
                 {
                     simpleWebRequest.ContentType = valueString;
                 }
-                else if (keyString.Equals("If-Modified_Since:"))
+                else if (keyString.Equals("If-Modified-Since"))
                 {
                     // date format Tue, 03 Jul 2012 10:45:19 GMT
                     simpleWebRequest.IfModifiedSince = ParseDateTime(valueString);

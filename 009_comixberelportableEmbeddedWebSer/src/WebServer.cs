@@ -57,10 +57,7 @@ namespace com.ixberel.portable.EmbeddedWebServer
                 tcpServerSocketTaskManager.Run = value;
                 if (value)
                 {
-                    do
-                    {
-                    }
-                    while (!AllTasksAreRunning());
+                    WaitForRunState();
                 }
 
                 Logger.Instance.LogMessage(string.Format("Listening on port {0}.", TcpListeningPort));

@@ -16,7 +16,7 @@ namespace com.ixberel.portable.EmbeddedWebServer
     {
         public const string PROTOCOL_DEFAULT = "";
         public const string EWS_WEBSOCKET_BASE = "/av.ews.ws/";
-        public const string ACK = "ack";
+        public const string ACK = "internal_ack";
         public const string HASH = "hash";
         protected const string ACK_KEY = "{\"cmd\":\"internal_ack\",\"hash\":";
         protected const int MASK_KEY_LEN = 4;
@@ -120,8 +120,13 @@ namespace com.ixberel.portable.EmbeddedWebServer
                         // with the client could cause this and we'd waste our processor time.
                         cancellationToken.WaitHandle.WaitOne(10);
 
-                        // Read byte 1
-                        byte byte1 = (byte)ReadStreamWithRetries(stream);
+                        // Read byte 1; the end of the stream ends the socket.
+                        int read = ReadStreamWithRetries(stream);
+                        if (read < 0)
+                        {
+                            throw new IOException("WebSocket stream ended.");
+                        }
+                        byte byte1 = (byte)read;
 
                         // Bits 0 thru 3 op code
                         opCode = (EnumWebSocketOpCode)(byte1 & 0x0F);

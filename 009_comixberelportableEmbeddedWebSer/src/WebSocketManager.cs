@@ -85,10 +85,9 @@ namespace com.ixberel.portable.EmbeddedWebServer
 
         public bool RemoveWebSocket(IWebSocket webSocket)
         {
-            if (connections.ContainsKey(webSocket.Id))
+            // A socket replaced by a reconnect under the same id no longer owns that id.
+            if (connections.TryRemove(new System.Collections.Generic.KeyValuePair<string, IWebSocket>(webSocket.Id, webSocket)))
             {
-                IWebSocket removed;
-                connections.TryRemove(webSocket.Id, out removed);
 
                 OnRaiseWebSocketEvent(new WebSocketEventArgs(EnumWsMessageType.Close, webSocket.Url, webSocket.Protocol, webSocket.Id, null, null));
 

@@ -96,18 +96,17 @@ namespace com.ixberel.portable.application.framework
                     {
                         webRequest.GetParams.TryGetValue(CMD, out requestCmd);
                     }
-                    // Falls through into OPTIONS, so GET and HEAD also get an options header
-                    // written.
-                    goto case EnumRequestType.PUT; // no break;  GET and HEAD have optional content  
+                    goto case EnumRequestType.POST; // no break;  GET and HEAD have optional content  
 
                 case EnumRequestType.OPTIONS:
+                    // The options header is the whole answer.
                     WriteOptionsHeader(webRequest.OutputStreamWriter);
-                    // Falls on into POST, so the body is always read, even for GET, HEAD and
-                    // OPTIONS.
-                    goto case EnumRequestType.PUT; // no break; Options have optional content
+                    return EnumHttpStatusCode.OK;
 
                 case EnumRequestType.POST:
-                    var postContent = webRequest.InputStreamReader.ReadToEnd();
+                    // The body is read up to its Content-Length; the connection stays open after it.
+                    var postBuffer = new char[webRequest.ContentLength];
+                    var postContent = new string(postBuffer, 0, webRequest.InputStreamReader.ReadBlock(postBuffer, 0, postBuffer.Length));
                     if (!string.IsNullOrEmpty(postContent))
                     {
                         // The body must be a flat JSON object of string values. Any other shape
@@ -263,9 +262,7 @@ namespace com.ixberel.portable.application.framework
                 }; 
                 try
                 {
-                    // JsonConvert.ToString quotes the value as a JSON string literal, so this
-                    // produces a quoted string rather than a JSON object.
-                    json = JsonConvert.ToString(jsonParams);
+                    json = JsonConvert.SerializeObject(jsonParams);
                     httpStatus = EnumHttpStatusCode.OK;
                 }
                 catch (Exception e)
@@ -276,9 +273,9 @@ namespace com.ixberel.portable.application.framework
 
             if (httpStatus == EnumHttpStatusCode.OK)
             {
-                // Sends the header with the JSON length but no body. Length counts chars, not
-                // bytes.
+                // Length counts chars, not bytes; the JSON here is ASCII.
                 WriteSuccessHeader(webRequest.OutputStreamWriter, json.Length.ToString(), "application/json");
+                webRequest.OutputStreamWriter.Write(json, true);
             }
             else
             {

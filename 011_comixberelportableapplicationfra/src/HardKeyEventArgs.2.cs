@@ -6,7 +6,7 @@ namespace com.ixberel.portable.application.framework
     /// <summary>
     /// Carries the hard key code that was pressed.
     /// </summary>
-    public class HardKeyEventArgs: EventArgs
+    public partial class HardKeyEventArgs: EventArgs
     {
         public HardKeyEventArgs(int hardKeyCode)
         {

@@ -5,7 +5,7 @@ namespace com.ixberel.portable.application.framework
     /// <summary>
     /// Carries a key press as a virtual-key code plus an optional character.
     /// </summary>
-    public class HardKeyEventArgs : EventArgs
+    public partial class HardKeyEventArgs : EventArgs
     {
         public int VKCode;
         public string Character;

@@ -56,8 +56,9 @@ namespace com.ixberel.portable.application.framework
                             };
 
                         // Blocking on Result wraps failures in an AggregateException, whose
-                        // InnerException holds the real HTTP or timeout error.
-                        var readStream = client.GetStreamAsync("https://www.google.com").Result;
+                        // InnerException holds the real HTTP or timeout error. The setting
+                        // QUANTIX_INTERNET_PROBE_URL points the probe at another address.
+                        var readStream = client.GetStreamAsync(Environment.GetEnvironmentVariable("QUANTIX_INTERNET_PROBE_URL") ?? "https://www.google.com").Result;
 
                         var newInternet = readStream != null && readStream.CanRead;
 
@@ -131,6 +132,8 @@ namespace com.ixberel.portable.application.framework
         public IApplicationManager ApplicationManager { get; }
 
         public virtual ILocale Locale { get; }
+        public abstract int ScreenWidth { get; }
+        public abstract int ScreenHeight { get; }
         public virtual IHostGyroParms HostGyroParams { get; set; }
 
         public abstract void Refresh();
@@ -162,6 +165,14 @@ namespace com.ixberel.portable.application.framework
         }
 
         public abstract void InvokeApplicationCloseWindow();
+
+        /// <summary>
+        /// The host keeps no user groups, so the current user belongs to none.
+        /// </summary>
+        public virtual bool CurrentUserBelongsToGroup(string groupName)
+        {
+            return false;
+        }
 
         public string ToJson()
         {

@@ -30,6 +30,18 @@ namespace com.ixberel.portable.application.framework
             Write(value.ToCharArray());
         }
 
+        /// <summary>
+        /// With flushAtfter true the text goes to the stream at once, not when the buffer fills.
+        /// </summary>
+        public void Write(string value, bool flushAtfter)
+        {
+            Write(value);
+            if (flushAtfter)
+            {
+                Flush();
+            }
+        }
+
         public void WriteLine(string value)
         {
             WriteLine(value.ToCharArray());

@@ -36,7 +36,15 @@ namespace com.ixberel.portable.application.framework
         ERROR_REQUEST_TIMEOUT = 408,
         ERROR_URI_TOO_LONG = 414,
         ERROR_INTERNAL = 500,
-        ERROR_METHOD_NOT_IMPLEMENTED = 501
+        ERROR_METHOD_NOT_IMPLEMENTED = 501,
+        SwitchingProtocols = UPGRADE_TO_WEBSOCKET,
+        Ok = OK,
+        BadRequest = ERROR_BAD_REQUEST,
+        NotFound = ERROR_NOT_FOUND,
+        MethodNotAllowed = ERROR_METHOD_NOT_ALLOWED,
+        RequestTimeout = ERROR_REQUEST_TIMEOUT,
+        InternalError = ERROR_INTERNAL,
+        InternalServerError = ERROR_INTERNAL
     }
     public enum EnumRequestType
     {
@@ -46,10 +54,19 @@ namespace com.ixberel.portable.application.framework
         PUT,
         DELETE,
         OPTIONS,
-        UNKNOWN
+        UNKNOWN,
+        Trace,
+        Get = GET,
+        Post = POST,
+        Head = HEAD,
+        Put = PUT,
+        Delete = DELETE,
+        Options = OPTIONS,
+        NULL = UNKNOWN
     }
     /// <summary>
-    /// The values match the WebSocket frame opcodes and must not be renumbered.
+    /// The values match the WebSocket frame opcodes and must not be renumbered. OpCodeForRetry is
+    /// no opcode: it stands for "nothing valid read yet".
     /// </summary>
     public enum EnumWebSocketOpCode
     {
@@ -58,14 +75,32 @@ namespace com.ixberel.portable.application.framework
         BINARY_FRAME = 2,
         CONNECTION_CLOSE = 8,
         PING = 9,
-        PONG = 10
+        PONG = 10,
+        OpCodeForRetry = -1,
+        OpCodeContinueFrame = CONTINUATION_FRAME,
+        OpCodeTextFrame = TEXT_FRAME,
+        OpCodeBinaryFrame = BINARY_FRAME,
+        OpCodeConnectionClose = CONNECTION_CLOSE,
+        OpCodePingFrame = PING,
+        OpCodePongFrame = PONG
     }
+    /// <summary>
+    /// The server raises Open, RecvMessage, RecvBytes and Close; controllers read them as OPENING,
+    /// DATA, BINARY and CLOSING.
+    /// </summary>
     public enum EnumWsMessageType
     {
         TEXT,
         BINARY,
         ADD,
-        REMOVE
+        REMOVE,
+        RecvMessage = TEXT,
+        DATA = TEXT,
+        RecvBytes = BINARY,
+        Open = ADD,
+        OPENING = ADD,
+        Close = REMOVE,
+        CLOSING = REMOVE
     }
     public abstract class WebBase
     {

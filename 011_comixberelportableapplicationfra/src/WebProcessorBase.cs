@@ -264,6 +264,14 @@ namespace com.ixberel.portable.application.framework
         }
 
         /// <summary>
+        /// A 200 with an empty body that keeps the connection alive.
+        /// </summary>
+        protected void WriteSuccessHeader(ImprovedStreamWriter outputStreamWriter)
+        {
+            WriteSuccessHeader(outputStreamWriter, "0", null);
+        }
+
+        /// <summary>
         /// Writes a 206 Partial Content header block. contentLength is the size of the slice being
         /// sent, and fullLength is the size of the whole resource. For example, range "0-499" of a
         /// 1000-byte file needs contentLength "500" and fullLength "1000". A null writer or an

@@ -9,6 +9,14 @@ namespace com.ixberel.portable.http
     /// </summary>
     public class PluginAttributes : IPluginAttributes
     {
+        /// <summary>
+        /// A plugin with no static content, no icon and an instance per connection.
+        /// </summary>
+        public PluginAttributes(string siteName, string siteCode, string pluginName, int pluginPriority, string pluginDescription)
+            : this(siteName, siteCode, pluginName, pluginPriority, pluginDescription, null, null, "", false)
+        {
+        }
+
         public PluginAttributes(string vendorName,
                                 string productName,
                                 string functionName,

@@ -103,9 +103,9 @@ namespace com.ixberel.portable.http
                         }
                     case EnumRequestType.Options:
                         {
-                            //Write the options header.
+                            //Write the options header; it is the whole answer.
                             WriteOptionsHeader(webRequest.OutputStreamWriter);
-                            break;
+                            return EnumHttpStatusCode.Ok;
                         }
                     case EnumRequestType.Post:
                         {
@@ -195,7 +195,7 @@ namespace com.ixberel.portable.http
                 }
             }
 
-            // Reached with BadRequest or NotFound, including after an OPTIONS request.
+            // Reached with BadRequest or NotFound.
             WriteFailureHeaderAndBody(httpStatusCodeResult, webRequest.OutputStreamWriter);
             return httpStatusCodeResult;
         }

@@ -72,8 +72,7 @@ namespace com.ixberel.portable.http
             {
                 var cmd = "";
                 IDictionary<string, string> jsonRequest = null;
-                // PUT, HEAD and TRACE leave cmd empty, so they end as NotFound. OPTIONS also ends
-                // as NotFound after its options header is written.
+                // PUT, HEAD and TRACE leave cmd empty, so they end as NotFound.
                 switch (webRequest.RequestType)
                 {
                     case EnumRequestType.Get:
@@ -88,9 +87,9 @@ namespace com.ixberel.portable.http
                     }
                     case EnumRequestType.Options:
                     {
-                        //Write the options header.
+                        //Write the options header; it is the whole answer.
                         WriteOptionsHeader(webRequest.OutputStreamWriter);
-                        break;
+                        return EnumHttpStatusCode.Ok;
                     }
                     case EnumRequestType.Post:
                     {

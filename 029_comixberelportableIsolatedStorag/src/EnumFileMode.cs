@@ -7,6 +7,7 @@ namespace com.ixberel.portable.IsolatedStorage
 		CreateNew,
 		Open,
 		OpenOrCreate,
-		Truncate
+		Truncate,
+		OpenExisting = Open
 	}
 }

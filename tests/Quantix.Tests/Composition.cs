@@ -1,23 +1,73 @@
+using com.ixberel.portable.application.framework;
+using com.ixberel.portable.EmbeddedWebServer;
 using com.ixberel.portable.mef;
-using System.Reflection;
+using System;
+using System.Net;
+using System.Net.Sockets;
+using Mef2Builder;
 
 namespace Quantix.Tests
 {
     /// <summary>
-    /// Composes Quantix.Core once for the tests, as the program does at start.
+    /// Composes the program once for the tests, as the program does at start, and runs its web
+    /// server on a free loopback port. Until the controller and the Android host come into the
+    /// build, the two test classes below stand in for them in the composition.
     /// </summary>
     public static class Composition
     {
-        private static readonly object sync = new object();
-        private static bool composed;
+        private static readonly Lazy<IIocContainer> container = new Lazy<IIocContainer>(() =>
+        {
+            // The host device's internet probe stays on this machine.
+            Environment.SetEnvironmentVariable("QUANTIX_INTERNET_PROBE_URL", "http://127.0.0.1:9/");
+            var composed = DistributedComposition.ConditionallyComposeParts();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            EwsComposer.WebServer.TcpListeningPort = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            EwsComposer.WebServer.Run = true;
+            return composed;
+        });
+
+        public static IIocContainer Container => container.Value;
+
+        public static ushort Port
+        {
+            get
+            {
+                EnsureComposed();
+                return EwsComposer.WebServer.TcpListeningPort;
+            }
+        }
 
         public static void EnsureComposed()
         {
-            lock (sync)
-            {
-                if (composed) return;
-                composed = new Mef2Builder(new[] { typeof(Mef2Builder).GetTypeInfo().Assembly }).ComposeAllParts();
-            }
+            _ = container.Value;
+        }
+    }
+
+    public class TestAppController : IAppController
+    {
+        public string MapTileProvidersJson { get; set; }
+
+        public bool Run { get; set; }
+    }
+
+    public class TestHostDevice : HostDeviceBase
+    {
+        public TestHostDevice(ILocale locale, IApplicationManager applicationManager) : base(locale, applicationManager)
+        {
+        }
+
+        public override int ScreenWidth => 1280;
+
+        public override int ScreenHeight => 800;
+
+        public override void Refresh()
+        {
+        }
+
+        public override void InvokeApplicationCloseWindow()
+        {
         }
     }
 }

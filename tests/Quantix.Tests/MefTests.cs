@@ -1,5 +1,7 @@
+using com.ixberel.portable.EmbeddedWebServer;
 using com.ixberel.portable.IsolatedStorage;
 using com.ixberel.portable.sockets;
+using Mef2Builder;
 using Xunit;
 
 namespace Quantix.Tests
@@ -7,13 +9,16 @@ namespace Quantix.Tests
     public class MefTests
     {
         [Fact]
-        public void ComposersRegisterExportsAndReceiveTheContainer()
+        public void ComposersRegisterExportsAndReceiveTheSharedContainer()
         {
-            Composition.EnsureComposed();
+            var container = Composition.Container;
 
-            // PortableSocketsComposer resolves its managers from the container it is handed.
+            // Composition happens once: a second call hands back the same container.
+            Assert.Same(container, DistributedComposition.ConditionallyComposeParts());
+            // Every composer is handed the one container and resolves its exports from it.
+            Assert.Same(container, PortableSocketsComposer.Container);
             Assert.IsType<TcpSocketManager>(PortableSocketsComposer.TcpSocketManager);
-            var container = PortableSocketsComposer.Container;
+            Assert.IsType<WebServer>(EwsComposer.WebServer);
             // The storage composer exports its class as the interface, shared.
             var storage = container.GetInstance<IIsolatedAppStorage>();
             Assert.IsType<IsolatedAppStorage>(storage);
