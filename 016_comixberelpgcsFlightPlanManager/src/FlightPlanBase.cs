@@ -115,6 +115,7 @@ namespace com.ixberel.pgcs.FlightPlanManager
             ImagingOverlap = imagingOverlap;
             ImagingAGL = imagingAGL;
             this.polygon = polygon;
+            fieldAcres = acres;
             CommonInit();
             // A null waypoint list throws here.
             foreach (var waypoint in waypoints)

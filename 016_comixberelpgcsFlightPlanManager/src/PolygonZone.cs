@@ -38,6 +38,26 @@ namespace com.ixberel.pgcs.FlightPlanManager
             return SatisfiesConstraint(latLon.Lat, latLon.Lon, 0);
         }
 
+        /// <summary>
+        /// Inside means within the polygon (ray casting on lat/lon, which suits field-sized zones)
+        /// and from AltMin to AltMax; a keep-in zone is satisfied inside, a keep-out zone outside.
+        /// </summary>
+        public override bool SatisfiesConstraint(double lat, double lon, double alt = 0)
+        {
+            var inside = false;
+            for (int i = 0, j = Polygon.Count - 1; i < Polygon.Count; j = i++)
+            {
+                var a = Polygon[i];
+                var b = Polygon[j];
+                if ((a.Lat > lat) != (b.Lat > lat) && lon < (b.Lon - a.Lon) * (lat - a.Lat) / (b.Lat - a.Lat) + a.Lon)
+                {
+                    inside = !inside;
+                }
+            }
+            inside = inside && alt >= AltMin && alt <= AltMax;
+            return IsKeepIn ? inside : !inside;
+        }
+
         public override string ToJson()
         {
             return JsonConvert.SerializeObject(this);

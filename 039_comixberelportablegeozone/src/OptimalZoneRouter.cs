@@ -59,6 +59,8 @@ namespace com.ixberel.portable.geo.zone
 			{
 				var remaining = Math.Max(0, Math.Min(concurrentTasks, stepCount - i));
 				var tasks = new Task<OptimalZoneRoute>[remaining];
+				// Every heading is tried once, so trials that throw still end the loop.
+				i += remaining;
 
 				try
 				{
@@ -104,10 +106,6 @@ namespace com.ixberel.portable.geo.zone
 						// Reading Result blocks until that task finishes and rethrows its failure,
 						// which the catch below logs; the rest of that batch is then skipped.
 						var result = tasks[sendCount].Result;
-						// The counter advances only for trials whose results were read, so a
-						// failed batch is retried with the following headings rather than
-						// repeated.
-						i++;
 
 						if (optimalRoute == null)
 						{

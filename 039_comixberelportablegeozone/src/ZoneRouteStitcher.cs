@@ -109,17 +109,17 @@ namespace com.ixberel.portable.geo.zone
 				double entryArcLen = 0;
 				if (turningRight)
 				{
-					exit = CreateArc(zoneRouteConstraints, generator, orbitPoint2, entrybp, exitPerpendicular, Rotation.CCW, r);
+					exit = CreateArc(zoneRouteConstraints, generator, orbitPoint2, entrybp, exitPerpendicular, Rotation.CW, r);
 					exitArcLen = (NormalizeBearing(exitPerpendicular - entrybp).ToRadians()) * r;
-					entry = CreateArc(zoneRouteConstraints, generator, orbitPoint1, entryPerpendicular, exitbp, Rotation.CCW, r);
+					entry = CreateArc(zoneRouteConstraints, generator, orbitPoint1, entryPerpendicular, exitbp, Rotation.CW, r);
 					entryArcLen = (NormalizeBearing(exitbp - entryPerpendicular).ToRadians()) * r;
 				}
 				else
 				{
 
-					exit = CreateArc(zoneRouteConstraints, generator, orbitPoint2, entrybp, exitPerpendicular, Rotation.CW, r);
+					exit = CreateArc(zoneRouteConstraints, generator, orbitPoint2, entrybp, exitPerpendicular, Rotation.CCW, r);
 					exitArcLen = NormalizeBearing(entrybp - exitPerpendicular).ToRadians() * r;
-					entry = CreateArc(zoneRouteConstraints, generator, orbitPoint1, entryPerpendicular, exitbp, Rotation.CW, r);
+					entry = CreateArc(zoneRouteConstraints, generator, orbitPoint1, entryPerpendicular, exitbp, Rotation.CCW, r);
 					entryArcLen = NormalizeBearing(entryPerpendicular - exitbp).ToRadians() * r;
 				}
 
@@ -202,19 +202,19 @@ namespace com.ixberel.portable.geo.zone
 				{
 					exitBearing = (NormalizeBearing(Earth.BearingDegBetween(orbitPoint1, entryP)));
 					entryBearing = NormalizeBearing(bearingOrbit1);
-					entry = CreateArc(zoneRouteConstraints, generator, orbitPoint1, entryBearing, exitBearing, Rotation.CCW, r);
+					entry = CreateArc(zoneRouteConstraints, generator, orbitPoint1, entryBearing, exitBearing, Rotation.CW, r);
 				}
 				else
 				{
 					exitBearing = (NormalizeBearing(Earth.BearingDegBetween(orbitPoint1, entryP)));
 					entryBearing = NormalizeBearing(bearingOrbit1);
-					entry = CreateArc(zoneRouteConstraints, generator, orbitPoint1, entryBearing, exitBearing, Rotation.CW, r);
+					entry = CreateArc(zoneRouteConstraints, generator, orbitPoint1, entryBearing, exitBearing, Rotation.CCW, r);
 				}
 
 				entryBearing = exitPerpendicular;
 				exitBearing = bearingOrbit2;
 
-				exit = CreateArc(zoneRouteConstraints, generator, orbitPoint2, entryBearing, exitBearing, turningRight ? Rotation.CW : Rotation.CCW, r);
+				exit = CreateArc(zoneRouteConstraints, generator, orbitPoint2, entryBearing, exitBearing, turningRight ? Rotation.CCW : Rotation.CW, r);
 
 				// The straight run before the turn is added only if long enough to count as its
 				// own segment.
@@ -250,7 +250,7 @@ namespace com.ixberel.portable.geo.zone
 
 		public static bool TurningRight(double bearingExitToEntry, double bearingExit)
 		{
-			return Polyline.GetRotation(bearingExitToEntry, bearingExit) == Rotation.CCW;
+			return Polyline.GetRotation(bearingExitToEntry, bearingExit) == Rotation.CW;
 		}
 
 		/// <summary>
