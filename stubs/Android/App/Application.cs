@@ -1,0 +1,7 @@
+// Stand-in for Mono.Android: Android.App.Application.
+namespace Android.App
+{
+    public class Application
+    {
+    }
+}
