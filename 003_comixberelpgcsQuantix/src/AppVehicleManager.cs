@@ -90,7 +90,7 @@ namespace com.ixberel.pgcs.Quantix
 								{
 								var aString = vehicleManager.GetVehicle (vehicleName).GetReceivedDataModelProperty ("vehicle_bound_state") as string;
 
-				        		if (aString.Equals (BoundState.BOUND_TO_AIRCRAFT.ToString())) {
+				        		if (aString.Equals (BoundState.BOUND_TO_THIS_GCS.ToString())) {
 								selectedVehicleName = vehicleName;
 								 com.ixberel.portable.Logger.Instance.LogMessage ("selectedVehicleName was empty, SET selectedVehicleName: " + selectedVehicleName + "   <<<<<++++++++++++" ); 
 								 break;
@@ -145,7 +145,7 @@ namespace com.ixberel.pgcs.Quantix
 
 									var vehicleBoundState = vehicle.GetReceivedDataModelProperty ("vehicle_bound_state") as string;
 
-									if (!vehicleBoundState.Equals (BoundState.BOUND_TO_AIRCRAFT.ToString()))
+									if (!vehicleBoundState.Equals (BoundState.BOUND_TO_THIS_GCS.ToString()))
 									{
 										if (!vehicleBoundState.Equals (BoundState.BOUND_TO_DIFFERENT_GCS.ToString()))
 										{
@@ -328,7 +328,7 @@ finally
 				&& vehicle.ReceivedDataModel.TryGetValue("vehicle_bound_state", out boundStateAsObject)) {
 				var boundState = (string)boundStateAsObject;
 				// A vehicle bound to a different GCS is left alone.
-				if (boundState.Equals (BoundState.UNBOUND.ToString()) || boundState.Equals (BoundState.BOUND_TO_AIRCRAFT.ToString())) {
+				if (boundState.Equals (BoundState.UNBOUND.ToString()) || boundState.Equals (BoundState.BOUND_TO_THIS_GCS.ToString())) {
 					var dataModel = new Dictionary<string, object> { { "cmd_bind_gcs_to_vehicle", "true" } };
 					vehicle.UpdateRequestedDataModel (dataModel);
 				}

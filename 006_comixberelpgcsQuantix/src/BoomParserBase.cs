@@ -145,6 +145,9 @@ namespace com.ixberel.pgcs.Quantix
                 case OperatorCommand.EStop:
                     commandEcho = "estop";
                     break;
+                case OperatorCommand.Shutdown:
+                    commandEcho = "shutdown";
+                    break;
                 case OperatorCommand.LandNow:
                     commandEcho = "land_now";
                     break;
@@ -643,8 +646,8 @@ namespace com.ixberel.pgcs.Quantix
                 // RSSI fields.
                 string vehicleFaultStatus = "00000001";
                 string vehicleRssi = "-120";
-                // 42 bytes covers the fault word, which ends at byte 42 exclusive.
-                if (len - offset >= 42)
+                // 43 bytes cover the fault word, which ends at byte 43 exclusive.
+                if (len - offset >= 43)
                 {
                     vehicleFaultStatus = (ExtractLittleEndianUint32(payload, offset + 39)).ToString("X8");
                 }

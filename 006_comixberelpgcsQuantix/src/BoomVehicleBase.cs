@@ -822,10 +822,10 @@ namespace com.ixberel.pgcs.Quantix
             if (now > timeOfNextRateCalculation)
 						{
 
-								// Only the sub-second part of the overrun is added to the 3000 ms
-								// window. For example, 6000 bytes over 3000 + 50 ms gives
-								// round(6000000 / 3050) = 1967 per second.
-								int offsetMs = (now - timeOfNextRateCalculation).Milliseconds;
+								// The overrun is added to the 3000 ms window. For example, 6000
+								// bytes over 3000 + 50 ms gives round(6000000 / 3050) = 1967 per
+								// second.
+								double offsetMs = (now - timeOfNextRateCalculation).TotalMilliseconds;
                 double val = Math.Round((bytesReceived * 1000d) / (RECEIVED_BYTES_SEC_INTEGRATON_INTERVAL_MS + offsetMs));
 								UnconditionallyUpdateReceivedDataModel("bytes_received_per_second", val.ToString());
 

@@ -9,7 +9,9 @@ namespace com.ixberel.pgcs.Quantix
     {
         UNBOUND = 0,
         BOUND_TO_DIFFERENT_GCS = 1,
-        BOUND_TO_THIS_GCS = 2
+        BOUND_TO_THIS_GCS = 2,
+        // Listed for a vehicle that has not reported its binding yet.
+        TO_BE_SNAGGED = 3
     }
 
     /// <summary>
@@ -164,6 +166,9 @@ namespace com.ixberel.pgcs.Quantix
         PROCESSING_QUICK_LOOK = 136,
         UPLOADING_QUICK_LOOK = 153,
         READY_FOR_SHUTDOWN = 170,
-        UNKNOWN = 171
+        UNKNOWN = 171,
+        // The end of a flight, continuing the nibble pattern above.
+        PICTURE_TAKING_COMPLETE = 187,
+        UNBOUND_AIRBORNE = 204
     }
 }

@@ -10,6 +10,8 @@ namespace com.ixberel.portable.storage.native
     {
         None = 0,
         Write = 1,
-        Read = 2
+        Read = 2,
+        WRITE = Write,
+        READ = Read
     }
 }

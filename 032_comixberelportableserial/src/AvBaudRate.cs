@@ -19,6 +19,8 @@ namespace com.ixberel.portable.serial {
         R38400  =  38400,
         R57600  =  57600,
         R115200 = 115200,
-        R230400 = 230400
+        R230400 = 230400,
+        Baud9600 = R9600,
+        Baud57600 = R57600
     }
 }

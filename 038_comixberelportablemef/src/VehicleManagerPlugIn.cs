@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using com.ixberel.portable.Reflection;
 using System.Collections.Generic;
 using com.ixberel.portable.http;
 using System.Composition;
@@ -39,6 +38,13 @@ namespace com.ixberel.portable.mef
 
         public void RegisterExports(ConventionBuilder conventionBuilder)
         {
+            // One shared instance of each part of the vehicle stack.
+            conventionBuilder.ForTypesDerivedFrom<IVehicleManager>().Export<IVehicleManager>().Shared();
+            conventionBuilder.ForTypesDerivedFrom<IRadioManager>().Export<IRadioManager>().Shared();
+            conventionBuilder.ForTypesDerivedFrom<IRadioMonitor>().Export<IRadioMonitor>().Shared();
+            conventionBuilder.ForTypesDerivedFrom<IVehicleCreator>().Export<IVehicleCreator>().Shared();
+            conventionBuilder.ForTypesDerivedFrom<Kveer.XBeeApi.Connection.IXBeeConnectionConfiguration>()
+                .Export<Kveer.XBeeApi.Connection.IXBeeConnectionConfiguration>().Shared();
         }
 
         public void OnContainerHostCreated(IIocContainer container, IEnumerable<Assembly> assembliesInContainer)
