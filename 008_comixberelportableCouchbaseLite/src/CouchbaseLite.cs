@@ -4,14 +4,11 @@ using System.Linq;
 using Couchbase.Lite.Storage.CustomSQLite;
 using Android.App;
 
-using Attachment = Couchbase.Lite.Attachment;
 using Document = Couchbase.Lite.Document;
-using DocumentChange = Couchbase.Lite.DocumentChange;
 using Manager = Couchbase.Lite.Manager;
 using Query = Couchbase.Lite.Query;
 using QueryEnumerator = Couchbase.Lite.QueryEnumerator;
 using QueryRow = Couchbase.Lite.QueryRow;
-using Replication = Couchbase.Lite.Replication;
 using Revision = Couchbase.Lite.Revision;
 using View = Couchbase.Lite.View;
 using Database = Couchbase.Lite.Database;
@@ -147,13 +144,13 @@ namespace com.ixberel.portable.CouchbaseLite
                                 DeleteDocument(databaseName, docId);
                             }
                             var newDoc = GetOrCreateDocument(databaseName, docId, type);
-                            // assume that the content is already a valid dictionary
+                            // the content is stored as its JSON text, which is how every reader takes it
                             var dc = new Dictionary<string, object>
                             {
                                 {"doc_type", type},
                                 {"doc_id", docId},
                                 {"account_token", databaseName},
-                                {"content", content }
+                                {"content", Newtonsoft.Json.JsonConvert.SerializeObject(content) }
                             };
                             // Update replaces the user properties with this dictionary, so the
                             // caller's content always sits under the "content" key and never at
@@ -290,7 +287,7 @@ namespace com.ixberel.portable.CouchbaseLite
                 IDocument doc = null;
                 try
                 {
-                    if (!string.IsNullOrEmpty(id) && !documents.TryGetValue(id, out doc))
+                    if (!string.IsNullOrEmpty(id) && !documents.TryGetValue(id = EnforceValidDocumentId(id), out doc))
                     {
                         var cbDoc = database.GetExistingDocument(id);
                         if (cbDoc != null)
@@ -397,7 +394,7 @@ namespace com.ixberel.portable.CouchbaseLite
                     foreach (var row in query.Where(t =>
                                 t.Document.GetProperty("doc_type").Equals(type)))
                     {
-                        database.DeleteLocalDocument(row.DocumentId);
+                        row.Document.Delete();
                         // The cached wrapper for each matched id is dropped too, so later lookups
                         // go back to the database.
                         documents.Remove(row.DocumentId);
@@ -753,8 +750,7 @@ namespace com.ixberel.portable.CouchbaseLite
             query.StartKey = null;      // ignore start key
             query.EndKey = null;        // ignore end key
             query.Descending = false;   // do an ascending query is used by default
-            // Zero means no row limit.
-            query.Limit = 0;            // do not limit the number of rows
+            query.Limit = int.MaxValue; // do not limit the number of rows
             query.Skip = 0;             // do not skip any rows
         }
 

@@ -4,6 +4,7 @@ using com.ixberel.portable.IsolatedStorage;
 using System.Collections.Generic;
 using com.ixberel.portable.CouchbaseLite;
 using com.ixberel.portable.storage.native;
+using EnumFileMode = com.ixberel.portable.IsolatedStorage.EnumFileMode;
 
 namespace com.ixberel.pgcs {
     /// <summary>

@@ -3,10 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using com.ixberel.portable.CouchbaseLite;
 using com.ixberel.portable.IsolatedStorage;
-using com.ixberel.portable.utility;
+using com.ixberel.portable;
 using System.Collections.Concurrent;
 using com.ixberel.portable.storage.native;
 using System.IO;
+using EnumFileMode = com.ixberel.portable.IsolatedStorage.EnumFileMode;
 
 namespace com.ixberel.pgcs
 {
@@ -222,7 +223,7 @@ namespace com.ixberel.pgcs
         {
             get
             {
-                return ("{\"schema\": {[\"1.1.1.1\", \"1.501.1.1\"]}");
+                return ("{\"schema\": [\"1.1.1.1\", \"1.501.1.1\"]}");
             }
         }
 

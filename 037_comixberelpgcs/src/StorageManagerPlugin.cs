@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 using com.ixberel.portable.application.framework;
 using com.ixberel.portable.http;
 using com.ixberel.portable.IsolatedStorage;
-using com.ixberel.portable.utility;
+using com.ixberel.portable;
 using com.ixberel.portable.CouchbaseLite;
 
 namespace com.ixberel.pgcs
@@ -181,6 +181,39 @@ namespace com.ixberel.pgcs
             return (status);
         }
 
+        protected EnumHttpStatusCode UpdateDocument(ISimpleWebRequest simpleWebRequest, CancellationToken cancellationToken, IDictionary<string, string> jsonDictionary)
+        {
+            var status = EnumHttpStatusCode.BadRequest;
+
+            if (cancellationToken.IsCancellationRequested == false
+                && simpleWebRequest.RequestType == EnumRequestType.Post)
+            {
+                string command = GetCommand(jsonDictionary);
+                string id = GetDocumentId(jsonDictionary);
+                string updates = null;
+                jsonDictionary.TryGetValue(UPDATES, out updates);
+
+                if (string.IsNullOrEmpty(command) == false
+                    && command.Equals(CMD_UPDATE_DOCUMENT)
+                    && string.IsNullOrEmpty(id) == false
+                    && string.IsNullOrEmpty(updates) == false)
+                {
+                    // Only the keys in doc_updates change; the document must already exist.
+                    var updatesDictionary = JsonConvert.DeserializeObject<Dictionary<string, object>>(updates);
+                    if (storageManager.UpdateDocument(GetAccountToken(jsonDictionary), id, updatesDictionary) != null)
+                    {
+                        status = EnumHttpStatusCode.OK;
+                        WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, "0", string.Empty);
+                    }
+                }
+            }
+            if (status != EnumHttpStatusCode.OK)
+            {
+                WriteFailureHeaderAndBody(status, simpleWebRequest.OutputStreamWriter);
+            }
+            return (status);
+        }
+
         protected EnumHttpStatusCode GetMissionSchema(ISimpleWebRequest simpleWebRequest, CancellationToken cancellationToken, IDictionary<string, string> requestJson)
         {
             EnumHttpStatusCode status = EnumHttpStatusCode.BadRequest;
@@ -194,7 +227,8 @@ namespace com.ixberel.pgcs
                     var schemaJson = storageManager.MissionSupportedSchemaJson;
                     
                     status = EnumHttpStatusCode.OK;
-                    WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, schemaJson.Length.ToString(), schemaJson);
+                    WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, schemaJson.Length.ToString(), "application/json");
+                    simpleWebRequest.OutputStreamWriter.Write(schemaJson);
                     simpleWebRequest.OutputStreamWriter.Flush();
                 }
             }
@@ -216,7 +250,7 @@ namespace com.ixberel.pgcs
                     string schemaXlate = GetSchemaXlate(simpleWebRequest.GetParams);
 
                     var documents = storageManager.GetListOfMissionDocuments(GetAccountToken(simpleWebRequest.GetParams), schema, schemaXlate);
-                    StringBuilder stringBuilderJson = new StringBuilder("{\"missions\" : {[");
+                    StringBuilder stringBuilderJson = new StringBuilder("{\"missions\" : [");
                     if (documents != null)
                     {
                         int i = 0;
@@ -233,11 +267,12 @@ namespace com.ixberel.pgcs
                             }
                         }
                     }
-                    stringBuilderJson.Append("]}}");
+                    stringBuilderJson.Append("]}");
                     string jsonListOfMissions = stringBuilderJson.ToString();
 
                     status = EnumHttpStatusCode.OK;
-                    WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, jsonListOfMissions.Length.ToString(), jsonListOfMissions);
+                    WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, jsonListOfMissions.Length.ToString(), "application/json");
+                    simpleWebRequest.OutputStreamWriter.Write(jsonListOfMissions);
                     simpleWebRequest.OutputStreamWriter.Flush();
                 }
             }
@@ -258,7 +293,7 @@ namespace com.ixberel.pgcs
                     string schemaXlate = GetSchemaXlate(simpleWebRequest.GetParams);
 
                     var documents = storageManager.GetListOfMissionPackageDocuments(GetAccountToken(simpleWebRequest.GetParams), schemaXlate);
-                    StringBuilder stringBuilderJson = new StringBuilder("{\"mission_pkgs\" : {[");
+                    StringBuilder stringBuilderJson = new StringBuilder("{\"mission_pkgs\" : [");
                     if (documents != null)
                     {
                         int i = 0;
@@ -275,11 +310,12 @@ namespace com.ixberel.pgcs
                             }
                         }
                     }
-                    stringBuilderJson.Append("]}}");
+                    stringBuilderJson.Append("]}");
                     string jsonListOfMissions = stringBuilderJson.ToString();
 
                     status = EnumHttpStatusCode.OK;
-                    WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, jsonListOfMissions.Length.ToString(), jsonListOfMissions);
+                    WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, jsonListOfMissions.Length.ToString(), "application/json");
+                    simpleWebRequest.OutputStreamWriter.Write(jsonListOfMissions);
                     simpleWebRequest.OutputStreamWriter.Flush();
                 }
             }

@@ -1,7 +1,9 @@
 using com.ixberel.portable.application.framework;
 using com.ixberel.portable.EmbeddedWebServer;
 using com.ixberel.portable.mef;
+using com.ixberel.portable.storage.native;
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using Mef2Builder;
@@ -10,8 +12,8 @@ namespace Quantix.Tests
 {
     /// <summary>
     /// Composes the program once for the tests, as the program does at start, and runs its web
-    /// server on a free loopback port. Until the controller and the Android host come into the
-    /// build, the two test classes below stand in for them in the composition.
+    /// server on a free loopback port. Until the controller, the Android host and its native file
+    /// system come into the build, the three test classes below stand in for them in the composition.
     /// </summary>
     public static class Composition
     {
@@ -69,5 +71,10 @@ namespace Quantix.Tests
         public override void InvokeApplicationCloseWindow()
         {
         }
+    }
+
+    public class TestNativeFileSystem : NativeFileSystemPclBase2
+    {
+        public override IEnumerable<INativeDrive> AvailableNativeDrives => lastAvailableDriveList;
     }
 }
