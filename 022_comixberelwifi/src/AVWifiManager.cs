@@ -236,9 +236,9 @@ namespace com.ixberel.wifi
 							wifiConfig.AllowedGroupCiphers.Set (2);
 						}
 
-						// AddNetwork returns -1 on failure; only an accepted configuration is
-						// saved and returned.
-						if (wifiManager.AddNetwork (wifiConfig) != -1) {
+						// AddNetwork returns the saved network's id, or -1 on failure; only an
+						// accepted configuration is saved and returned, with its id.
+						if ((wifiConfig.NetworkId = wifiManager.AddNetwork (wifiConfig)) != -1) {
 							wifiManager.SaveConfiguration ();
 							result = wifiConfig;
 						}

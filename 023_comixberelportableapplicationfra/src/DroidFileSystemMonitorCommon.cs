@@ -670,7 +670,7 @@ namespace com.ixberel.portable.application.framework
                 {
                     if (isolatedAppStorage.FileExists(ISOLATED_STORAGE_KNOWN_SAF_DRIVES_URL))
                     {
-                        using (var stream = isolatedAppStorage.OpenFile(ISOLATED_STORAGE_KNOWN_SAF_DRIVES_URL, EnumFileMode.ReadOnly))
+                        using (var stream = isolatedAppStorage.OpenFile(ISOLATED_STORAGE_KNOWN_SAF_DRIVES_URL, IsolatedStorage.EnumFileMode.Open))
                         {
                             using (var streamReader = new System.IO.StreamReader(stream))
                             {

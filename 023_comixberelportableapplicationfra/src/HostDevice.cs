@@ -160,16 +160,16 @@ namespace com.ixberel.portable.application.framework
                     UiControl uiControl = (UiControl) application.UiControl;
                     switch (uiControl.Dock)
                     {
-                        case EnumDock.Top:
+                        case EnumDock.TOP:
                             topPadding += uiControl.Height;
                             break;
-                        case EnumDock.Bottom:
+                        case EnumDock.BOTTOM:
                             bottomPadding += uiControl.Height;
                             break;
-                        case EnumDock.Left:
+                        case EnumDock.LEFT:
                             leftPadding += uiControl.Width;
                             break;
-                        case EnumDock.Right:
+                        case EnumDock.RIGHT:
                             rightPadding += uiControl.Width;
                             break;
 
@@ -196,7 +196,7 @@ namespace com.ixberel.portable.application.framework
                     View view = uiControl.NativeView;
                     switch (uiControl.Dock)
                     {
-                        case EnumDock.Custom:
+                        case EnumDock.NONE:
                             FrameLayout.LayoutParams customLayoutParams = new FrameLayout.LayoutParams(uiControl.Width,
                                 uiControl.Height) {Gravity = GravityFlags.NoGravity};
 
@@ -204,7 +204,7 @@ namespace com.ixberel.portable.application.framework
                             customLayoutParams.TopMargin = uiControl.Top;
                             view.LayoutParameters = customLayoutParams;
                             break;
-                        case EnumDock.Left:
+                        case EnumDock.LEFT:
                             FrameLayout.LayoutParams leftLayoutParams = new FrameLayout.LayoutParams(uiControl.Width,
                                 rootHeight) {Gravity = GravityFlags.FillVertical | GravityFlags.Left};
                             leftLayoutParams.LeftMargin = left;
@@ -213,7 +213,7 @@ namespace com.ixberel.portable.application.framework
 
                             left += uiControl.Width;
                             break;
-                        case EnumDock.Right:
+                        case EnumDock.RIGHT:
                             FrameLayout.LayoutParams rightLayoutParams = new FrameLayout.LayoutParams(uiControl.Width,
                                 rootHeight) {Gravity = GravityFlags.FillVertical | GravityFlags.Right};
                             // Right panels are positioned with a left margin measured from the
@@ -225,7 +225,7 @@ namespace com.ixberel.portable.application.framework
 
                             right += uiControl.Width;
                             break;
-                        case EnumDock.Top:
+                        case EnumDock.TOP:
                             FrameLayout.LayoutParams topLayoutParams = new FrameLayout.LayoutParams(innerWidth,
                                 uiControl.Height) {Gravity = GravityFlags.Top};
                             topLayoutParams.Width = innerWidth;
@@ -240,7 +240,7 @@ namespace com.ixberel.portable.application.framework
                             top += uiControl.Height;
                             view.Left = leftPadding;
                             break;
-                        case EnumDock.Bottom:
+                        case EnumDock.BOTTOM:
                             FrameLayout.LayoutParams bottomLayoutParams = new FrameLayout.LayoutParams(innerWidth,
                                 uiControl.Height) {Gravity = GravityFlags.Bottom};
                             bottomLayoutParams.LeftMargin = leftPadding;
@@ -251,7 +251,7 @@ namespace com.ixberel.portable.application.framework
 
                             bottom += uiControl.Height;
                             break;
-                        case EnumDock.Fill:
+                        case EnumDock.FILL:
                             FrameLayout.LayoutParams fillLayoutParams = new FrameLayout.LayoutParams(innerWidth,
                                 innerHeight) {Gravity = GravityFlags.Center};
                             view.LayoutParameters = fillLayoutParams;

@@ -353,7 +353,7 @@ namespace com.ixberel.portable.application.framework
         {
             // Position changes only matter for Custom panels; docked panels are positioned by the
             // host.
-            if (dock == EnumDock.Custom)
+            if (dock == EnumDock.NONE)
             {
                 int newLeft = Math.Max(0, Math.Min(left, ParentViewGroup.Width));
                 // Copies the existing parameters so size and gravity are kept while only the
@@ -368,7 +368,7 @@ namespace com.ixberel.portable.application.framework
 
         protected void SetTop()
         {
-            if (dock == EnumDock.Custom)
+            if (dock == EnumDock.NONE)
             {
                 int newTop = Math.Max(0, Math.Min(top, ParentViewGroup.Height));
                 FrameLayout.LayoutParams layoutParams =
@@ -388,11 +388,15 @@ namespace com.ixberel.portable.application.framework
         private void SendToBack()
         {
             // Moves every other child to the front in turn, which leaves this view at the back
-            // without removing it.
+            // without removing it. The children are listed first, since each move reorders them.
             int count = ParentViewGroup.ChildCount;
+            View[] children = new View[count];
             for (int i = 0; i < count; i++)
             {
-                View view = ParentViewGroup.GetChildAt(i);
+                children[i] = ParentViewGroup.GetChildAt(i);
+            }
+            foreach (View view in children)
+            {
                 if (view != NativeView)
                 {
                     view.BringToFront();

@@ -6,6 +6,7 @@ namespace com.ixberel.portable.ftp
         /// ALL and SINGLE are passed to EnumerateDirectories to choose how a listing is gathered.
         /// </summary>
         ALL,
-        SINGLE
+        SINGLE,
+        AllDirectoriesAndFiles = ALL, Directories = SINGLE
     }
 }

@@ -5,6 +5,7 @@ namespace com.ixberel.portable.ftp
         /// <summary>
         /// Operations report only success or failure, without any error detail.
         /// </summary>
-        SUCCESS, FAILURE
+        SUCCESS, FAILURE,
+        Ok = SUCCESS, Success = SUCCESS, Error = FAILURE
     }
 }

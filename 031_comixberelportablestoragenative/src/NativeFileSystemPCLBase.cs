@@ -12,7 +12,10 @@ namespace com.ixberel.portable.storage.native
 	    NETWORK,
 	    RAM,
 	    REMOVABLE,
-	    UNKNOWN
+	    UNKNOWN,
+	    Ram = RAM,
+	    Removable = REMOVABLE,
+	    OtgDevice = RAM
     };
 
 	public enum EnumFileMode

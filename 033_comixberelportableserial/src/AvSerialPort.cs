@@ -3,6 +3,9 @@ using com.ixberel.portable;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
 
 namespace com.ixberel.portable.serial
 {
@@ -120,6 +123,31 @@ namespace com.ixberel.portable.serial
     }
 
     public void Write(byte[] buffer, int offset, int count) => this.ftdiUsbSerialDevice.Write(buffer, offset, count);
+
+    /// <summary>
+    /// Waits up to ReadTimeoutMs for a whole line and returns it without its "\n"; on timeout it
+    /// throws TimeoutException and leaves the bytes queued.
+    /// </summary>
+    public string ReadLine()
+    {
+      DateTime deadline = DateTime.UtcNow.AddMilliseconds((double) this.ReadTimeoutMs);
+      while (!this.readBuffer.Contains((byte) 10))
+      {
+        if (DateTime.UtcNow > deadline)
+          throw new TimeoutException("No line received.");
+        Thread.Sleep(10);
+      }
+      MemoryStream line = new MemoryStream();
+      for (byte value = this.ReadByte(); value != (byte) 10; value = this.ReadByte())
+        line.WriteByte(value);
+      return Encoding.ASCII.GetString(line.ToArray());
+    }
+
+    public void WriteLine(string text)
+    {
+      byte[] bytes = Encoding.ASCII.GetBytes(text + "\n");
+      this.Write(bytes, 0, bytes.Length);
+    }
 
     public void Open()
     {

@@ -36,7 +36,7 @@ namespace com.ixberel.portable.serial
   public abstract class UsbSerialDeviceBase : UsbSerialBase, IUsbSerialDevice
   {
     private static readonly string TAG = nameof (UsbSerialDeviceBase);
-    protected const int FAILURE = 1;
+    protected const int FAILURE = -1;
     protected CancellationTokenSource cancellationTokenSource;
     protected object controlLock;
     protected object deviceLock;
@@ -121,10 +121,11 @@ namespace com.ixberel.portable.serial
           try
           {
             // The task is cancelled before the connection is closed, so the loop can stop instead
-            // of reading from a closed connection.
+            // of reading from a closed connection; the interface is released while the connection
+            // can still do it.
             this.cancellationTokenSource?.Cancel();
-            this.usbDeviceConnection?.Close();
             this.usbDeviceConnection?.ReleaseInterface(this.usbInterface);
+            this.usbDeviceConnection?.Close();
             this.isUsbSerialDeviceOpen = false;
           }
           catch (Exception ex)
@@ -183,7 +184,7 @@ namespace com.ixberel.portable.serial
             WriteQueuePacket result;
             if (this.writeQueue.TryDequeue(out result))
             {
-              if (this.usbDeviceConnection?.BulkTransfer(this.outEndpoint, result.Buffer, result.Offset, result.Length, this.WriteTimeoutMs) == UsbSerialDeviceBase.FAILURE)
+              if (this.usbDeviceConnection?.BulkTransfer(this.outEndpoint, result.Buffer, result.Offset, result.Length, this.WriteTimeoutMs) <= UsbSerialDeviceBase.FAILURE)
                 throw new IOException(UsbSerialDeviceBase.TAG + ": - Failed write!");
             }
           }

@@ -10,8 +10,8 @@ namespace Quantix.Tests
 {
     /// <summary>
     /// Composes the program once for the tests, as the program does at start, and runs its web
-    /// server on a free loopback port. Until the controller and the Android host come into the
-    /// build, the two test classes below stand in for them in the composition.
+    /// server on a free loopback port. Until the controller comes into the build, the test class
+    /// below stands in for it in the composition.
     /// </summary>
     public static class Composition
     {
@@ -50,24 +50,5 @@ namespace Quantix.Tests
         public string MapTileProvidersJson { get; set; }
 
         public bool Run { get; set; }
-    }
-
-    public class TestHostDevice : HostDeviceBase
-    {
-        public TestHostDevice(ILocale locale, IApplicationManager applicationManager) : base(locale, applicationManager)
-        {
-        }
-
-        public override int ScreenWidth => 1280;
-
-        public override int ScreenHeight => 800;
-
-        public override void Refresh()
-        {
-        }
-
-        public override void InvokeApplicationCloseWindow()
-        {
-        }
     }
 }

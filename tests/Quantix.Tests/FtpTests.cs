@@ -1,5 +1,7 @@
 using com.ixberel.portable.ftp;
 using System;
+using System.IO;
+using System.Text;
 using Xunit;
 
 namespace Quantix.Tests
@@ -40,6 +42,36 @@ namespace Quantix.Tests
         public void RejectsListingsWithOtherLines()
         {
             Assert.False(LinuxParser.IsLinuxServerDirectoryDetail(new[] { "total 8", Listing[0] }));
+        }
+
+        [Fact]
+        public void TheClientListsCreatesUploadsDownloadsAndDeletesOnAServer()
+        {
+            var server = Environment.GetEnvironmentVariable("QUANTIX_TEST_FTP");
+            Assert.False(string.IsNullOrEmpty(server), "QUANTIX_TEST_FTP is not set: .ci/run starts an FTP server on 127.0.0.1 and sets it.");
+            var serverUri = new Uri(server);
+            var user = serverUri.UserInfo.Split(':')[0];
+            var password = serverUri.UserInfo.Split(':')[1];
+            var folder = new UriBuilder(serverUri) { UserName = "", Password = "" }.Uri.AbsoluteUri + "flights-" + Guid.NewGuid().ToString("N") + "/";
+            var client = Composition.Container.GetInstance<IFtpManager>().GetClient();
+            const string csv = "lat,lon\n34.2,-118.8\n";
+
+            Assert.Equal(Status.Ok, client.CreateDirectory(folder, user, password));
+            Assert.Empty(client.EnumerateDirectories(folder, user, password, SearchType.Directories));
+            Assert.Equal(Status.Ok, client.UploadFile(new MemoryStream(Encoding.UTF8.GetBytes(csv)), folder + "flight.csv", user, password));
+            var item = Assert.Single(client.EnumerateDirectories(folder, user, password, SearchType.AllDirectoriesAndFiles));
+            Assert.Equal("flight.csv", item.Name);
+            Assert.Equal(csv.Length, item.Size);
+            Assert.False(item.IsDirectory);
+            var download = new MemoryStream();
+            Assert.Equal(Status.Ok, client.DownloadFile(folder + "flight.csv", download, user, password));
+            Assert.Equal(csv, new StreamReader(download).ReadToEnd());
+            Assert.Equal(Status.Ok, client.DeleteFile(folder + "flight.csv", user, password));
+            Assert.Empty(client.EnumerateDirectories(folder, user, password, SearchType.Directories));
+
+            // The server takes no login but the anonymous one.
+            Assert.Equal(Status.Error, client.UploadFile(new MemoryStream(Encoding.UTF8.GetBytes(csv)), folder + "flight.csv", "root", ""));
+            Assert.Null(client.EnumerateDirectories(folder, "root", "", SearchType.Directories));
         }
     }
 }

@@ -1,0 +1,8 @@
+namespace com.ixberel.portable.wifi
+{
+	public enum ConnectionStatus
+	{
+		Success,
+		Failure
+	}
+}
