@@ -1,3 +1,5 @@
+using System;
+
 namespace com.ixberel.portable.esri
 {
 	/// <summary>
@@ -6,7 +8,7 @@ namespace com.ixberel.portable.esri
 	/// </summary>
 	public abstract class EsriKeys
 	{
-		protected const string URL_GENERATE_TOKEN = "https://www.arcgis.com/sharing/rest/generateToken";
+		protected static readonly string URL_GENERATE_TOKEN = Environment.GetEnvironmentVariable("QUANTIX_ARCGIS_TOKEN_URL") ?? "https://www.arcgis.com/sharing/rest/generateToken";
 		protected const string KEY_F = "f";
 		protected const string VALUE_JSON = "json";
 		protected const string KEY_USERNAME = "username";

@@ -116,8 +116,7 @@ namespace com.ixberel.pgcs
         // Override the ProcessRequest here because we want to return an image file as a stream
         public override EnumHttpStatusCode ProcessRequest(ISimpleWebRequest webRequest, CancellationToken cancellationToken)
         {
-            // Stays InternalServerError when no provider matches the URL or an exception escapes
-            // before a status is set.
+            // Stays InternalServerError when an exception escapes before a status is set.
             var result = EnumHttpStatusCode.InternalServerError;
             // Special handling for serving up map tiles. Use a plugin base URL
             // to automatically route the request here.
@@ -180,6 +179,11 @@ namespace com.ixberel.pgcs
                                 // Close after any failure response.
                                 base.WriteFailureHeaderAndBody(result, webRequest.OutputStreamWriter);
                             }
+                        }
+                        else
+                        {
+                            result = EnumHttpStatusCode.NotFound;
+                            base.WriteFailureHeaderAndBody(result, webRequest.OutputStreamWriter);
                         }
                     }
                     catch (Exception ex)

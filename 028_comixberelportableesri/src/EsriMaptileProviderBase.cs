@@ -235,8 +235,7 @@ namespace com.ixberel.portable.esri
 
         /// <summary>
         /// Looks for a tile in this order: the single-tile cache, then the stored packages, then
-        /// the network. A tile fetched from the network is cached but not returned, so the caller
-        /// gets null and finds the tile in storage on a later request.
+        /// the network. A tile fetched from the network is cached for later requests and returned.
         /// </summary>
         public override Stream RetrieveMaptile(
             string webUrl, // Contains generically named getParams
@@ -264,6 +263,7 @@ namespace com.ixberel.portable.esri
                     if(imageMemoryStream!=null)
                     {
                         base.SaveMemoryStreamToIsolatedStorage(webUrl, imageMemoryStream, false); // Cache the image for future use
+                        return imageMemoryStream;
                     }
                 }
             }

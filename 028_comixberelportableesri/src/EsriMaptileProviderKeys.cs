@@ -1,3 +1,5 @@
+using System;
+
 namespace com.ixberel.portable.esri
 { 
     /// <summary>
@@ -22,15 +24,15 @@ namespace com.ixberel.portable.esri
         //  URLs
         //
         public const string URL_OVERLAY_MANAGER_PREFIX = "/av.pgcs.overlays/api/tiles/arcgis/";
-        public const string URL_GENERATE_TOKEN = "https://www.arcgis.com/sharing/rest/generateToken";
-        public const string URL_PREFIX_TILED_BASEMAPS_PACKAGE_DOWNLOAD = "https://tiledbasemaps.arcgis.com/arcgis/rest/services/";
+        public static readonly string URL_GENERATE_TOKEN = Environment.GetEnvironmentVariable("QUANTIX_ARCGIS_TOKEN_URL") ?? "https://www.arcgis.com/sharing/rest/generateToken";
+        public static readonly string URL_PREFIX_TILED_BASEMAPS_PACKAGE_DOWNLOAD = Environment.GetEnvironmentVariable("QUANTIX_ARCGIS_EXPORT_URL") ?? "https://tiledbasemaps.arcgis.com/arcgis/rest/services/";
         public const string URL_SUFFIX_MAPSERVER = "MapServer";
         public const string URL_SUFFIX_VECTORTILESERVER = "VectorTileServer";
         public const string URL_SUFFIX_EXPORT_TILES = "/exportTiles";
         public const string URL_SUFFIX_DOWNLOADS = "downloads";
         public const string URL_SUFFIX_ESTIMATE_EXPORT_TILES_SIZE = "/estimateExportTilesSize";
         public const string URL_SUFFIX_DOWNLOAD_SINGLE_TILE = "/tile/";
-        public const string URL_PREFIX_DOWNLOAD_SINGLE_TILE = "https://services.arcgisonline.com/ArcGIS/rest/services/";
+        public static readonly string URL_PREFIX_DOWNLOAD_SINGLE_TILE = Environment.GetEnvironmentVariable("QUANTIX_ARCGIS_TILE_URL") ?? "https://services.arcgisonline.com/ArcGIS/rest/services/";
         public const string URL_SUFFIX_JOBS = "/jobs/";
         public const string URL_SUFFIX_TPK_MAPTILE_PROVIDER_JSON_FILE = "tpkProviders.json";
         public const string URL_SUFFIX_TPK = "tpk";

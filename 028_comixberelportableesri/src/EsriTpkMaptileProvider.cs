@@ -182,9 +182,8 @@ namespace com.ixberel.portable.esri
       string webUrlStrippedOfGetParams,
       CancellationToken cancellationToken)
     {
-      // The URL must end in zoom/x/y; only ".jpeg" is stripped, so another extension on y fails
-      // conversion.
-      var parts = webUrlStrippedOfGetParams.Replace(".jpeg", "").Split('/');
+      // The URL must end in zoom/x/y; an extension on y (".jpeg", ".png") is stripped.
+      var parts = Path.ChangeExtension(webUrlStrippedOfGetParams, null).Split('/');
 
       var xTile = Convert.ToInt32(parts[parts.Length - 2]);
       var yTile = Convert.ToInt32(parts[parts.Length - 1]);

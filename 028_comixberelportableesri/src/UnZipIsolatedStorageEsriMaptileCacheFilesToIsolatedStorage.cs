@@ -23,8 +23,8 @@ namespace com.ixberel.portable.esri
     }
 
     /// <summary>
-    /// Only ensures the destination folder exists when the source folder does; the result list is
-    /// always empty.
+    /// Unpacks each package in the source folder into a folder of its own name under the base path,
+    /// one result per package. Bundle names are written in upper case, as the tile lookup reads them.
     /// </summary>
     public IEnumerable<UnZipResult> UnZip()
     {
@@ -37,6 +37,42 @@ namespace com.ixberel.portable.esri
         if (appStorage.DirectoryExists(isolatedStorageEsriTpkFilesFolder))
         {
           appStorage.CreateDirectory(isolatedStorageUnzippedEsriCacheFilesBasePath);
+          tpkFiles.AddRange(appStorage.EnumerateFiles(isolatedStorageEsriTpkFilesFolder, "*" + ESRI_MAPTILE_CACHE_EXTENSION));
+        }
+
+        foreach (var tpkFile in tpkFiles)
+        {
+          var result = new UnZipResult(tpkFile, isolatedStorageUnzippedEsriCacheFilesBasePath + Path.GetFileNameWithoutExtension(tpkFile) + "/");
+          using (var archive = new ZipArchive(appStorage.OpenFile(tpkFile, EnumFileMode.Open), ZipArchiveMode.Read))
+          {
+            foreach (var entry in archive.Entries)
+            {
+              var name = entry.FullName.Replace('\\', '/');
+              if (name.EndsWith("/"))
+              {
+                result.SourceDirectories++;
+                continue;
+              }
+              result.SourceFiles++;
+              var folder = name.Substring(0, name.LastIndexOf('/') + 1);
+              var fileName = name.Substring(folder.Length);
+              if (fileName.EndsWith(EsriTpkMaptileProvider.EXTENSION_BUNDLE) || fileName.EndsWith(EsriTpkMaptileProvider.EXTENSION_BUNDLX))
+              {
+                fileName = Path.GetFileNameWithoutExtension(fileName).ToUpper() + Path.GetExtension(fileName);
+              }
+              appStorage.CreateDirectory(result.DestPath + folder);
+              if (CopyFromZipArchiveToIsolatedStorageAndVerify(appStorage, entry, result.DestPath + folder + fileName))
+              {
+                result.CopiedFiles++;
+              }
+              if (fileName.Equals("conf.xml", StringComparison.OrdinalIgnoreCase))
+              {
+                result.PathOfConfigFile = result.DestPath + folder + fileName;
+              }
+            }
+          }
+          result.Result = result.CopiedFiles == result.SourceFiles;
+          results.Add(result);
         }
       }
       catch (Exception e)

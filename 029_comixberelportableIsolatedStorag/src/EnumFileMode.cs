@@ -8,6 +8,7 @@ namespace com.ixberel.portable.IsolatedStorage
 		Open,
 		OpenOrCreate,
 		Truncate,
-		OpenExisting = Open
+		OpenExisting = Open,
+		Overwrite = Truncate
 	}
 }

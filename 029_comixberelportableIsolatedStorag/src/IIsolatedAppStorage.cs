@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace com.ixberel.portable.IsolatedStorage
@@ -13,5 +14,6 @@ namespace com.ixberel.portable.IsolatedStorage
 		bool DirectoryExists(string path);
 		Stream OpenFile(string path, EnumFileMode fileMode);
 		DateTimeOffset GetLastWriteTime(string path);
+		IEnumerable<string> EnumerateFiles(string path, string searchPattern);
 	}
 }

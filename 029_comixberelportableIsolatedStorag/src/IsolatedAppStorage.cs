@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Composition;
 using System.IO;
 
@@ -67,6 +69,15 @@ namespace com.ixberel.portable.IsolatedStorage
 			// the local offset.
 			return File.GetLastWriteTime(Path.Combine(baseFolder, StripLeadingSlash(path)));
         }
+
+		/// <summary>
+		/// The paths returned are the given folder path (ending in "/") followed by each file name.
+		/// </summary>
+		public IEnumerable<string> EnumerateFiles(string path, string searchPattern)
+		{
+			return Directory.EnumerateFiles(Path.Combine(baseFolder, StripLeadingSlash(path)), searchPattern)
+				.Select(file => path + Path.GetFileName(file)).ToList();
+		}
 
 
 		/// <summary>

@@ -9,8 +9,15 @@ namespace com.ixberel.portable.mef
 {
     /// <summary>
     /// Status values passed to ensureCoverageUpdate; the Failure values end a coverage request.
+    /// The order counts: NotChecked is the default; up to Downloaded a box reports the least
+    /// advanced value of its parts, so it is Ready once all of them are; above Downloaded are the
+    /// failures. The upper-case names are the Esri providers' spellings of the same values.
     /// </summary>
-    public enum EnsureCoverageStatus { Started, Estimated, Downloaded, Ready, FailureNoInternetConnection, FailureServerFault, FailureBoundingBoxTooLarge }
+    public enum EnsureCoverageStatus
+    {
+        NotChecked, Empty, Checking, Started = Checking, Estimated, Downloading, DOWNLOADING = Downloading, Ready, ESRI_COVERED = Ready, Downloaded,
+        FailureNoInternetConnection, NO_INTERNET_CONNECTION = FailureNoInternetConnection, FailureServerFault, FailureBoundingBoxTooLarge
+    }
 
     public delegate void OnNewMaptileProviderAdded(IMaptileProvider provider);
     /// <summary>

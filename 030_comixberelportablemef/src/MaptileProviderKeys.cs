@@ -1,4 +1,6 @@
 using System;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace com.ixberel.portable.mef
 {
@@ -26,12 +28,13 @@ namespace com.ixberel.portable.mef
         public const string PROVIDER_OPEN_STREET_MAPS = "Open Street Maps";
 
         /// <summary>
-        /// The id is the string hash of the four values joined with no separator, so distinct boxes
-        /// can give the same id, and the result depends on the current culture's number format.
+        /// The id is a 32-bit hash of the four values joined with no separator, so distinct boxes
+        /// can give the same id, and the result depends on the current culture's number format. The
+        /// hash (MD5) is the same in every run, as the saved package lists need.
         /// </summary>
         public string GetIdForBoundingBox(Tuple<double, double, double, double> northSouthEastWest)
         {
-            string id = (northSouthEastWest.Item1.ToString() + northSouthEastWest.Item2.ToString() + northSouthEastWest.Item3.ToString() + northSouthEastWest.Item4.ToString()).GetHashCode().ToString();
+            string id = BitConverter.ToInt32(MD5.HashData(Encoding.UTF8.GetBytes(northSouthEastWest.Item1.ToString() + northSouthEastWest.Item2.ToString() + northSouthEastWest.Item3.ToString() + northSouthEastWest.Item4.ToString())), 0).ToString();
 
             return id;
         }

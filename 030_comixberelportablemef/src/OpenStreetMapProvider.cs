@@ -22,7 +22,7 @@ namespace com.ixberel.portable.mef
             // Download urls are built by swapping this prefix for DownloadSingleTileBaseUrl, so
             // the path after it must match the server's zoom/x/y layout.
             LocalhostUrl = "/av.pgcs.overlays/api/tiles/a.tile.openstreetmap.org/";
-            DownloadSingleTileBaseUrl = "https://a.tile.openstreetmap.org/";
+            DownloadSingleTileBaseUrl = Environment.GetEnvironmentVariable("QUANTIX_OSM_TILE_URL") ?? "https://a.tile.openstreetmap.org/";
             Extension = "png";
             ProviderName = PROVIDER_OPEN_STREET_MAPS;
             Attribution = PROVIDER_OPEN_STREET_MAPS;

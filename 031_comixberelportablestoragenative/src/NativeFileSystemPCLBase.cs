@@ -12,7 +12,8 @@ namespace com.ixberel.portable.storage.native
 	    NETWORK,
 	    RAM,
 	    REMOVABLE,
-	    UNKNOWN
+	    UNKNOWN,
+	    OtgDevice = RAM // a USB drive on the go comes as RAM
     };
 
 	public enum EnumFileMode
@@ -22,7 +23,8 @@ namespace com.ixberel.portable.storage.native
 	    CREATENEW,
 	    OPEN,
 	    OPEN_OR_CREATE,
-	    TRUNCATE
+	    TRUNCATE,
+	    Open = OPEN
     };
 
     /// <summary>

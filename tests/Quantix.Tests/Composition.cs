@@ -4,6 +4,7 @@ using com.ixberel.portable.mef;
 using com.ixberel.portable.storage.native;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using Mef2Builder;
@@ -17,10 +18,25 @@ namespace Quantix.Tests
     /// </summary>
     public static class Composition
     {
+        private static MapServices.Server mapServices;
+
         private static readonly Lazy<IIocContainer> container = new Lazy<IIocContainer>(() =>
         {
-            // The host device's internet probe stays on this machine.
-            Environment.SetEnvironmentVariable("QUANTIX_INTERNET_PROBE_URL", "http://127.0.0.1:9/");
+            // The program's files go to a fresh folder, and the outside servers it calls (the host
+            // device's internet probe included) are the replacement on this machine.
+            var root = Path.Combine(Path.GetTempPath(), "quantix-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(root, true);
+            mapServices = new MapServices.Server(Path.Combine(root, "map-services"));
+            var services = "http://127.0.0.1:" + mapServices.Start() + "/";
+            Directory.CreateDirectory(mapServices.Root);
+            File.WriteAllText(Path.Combine(mapServices.Root, "online"), "");
+            Environment.SetEnvironmentVariable("QUANTIX_INTERNET_PROBE_URL", services + "online");
+            Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_TOKEN_URL", services + "sharing/rest/generateToken");
+            Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_TILE_URL", services + "ArcGIS/rest/services/");
+            Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_EXPORT_URL", services + "arcgis/rest/services/");
+            Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_GEOCODE_URL", services + "arcgis/rest/services/World/GeocodeServer/findAddressCandidates");
+            Environment.SetEnvironmentVariable("QUANTIX_OSM_TILE_URL", services + "osm/");
             var composed = DistributedComposition.ConditionallyComposeParts();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -31,6 +47,18 @@ namespace Quantix.Tests
         });
 
         public static IIocContainer Container => container.Value;
+
+        /// <summary>
+        /// The replacement of the outside map services; tests write the files it serves under its Root.
+        /// </summary>
+        public static MapServices.Server MapServices
+        {
+            get
+            {
+                EnsureComposed();
+                return mapServices;
+            }
+        }
 
         public static ushort Port
         {
