@@ -25,7 +25,8 @@ namespace com.ixberel.portable.storage.native
 	    CREATENEW,
 	    OPEN,
 	    OPEN_OR_CREATE,
-	    TRUNCATE
+	    TRUNCATE,
+	    Open = OPEN
     };
 
     /// <summary>

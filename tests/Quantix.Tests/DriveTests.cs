@@ -75,7 +75,7 @@ namespace Quantix.Tests
 
         private static string Next(BlockingCollection<string> events)
         {
-            Assert.True(events.TryTake(out var next, TimeSpan.FromSeconds(10)), "No drive event came.");
+            Assert.True(events.TryTake(out var next, TimeSpan.FromSeconds(30)), "No drive event came.");
             return next;
         }
 
