@@ -12,7 +12,10 @@ namespace com.ixberel.portable.storage.native
 	    NETWORK,
 	    RAM,
 	    REMOVABLE,
-	    UNKNOWN
+	    UNKNOWN,
+	    Ram = RAM,
+	    Removable = REMOVABLE,
+	    OtgDevice = RAM
     };
 
 	public enum EnumFileMode
@@ -22,7 +25,8 @@ namespace com.ixberel.portable.storage.native
 	    CREATENEW,
 	    OPEN,
 	    OPEN_OR_CREATE,
-	    TRUNCATE
+	    TRUNCATE,
+	    Open = OPEN
     };
 
     /// <summary>

@@ -20,6 +20,7 @@ namespace com.ixberel.portable.serial {
         R57600  =  57600,
         R115200 = 115200,
         R230400 = 230400,
+        B_9600 = R9600,
         Baud9600 = R9600,
         Baud57600 = R57600
     }

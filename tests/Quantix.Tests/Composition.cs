@@ -4,6 +4,7 @@ using com.ixberel.portable.mef;
 using com.ixberel.portable.storage.native;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using Mef2Builder;
@@ -12,15 +13,30 @@ namespace Quantix.Tests
 {
     /// <summary>
     /// Composes the program once for the tests, as the program does at start, and runs its web
-    /// server on a free loopback port. Until the controller, the Android host and its native file
-    /// system come into the build, the three test classes below stand in for them in the composition.
+    /// server on a free loopback port. Until the controller comes into the build, the test class
+    /// below stands in for it in the composition.
     /// </summary>
     public static class Composition
     {
+        private static MapServices.Server mapServices;
+
         private static readonly Lazy<IIocContainer> container = new Lazy<IIocContainer>(() =>
         {
-            // The host device's internet probe stays on this machine.
-            Environment.SetEnvironmentVariable("QUANTIX_INTERNET_PROBE_URL", "http://127.0.0.1:9/");
+            // The program's files go to a fresh folder, and the outside servers it calls (the host
+            // device's internet probe included) are the replacement on this machine.
+            var root = Path.Combine(Path.GetTempPath(), "quantix-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(root, true);
+            mapServices = new MapServices.Server(Path.Combine(root, "map-services"));
+            var services = "http://127.0.0.1:" + mapServices.Start() + "/";
+            Directory.CreateDirectory(mapServices.Root);
+            File.WriteAllText(Path.Combine(mapServices.Root, "online"), "");
+            Environment.SetEnvironmentVariable("QUANTIX_INTERNET_PROBE_URL", services + "online");
+            Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_TOKEN_URL", services + "sharing/rest/generateToken");
+            Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_TILE_URL", services + "ArcGIS/rest/services/");
+            Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_EXPORT_URL", services + "arcgis/rest/services/");
+            Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_GEOCODE_URL", services + "arcgis/rest/services/World/GeocodeServer/findAddressCandidates");
+            Environment.SetEnvironmentVariable("QUANTIX_OSM_TILE_URL", services + "osm/");
             var composed = DistributedComposition.ConditionallyComposeParts();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -31,6 +47,18 @@ namespace Quantix.Tests
         });
 
         public static IIocContainer Container => container.Value;
+
+        /// <summary>
+        /// The replacement of the outside map services; tests write the files it serves under its Root.
+        /// </summary>
+        public static MapServices.Server MapServices
+        {
+            get
+            {
+                EnsureComposed();
+                return mapServices;
+            }
+        }
 
         public static ushort Port
         {
@@ -52,29 +80,5 @@ namespace Quantix.Tests
         public string MapTileProvidersJson { get; set; }
 
         public bool Run { get; set; }
-    }
-
-    public class TestHostDevice : HostDeviceBase
-    {
-        public TestHostDevice(ILocale locale, IApplicationManager applicationManager) : base(locale, applicationManager)
-        {
-        }
-
-        public override int ScreenWidth => 1280;
-
-        public override int ScreenHeight => 800;
-
-        public override void Refresh()
-        {
-        }
-
-        public override void InvokeApplicationCloseWindow()
-        {
-        }
-    }
-
-    public class TestNativeFileSystem : NativeFileSystemPclBase2
-    {
-        public override IEnumerable<INativeDrive> AvailableNativeDrives => lastAvailableDriveList;
     }
 }
