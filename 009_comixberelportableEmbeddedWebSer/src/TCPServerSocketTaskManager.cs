@@ -146,6 +146,8 @@ namespace com.ixberel.portable.EmbeddedWebServer
 							ITcpServerSocket serverSocket = this.tcpSocketManager.GetNewServerSocket(this.ListeningPort);
 							if (serverSocket != null && serverSocket.Bind() == true)
 							{
+								// Stopping closes the listener, which ends a blocked accept and frees the port.
+								cancellationTokenSource.Token.Register(serverSocket.Close);
 								while (!cancellationTokenSource.IsCancellationRequested)
 								{
 									// run becomes true only after a successful bind, so a failed
@@ -168,7 +170,8 @@ namespace com.ixberel.portable.EmbeddedWebServer
 											// After Wait, the antecedent has completed; a faulted
 											// accept throws from Result in the inner task and is
 											// logged there.
-											if (!antecedent.IsCompleted)
+											// A closed listener accepts no connection.
+											if (!antecedent.IsCompleted || antecedent.Result == null)
 											{
 												return;
 											}

@@ -476,7 +476,7 @@ namespace com.ixberel.portable.application.framework
                         }
                     }
 
-                    UpdateDriveLists();
+                    UpdateDriveLists(newList);
                 }
                 catch (Exception ex)
                 {
@@ -486,14 +486,15 @@ namespace com.ixberel.portable.application.framework
         }
 
         /// <summary>
-        /// The previous-pass lists are rebuilt from a fresh drive enumeration. The SD and USB lists
-        /// hold only those known Storage Access Framework drives that are currently present.
+        /// The previous-pass list is the one this pass compared, so a drive that appears while the
+        /// pass runs is found by the next one. The SD and USB lists hold only those known Storage
+        /// Access Framework drives that are currently present.
         /// </summary>
-        private void UpdateDriveLists()
+        private void UpdateDriveLists(List<INativeDrive> currentDrives)
         {
             lock (syncLock)
             {
-                lastAvailableDriveList = this.AvailableNativeDrives.ToList();
+                lastAvailableDriveList = currentDrives;
                 lastAvailableSdCardDrivesList.Clear();
                 lastAvailableUsbDrivesList.Clear();
                 foreach (var candidate in storageAccessFrameworkDrives)

@@ -9,6 +9,10 @@ using System.Net;
 using System.Net.Sockets;
 using Mef2Builder;
 
+// The tests share one composed program (its web server, vehicle stack and settings), so they run
+// one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Quantix.Tests
 {
     /// <summary>
@@ -80,5 +84,17 @@ namespace Quantix.Tests
         public string MapTileProvidersJson { get; set; }
 
         public bool Run { get; set; }
+    }
+
+    /// <summary>
+    /// Until the program's own vehicle creator (part 005) is in the build, part 007's plain one
+    /// creates the vehicles.
+    /// </summary>
+    public class TestVehicleCreator : com.ixberel.pgcs.Quantix.BoomVehicleCreator
+    {
+        public TestVehicleCreator(com.ixberel.portable.gcs.IRadioManager radioManager, com.ixberel.pgcs.IStorageManager storageManager)
+            : base(radioManager, storageManager)
+        {
+        }
     }
 }

@@ -16,6 +16,9 @@ namespace Quantix.Tests
         public void AnAttachedFtdiAdapterBecomesAPortThatCarriesBytesBothWaysUntilDetached()
         {
             // The test plays the radio behind the adapter: the stand-in carries its bulk data over TCP.
+            // The vehicle stack, which would open the port as its radio, is stopped meanwhile.
+            var vehicleManager = Composition.Container.GetInstance<com.ixberel.portable.gcs.IVehicleManager>();
+            vehicleManager.Run = false;
             var radio = new TcpListener(IPAddress.Loopback, 0);
             radio.Start();
             var manager = Composition.Container.GetInstance<IAvSerialPortManager>();
@@ -23,7 +26,7 @@ namespace Quantix.Tests
             var added = new ManualResetEventSlim();
             var removed = new ManualResetEventSlim();
             manager.serialPortAdded += p => { port = p; added.Set(); };
-            manager.serialPortRemoved += p => removed.Set();
+            manager.serialPortRemoved += p => { if (p == port) removed.Set(); };
 
             Environment.SetEnvironmentVariable("QUANTIX_USB_PERMISSION", "granted");
             Environment.SetEnvironmentVariable("QUANTIX_USB_DEVICES", "0403:6001@127.0.0.1:" + ((IPEndPoint)radio.LocalEndpoint).Port);
@@ -63,6 +66,7 @@ namespace Quantix.Tests
             Assert.True(removed.Wait(TimeSpan.FromSeconds(15)), "The detached adapter's port was not removed.");
             Assert.Null(manager.GetPort(port.Name));
             port.Close();
+            vehicleManager.Run = true;
         }
     }
 }

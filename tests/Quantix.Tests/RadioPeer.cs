@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace Quantix.Tests
+{
+    /// <summary>
+    /// Plays the local XBee radio behind the stand-in USB adapter, whose bulk data comes over TCP:
+    /// it speaks escaped API frames, answers AT commands (keeping what is set), acknowledges
+    /// transmit requests and sends packets from aircraft.
+    /// </summary>
+    public sealed class RadioPeer : IDisposable
+    {
+        public const string Address64 = "0013A20041B2C3D4";
+
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private Stream stream;
+
+        public RadioPeer()
+        {
+            Parameters["SH"] = Convert.FromHexString(Address64.Substring(0, 8));
+            Parameters["SL"] = Convert.FromHexString(Address64.Substring(8));
+            Parameters["DB"] = new byte[] { 0x41 };
+            listener.Start();
+            Task.Run(Serve);
+        }
+
+        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        public ConcurrentDictionary<string, byte[]> Parameters { get; } = new ConcurrentDictionary<string, byte[]>();
+
+        /// <summary>
+        /// AT commands in the order they came.
+        /// </summary>
+        public BlockingCollection<string> AtCommands { get; } = new BlockingCollection<string>();
+
+        /// <summary>
+        /// Destination and data of each transmit request.
+        /// </summary>
+        public BlockingCollection<(string Address64, byte[] Data)> Transmitted { get; } = new BlockingCollection<(string, byte[])>();
+
+        /// <summary>
+        /// A packet from an aircraft's radio arrives at the local one.
+        /// </summary>
+        public void Receive(string remote64, byte[] data)
+        {
+            Write(new byte[] { 0x90 }.Concat(Convert.FromHexString(remote64)).Concat(new byte[] { 0xFF, 0xFE, 0x01 }).Concat(data).ToArray());
+        }
+
+        private void Serve()
+        {
+            try
+            {
+                while (true)
+                {
+                    using (var client = listener.AcceptTcpClient())
+                    {
+                        stream = client.GetStream();
+                        foreach (var frame in ReadFrames(stream))
+                        {
+                            Answer(frame);
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // The listener was stopped.
+            }
+        }
+
+        private void Answer(byte[] frame)
+        {
+            if (frame[0] == 0x08)
+            {
+                var command = Encoding.ASCII.GetString(frame, 2, 2);
+                if (frame.Length > 4) Parameters[command] = frame.Skip(4).ToArray();
+                AtCommands.Add(command);
+                var value = frame.Length == 4 && Parameters.TryGetValue(command, out var stored) ? stored : new byte[0];
+                Write(new byte[] { 0x88, frame[1], frame[2], frame[3], 0 }.Concat(value).ToArray());
+            }
+            else if (frame[0] == 0x10)
+            {
+                Transmitted.Add((Convert.ToHexString(frame, 2, 8), frame.Skip(14).ToArray()));
+                Write(new byte[] { 0x8B, frame[1], 0xFF, 0xFE, 0, 0, 0 });
+            }
+        }
+
+        private static IEnumerable<byte[]> ReadFrames(Stream input)
+        {
+            while (true)
+            {
+                int b;
+                while ((b = input.ReadByte()) != 0x7E)
+                {
+                    if (b < 0) yield break;
+                }
+                var length = (ReadUnescaped(input) << 8) | ReadUnescaped(input);
+                var frame = new byte[length];
+                for (var i = 0; i < length; i++) frame[i] = (byte)ReadUnescaped(input);
+                ReadUnescaped(input);
+                yield return frame;
+            }
+        }
+
+        private static int ReadUnescaped(Stream input)
+        {
+            var b = input.ReadByte();
+            if (b < 0) throw new EndOfStreamException();
+            return b == 0x7D ? input.ReadByte() ^ 0x20 : b;
+        }
+
+        private void Write(byte[] frameData)
+        {
+            var body = new List<byte> { (byte)(frameData.Length >> 8), (byte)frameData.Length };
+            body.AddRange(frameData);
+            body.Add((byte)(0xFF - frameData.Sum(x => x)));
+            var encoded = new List<byte> { 0x7E };
+            foreach (var b in body)
+            {
+                if (b == 0x7E || b == 0x7D || b == 0x11 || b == 0x13) encoded.AddRange(new[] { (byte)0x7D, (byte)(b ^ 0x20) });
+                else encoded.Add(b);
+            }
+            lock (listener)
+            {
+                stream.Write(encoded.ToArray());
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
+        }
+    }
+}
