@@ -30,7 +30,9 @@ namespace com.ixberel.portable.geo
     public enum Rotation
     {
         CW,
-        CCW
+        CCW,
+        Clockwise = CW,
+        CounterClockwise = CCW
     }
 
     /// <summary>

@@ -113,8 +113,8 @@ namespace com.ixberel.pgcs.Quantix
             ZoneRouteConstraints constraints = new ZoneRouteConstraints();
             double turningRadius = constraints.VehicleMinTurningRadius;
 
-            double startBearingRad = Earth.BearingRadBetween2Points(orbitPoint.Lat, orbitPoint.Lon, start.Location.Lat, start.Location.Lon);
-            double endBearingRad = Earth.BearingRadBetween2Points(orbitPoint.Lat, orbitPoint.Lon, end.Location.Lat, end.Location.Lon);
+            double startBearingRad = Earth.BearingDegBetween(orbitPoint, start.Location.LatLon).ToRadians();
+            double endBearingRad = Earth.BearingDegBetween(orbitPoint, end.Location.LatLon).ToRadians();
             
             double arcLength = turningRadius * CalculateArcDistance(startBearingRad, endBearingRad, GetRotationDirection());
 
@@ -271,8 +271,8 @@ namespace com.ixberel.pgcs.Quantix
         /// </summary>
         public Rotation GetRotationDirection()
         {
-            double startBearingRad = Earth.BearingRadBetween2Points(orbitPoint.Lat, orbitPoint.Lon, start.Location.Lat, start.Location.Lon);
-            double midBearingRad = Earth.BearingRadBetween2Points(orbitPoint.Lat, orbitPoint.Lon, mid.Location.Lat, mid.Location.Lon);
+            double startBearingRad = Earth.BearingDegBetween(orbitPoint, start.Location.LatLon).ToRadians();
+            double midBearingRad = Earth.BearingDegBetween(orbitPoint, mid.Location.LatLon).ToRadians();
             double distCW = CalculateArcDistance(startBearingRad, midBearingRad, Rotation.Clockwise);
             double distCCW = CalculateArcDistance(startBearingRad, midBearingRad, Rotation.CounterClockwise);
 

@@ -33,11 +33,12 @@ namespace com.ixberel.pgcs.Quantix
         }
 
         /// <summary>
-        /// Only Coordinates is set here; FromJson fills the other fields from whichever keys are
-        /// present.
+        /// Only Coordinates and the geometry type are set here; FromJson fills the other fields
+        /// from whichever keys are present.
         /// </summary>
         private AreaDefinition(JArray points)
         {
+            geometryType = GeometryType.AreaDefinition;
             foreach (var p in points.ToObject<LatLon[]>())
             {
                 this.Coordinates.Add(new LatLon(p.Lat, p.Lon));

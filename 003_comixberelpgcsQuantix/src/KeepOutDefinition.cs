@@ -21,6 +21,7 @@ namespace com.ixberel.pgcs.Quantix
 
         private KeepOutDefinition(JArray points)
         {
+            geometryType = GeometryType.KeepOutDefinition;
             foreach (var p in points.ToObject<LatLon[]>())
             {
                 this.Coordinates.Add(new LatLon(p.Lat, p.Lon));

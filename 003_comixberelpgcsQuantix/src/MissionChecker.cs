@@ -127,7 +127,7 @@ namespace com.ixberel.pgcs.Quantix
             }
             if (route[1].segmentType != SegmentType.FFTransition)
             {
-                throw new MissionError(MissionErrorType.segmentOrderError, "Segment at index 1 is not of segment type Hover Transision");
+                throw new MissionError(MissionErrorType.segmentOrderError, "Segment at index 1 is not of segment type FF Transition");
             }
             if (route[2].segmentType != SegmentType.Line)
             {

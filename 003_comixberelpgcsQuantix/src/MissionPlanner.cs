@@ -1,5 +1,6 @@
 namespace com.ixberel.pgcs.Quantix
 {
+    using com.ixberel.portable;
     using com.ixberel.portable.geo;
     using FlightPlanManager;
     using System;
@@ -40,7 +41,7 @@ namespace com.ixberel.pgcs.Quantix
                 {
                     case GeometryType.AreaDefinition:
                         AreaRouter router = new AreaRouter();
-                        routes.Add(router.GetRoute(geometry.Coordinates, takeOff, land, constraints));
+                        routes.Add(router.GetRoute(new List<LatLon>(geometry.Coordinates), takeOff, land, constraints));
                         break;
                     case GeometryType.PathDefinition:
                         break;
@@ -173,7 +174,7 @@ namespace com.ixberel.pgcs.Quantix
             {
                 case GeometryType.AreaDefinition:
                     AreaRouter router = new AreaRouter();
-                    route = router.GetRoute(geometry.Coordinates, takeOff, land, constraints);
+                    route = router.GetRoute(new List<LatLon>(geometry.Coordinates), takeOff, land, constraints);
                     break;
                 case GeometryType.PathDefinition:
                     break;

@@ -24,6 +24,10 @@ namespace com.ixberel.pgcs.Quantix
 				
 				foreach (List<RouteSegment> list in routes)
 				{
+					if (orderedroutes.Contains(list))
+					{
+						continue;
+					}
 					// Routes are chained by exact coordinate equality with no tolerance: a route
 					// qualifies if it starts at the takeoff point or where the last chained route
 					// ends.
@@ -459,8 +463,10 @@ namespace com.ixberel.pgcs.Quantix
 						segments.Add(aSegment);
 						break;
 				}
-				// Waypoints of unrecognised type add no segment but still become the next start.
-				start = end;
+				// Waypoints of unrecognised type add no segment but still become the next start. The
+				// next segment types its start, so it gets a copy sharing the location, and this
+				// segment's end keeps its type.
+				start = new Waypoint(end.Location, end.Type, end.ID);
 			}
 			return segments;
 		}

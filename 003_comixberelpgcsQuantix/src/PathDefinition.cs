@@ -26,11 +26,12 @@ namespace com.ixberel.pgcs.Quantix
         }
 
         /// <summary>
-        /// Only Coordinates is set here; FromJson copies the remaining fields from whichever keys
-        /// are present.
+        /// Only Coordinates and the geometry type are set here; FromJson copies the remaining
+        /// fields from whichever keys are present.
         /// </summary>
         private PathDefinition(JArray points)
         {
+            geometryType = GeometryType.PathDefinition;
             foreach (var p in points.ToObject<LatLon[]>())
             {
                 this.Coordinates.Add(new LatLon(p.Lat, p.Lon));

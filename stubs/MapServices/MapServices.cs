@@ -1,11 +1,12 @@
 // Replacement of the outside map services the program calls, on 127.0.0.1: the ArcGIS sign-in
 // (generateToken, a plain stand-in: any name and password get a token for two hours), ArcGIS map
 // tiles, the tile-package export jobs (estimateExportTilesSize, exportTiles) with the package
-// download, the ArcGIS geocoder (findAddressCandidates) and OpenStreetMap tiles. It serves from
-// the files under its root folder:
+// download, the ArcGIS geocoder (findAddressCandidates), OpenStreetMap tiles and DTED cells. It
+// serves from the files under its root folder:
 //   arcgis/<service>/<z>/<row>/<col>   tiles of a map service, e.g. arcgis/World_Imagery/12/1550/850
 //   geocode/addresses.csv              one address a line: postal,countryCode,region,city,address,lat,lon
-//   any other path                     served as it stands, e.g. osm/<z>/<x>/<y>.png, packages/<job>.tpk
+//   any other path                     served as it stands, e.g. osm/<z>/<x>/<y>.png, packages/<job>.tpk,
+//                                      dted/e008/n47.dt1 (a 1-degree DTED cell, named as on DTED media)
 // Run: MapServices <root folder> [port]
 using System;
 using System.Collections.Concurrent;

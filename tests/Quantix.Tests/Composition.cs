@@ -37,6 +37,7 @@ namespace Quantix.Tests
             Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_EXPORT_URL", services + "arcgis/rest/services/");
             Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_GEOCODE_URL", services + "arcgis/rest/services/World/GeocodeServer/findAddressCandidates");
             Environment.SetEnvironmentVariable("QUANTIX_OSM_TILE_URL", services + "osm/");
+            Environment.SetEnvironmentVariable("QUANTIX_DTED_URL", services + "dted/");
             var composed = DistributedComposition.ConditionallyComposeParts();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -54,6 +54,8 @@ namespace Quantix.Tests
             public IFlightPlanGenerator GetNewInstance() => new Generator();
         }
 
+        // The test assembly is composed with the program, so this flat terrain stays out of it.
+        [System.Composition.PartNotDiscoverable]
         private class Dted : IDtedProvider
         {
             public event OnEnsureDtedCoverageUpdate ensureDtedCoverageUpdate;

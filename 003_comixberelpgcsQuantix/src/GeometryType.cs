@@ -1,0 +1,12 @@
+namespace com.ixberel.pgcs.Quantix
+{
+    /// <summary>
+    /// The kind of a geometry, one for each GeometryDefinition class.
+    /// </summary>
+    public enum GeometryType
+    {
+        AreaDefinition,
+        PathDefinition,
+        KeepOutDefinition
+    }
+}
