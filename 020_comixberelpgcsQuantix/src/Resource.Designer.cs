@@ -85,6 +85,10 @@ namespace com.ixberel.pgcs.Quantix {
 			
 			public const int viewFlipper = 2131230720;
 			
+			public const int engGUIFrame = 2131230727;
+			
+			public const int mainFrame = 2131230728;
+			
 			static Id() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -104,6 +108,9 @@ namespace com.ixberel.pgcs.Quantix {
 			
 			// aapt resource value: 0x7f030002
 			public const int upload_progress = 2130903042;
+			
+			// aapt resource value: 0x7f030003
+			public const int activity_main = 2130903043;
 			
 			static Layout() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -179,6 +186,30 @@ namespace com.ixberel.pgcs.Quantix {
 			public const int uploading_flight_desc = 2131034139;
 			
 			public const int uploading_flight_title = 2131034138;
+			
+			public const int ExternalStoragePermission = 2131034144;
+			
+			public const int IfYouSelectCancelOperationWill = 2131034145;
+			
+			public const int InternalStorageWarningMessage = 2131034146;
+			
+			public const int InternalStorageWarningTitle = 2131034147;
+			
+			public const int MessageNeedPermission = 2131034148;
+			
+			public const int No = 2131034149;
+			
+			public const int PermissionNeeded_LogLocation_Body = 2131034150;
+			
+			public const int PermissionNeeded_LogLocation_Title = 2131034151;
+			
+			public const int SdCard_IsAdded = 2131034152;
+			
+			public const int UsbDriveDetectedPermission = 2131034153;
+			
+			public const int UsbDrive_IsAdded = 2131034154;
+			
+			public const int Yes = 2131034155;
 			
 			static String() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
