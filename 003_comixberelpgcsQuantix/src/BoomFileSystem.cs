@@ -270,6 +270,7 @@ namespace com.ixberel.pgcs.Quantix
                         if (flightHistory != null)
                         {
                             flightHistory.CacheStorage = this.storageManager;
+                            flightHistory.CacheDirectory = FieldManager.URL_QUICKLOOKZOOM_OVERLAY_PREFIX + flightHistory.LastFlown;
                             FlightHistories.Add(flightHistory);
                             loadingHistories++;
                         } else

@@ -1,4 +1,3 @@
-using AV.PortableGeometry.Polygon;
 using com.ixberel.pgcs.Quantix.FileSystemUtils;
 using com.ixberel.pgcs;
 using com.ixberel.pgcs.FlightPlanManager;
@@ -1224,7 +1223,7 @@ namespace com.ixberel.pgcs.Quantix
 					Logger.Instance.LogMessage("FieldManager Could not find drive to save images to.");
 					return null;
 				}
-				string delimiter = boomFileSystem.GetFileDelimiter(driveToUse);
+				string delimiter = boomFileSystem.GetFileDelimiter(driveToUse).ToString();
 				string missionDirectory = GetMissionDirectory(field.ID, flightDate);
 				string[] missionDirectories = GetFlightsWithSameManifestName(driveToUse, field.ID, flightDate);
 

@@ -2,12 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using AV.PortableGeoPositioning;
 using System.IO;
-using AV.PortableMaptileProvider;
-using PortableGcsShared;
-using EmbeddedWebServer;
-using AV.PortableProjection;
 using System.IO.Compression;
 using com.ixberel.pgcs;
 using System.Net.Http;
@@ -20,8 +15,6 @@ using com.ixberel.portable;
 using com.ixberel.portable.geo;
 using com.ixberel.portable.application.framework;
 using com.ixberel.portable.CouchbaseLite;
-using com.ixberel.portable.gcsshared;
-using boomuas.pgcs.Common;
 
 namespace com.ixberel.pgcs.Quantix
 {
@@ -288,7 +281,8 @@ namespace com.ixberel.pgcs.Quantix
                 {
                     if (!image.NeighboringImagesFound)
                     {
-                        Images[i] = image;
+                        Images[i] = GetNeighboringImages2(image);
+                        Images[i].NeighboringImagesFound = true;
                     }
                     return image;
                 }

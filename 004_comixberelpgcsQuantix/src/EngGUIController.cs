@@ -147,7 +147,8 @@ namespace com.ixberel.pgcs.Quantix
             {
                 if (nativeDrive.FreeSpace > 1000000L && permissions.HasFlag(Permissions.WRITE))
                 {
-
+                    // A card that has become writable is searched for its flight histories.
+                    LoadFlightHistories(nativeDrive);
                 }
             }
             catch (Exception e)

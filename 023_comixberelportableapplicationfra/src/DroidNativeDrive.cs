@@ -104,7 +104,7 @@ namespace com.ixberel.portable.application.framework
             {
                 FindDocument(path)?.Delete();
             }
-            else
+            else if (Directory.Exists(GetSystemPath(path)))
             {
                 Directory.Delete(GetSystemPath(path), true);
             }
@@ -140,7 +140,9 @@ namespace com.ixberel.portable.application.framework
         {
             if (!AccessWithStorageAccessFramework)
             {
-                return File.Open(GetSystemPath(path), ToFileMode(fileMode));
+                // Not locked, as on Android: a file being read may be rewritten meanwhile.
+                var mode = ToFileMode(fileMode);
+                return File.Open(GetSystemPath(path), mode, mode == FileMode.Append ? FileAccess.Write : FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
             }
             var document = FindDocument(path);
             if (document == null && (fileMode == EnumFileMode.OPEN || fileMode == EnumFileMode.TRUNCATE))
@@ -209,7 +211,17 @@ namespace com.ixberel.portable.application.framework
 
         public string GetSystemPath(string path)
         {
-            return Path.Combine(DriveRoot, path.TrimStart('/'));
+            return Path.Combine(DriveRoot, PathInDrive(path));
+        }
+
+        /// <summary>
+        /// A path may also begin with the drive's own root, as the flight history search gives it
+        /// (BoomFileSystem); that root is the drive's top folder.
+        /// </summary>
+        private string PathInDrive(string path)
+        {
+            var root = DriveRoot.TrimEnd('/') + "/";
+            return (path.StartsWith(root) ? path.Substring(root.Length) : path).TrimStart('/');
         }
 
         public byte[] ReadAllBytes(string path)
@@ -240,9 +252,9 @@ namespace com.ixberel.portable.application.framework
             return document;
         }
 
-        private static string[] Split(string path)
+        private string[] Split(string path)
         {
-            return path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            return PathInDrive(path).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         private static string Combine(string folder, string name)

@@ -9,6 +9,7 @@ namespace com.ixberel.portable.IsolatedStorage
 		OpenOrCreate,
 		Truncate,
 		OpenExisting = Open,
-		Overwrite = Truncate
+		Overwrite = Truncate,
+		OpenCreate = OpenOrCreate
 	}
 }

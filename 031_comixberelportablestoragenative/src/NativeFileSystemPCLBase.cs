@@ -26,7 +26,8 @@ namespace com.ixberel.portable.storage.native
 	    OPEN,
 	    OPEN_OR_CREATE,
 	    TRUNCATE,
-	    Open = OPEN
+	    Open = OPEN,
+	    Create = CREATE
     };
 
     /// <summary>

@@ -1,12 +1,13 @@
-using com.ixberel.portable.application.framework;
 using com.ixberel.portable.EmbeddedWebServer;
 using com.ixberel.portable.mef;
 using com.ixberel.portable.storage.native;
 using System;
 using System.Collections.Generic;
+using System.Composition.Convention;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Mef2Builder;
 
 // The tests share one composed program (its web server, vehicle stack and settings), so they run
@@ -17,8 +18,7 @@ namespace Quantix.Tests
 {
     /// <summary>
     /// Composes the program once for the tests, as the program does at start, and runs its web
-    /// server on a free loopback port. Until the controller comes into the build, the test class
-    /// below stands in for it in the composition.
+    /// server on a free loopback port.
     /// </summary>
     public static class Composition
     {
@@ -80,11 +80,21 @@ namespace Quantix.Tests
         }
     }
 
-    public class TestAppController : IAppController
+    /// <summary>
+    /// The program composes from its own assembly, which holds the controller and the engineering
+    /// app; the tests call the composition from theirs, so this brings that assembly in.
+    /// </summary>
+    public class QuantixAssemblyComposer : IComposer
     {
-        public string MapTileProvidersJson { get; set; }
+        public IEnumerable<Assembly> AssembliesToRegister => new[] { typeof(com.ixberel.pgcs.Quantix.EngGUIController).Assembly };
 
-        public bool Run { get; set; }
+        public void RegisterExports(ConventionBuilder conventionBuilder)
+        {
+        }
+
+        public void OnContainerHostCreated(IIocContainer container, IEnumerable<Assembly> assembliesInContainer)
+        {
+        }
     }
 
     /// <summary>

@@ -79,7 +79,7 @@ namespace Quantix.Tests
             return next;
         }
 
-        private static void Run(string command, string arguments)
+        internal static void Run(string command, string arguments)
         {
             var process = Process.Start(new ProcessStartInfo(command, arguments) { RedirectStandardError = true });
             var error = process.StandardError.ReadToEnd();

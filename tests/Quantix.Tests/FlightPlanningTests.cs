@@ -16,7 +16,7 @@ namespace Quantix.Tests
     /// </summary>
     public class FlightPlanningTests
     {
-        private static readonly LatLon Home = new LatLon(47.497, 8.497);
+        internal static readonly LatLon Home = new LatLon(47.497, 8.497);
 
         /// <summary>
         /// The cell at 47° to 48° N, 8° to 9° E: 300 m, rising a metre for each post (3") north
@@ -30,7 +30,7 @@ namespace Quantix.Tests
             return provider;
         });
 
-        private static IDtedProvider Terrain => terrain.Value;
+        internal static IDtedProvider Terrain => terrain.Value;
 
         private static void Serve(int lat, int lon, Func<int, int, int> elevation)
         {
@@ -74,7 +74,7 @@ namespace Quantix.Tests
         /// <summary>
         /// A field 400 m east-west by 300 m north-south, read from JSON as FieldManager loads it.
         /// </summary>
-        private static GeometryDefinition Field(double south, double west)
+        internal static GeometryDefinition Field(double south, double west)
         {
             var corner = new LatLon(south, west);
             var east = Earth.ProjectLocationAlongBearing(corner, 90, 400);

@@ -44,7 +44,7 @@ namespace Quantix.Tests
             WaitFor(() => peer.AtCommands.Contains("AC") && radioManager.GetRadioCount() == 1, 20);
         }
 
-        private static void WaitFor(Func<bool> condition, int seconds)
+        internal static void WaitFor(Func<bool> condition, int seconds)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
@@ -63,7 +63,7 @@ namespace Quantix.Tests
         /// A heartbeat with the 42-byte body of a vehicle that sends no RSSI: bound address, name,
         /// state (on the ground), picture index, flight times, waypoint, Wi-Fi address.
         /// </summary>
-        private static byte[] Heartbeat(string name, uint boundTo)
+        internal static byte[] Heartbeat(string name, uint boundTo)
         {
             var body = new byte[42];
             BitConverter.GetBytes(boundTo).CopyTo(body, 0);
@@ -168,12 +168,15 @@ namespace Quantix.Tests
         {
             const string address = "0013A200AAAA0003";
             // Bound to this station: the low 32 bits of the local radio's address.
-            Appear(address, "QTX-BOUND", 0x41B2C3D4);
+            var vehicle = Appear(address, "QTX-BOUND", 0x41B2C3D4);
             vehicleManager.SetVehicleRequestedDataModelProperties("QTX-BOUND", new Dictionary<string, object> { { "shutdown", "true" } });
             Assert.Equal(0xFF, NextCommandTo(address));
             peer.Receive(address, Message(0x0205, 0xFF));
             vehicleManager.SetVehicleRequestedDataModelProperties("QTX-BOUND", new Dictionary<string, object> { { "land_now", "true" } });
             WaitFor(() => NextCommandTo(address) == 0x44, 10);
+            // Echoed too, so that no command stays pending for the tests after.
+            peer.Receive(address, Message(0x0205, 0x44));
+            WaitFor(() => vehicle.GetRequestedDataModelProperty("land_now") == null, 10);
         }
 
         private int NextCommandTo(string address)

@@ -15,7 +15,7 @@ namespace Quantix.Tests
         /// <summary>
         /// A browser-side WebSocket on the program's server, with the events the server raises for it.
         /// </summary>
-        private sealed class Client : IDisposable
+        internal sealed class Client : IDisposable
         {
             public readonly TcpClient Tcp = Http.Connect();
             public readonly Stream Stream;
@@ -46,7 +46,8 @@ namespace Quantix.Tests
             public (int OpCode, string Payload) Receive()
             {
                 var byte1 = Stream.ReadByte();
-                var payload = new byte[Stream.ReadByte() & 0x7F];
+                var length = Stream.ReadByte() & 0x7F;
+                var payload = new byte[length == 126 ? Stream.ReadByte() << 8 | Stream.ReadByte() : length];
                 Stream.ReadExactly(payload);
                 return (byte1 & 0x0F, Encoding.UTF8.GetString(payload));
             }
