@@ -78,7 +78,16 @@ namespace Quantix.Tests
         {
             peer.Receive(address, Heartbeat(name, boundTo));
             WaitFor(() => vehicleManager.GetVehicle(name) != null, 20);
-            return vehicleManager.GetVehicle(name);
+            // The vehicle starts listening to its radio on a task of its own: a second heartbeat
+            // that it counts shows it hears the radio.
+            var vehicle = vehicleManager.GetVehicle(name);
+            WaitFor(() =>
+            {
+                peer.Receive(address, Heartbeat(name, boundTo));
+                System.Threading.Thread.Sleep(100);
+                return !"1".Equals(vehicle.GetReceivedDataModelProperty("messages_received"));
+            }, 20);
+            return vehicle;
         }
 
         [Fact]
