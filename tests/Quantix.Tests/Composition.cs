@@ -96,16 +96,4 @@ namespace Quantix.Tests
         {
         }
     }
-
-    /// <summary>
-    /// Until the program's own vehicle creator (part 005) is in the build, part 007's plain one
-    /// creates the vehicles.
-    /// </summary>
-    public class TestVehicleCreator : com.ixberel.pgcs.Quantix.BoomVehicleCreator
-    {
-        public TestVehicleCreator(com.ixberel.portable.gcs.IRadioManager radioManager, com.ixberel.pgcs.IStorageManager storageManager)
-            : base(radioManager, storageManager)
-        {
-        }
-    }
 }

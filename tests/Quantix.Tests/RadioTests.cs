@@ -54,7 +54,7 @@ namespace Quantix.Tests
             }
         }
 
-        private static byte[] Message(int id, params byte[] body)
+        internal static byte[] Message(int id, params byte[] body)
         {
             return new byte[] { 0xFE, 0xF7, 0x00, 0x01, 0x00, (byte)id, (byte)(id >> 8) }.Concat(body).ToArray();
         }
@@ -199,13 +199,14 @@ namespace Quantix.Tests
         }
 
         [Fact]
-        public void AnAircraftSilentFor30SecondsIsReportedAbsent()
+        public void AnAircraftSilentFor30SecondsIsReportedAbsentUnlessBoundHere()
         {
             var removals = new BlockingCollection<string>();
             VehicleRemovalDetectedByManager handler = (monitor, radio, name) => removals.Add(name);
             radioManager.VehicleRemovalDetected += handler;
             try
             {
+                Appear("0013A200AAAA0005", "QTX-STAY", 0x41B2C3D4);
                 var watch = Stopwatch.StartNew();
                 Appear("0013A200AAAA0004", "QTX-SILENT");
                 string removed = null;
@@ -220,6 +221,8 @@ namespace Quantix.Tests
                 radioManager.VehicleRemovalDetected -= handler;
             }
             Assert.DoesNotContain("QTX-SILENT", vehicleManager.ListOfVehicles);
+            // One bound here stays, silent as it is.
+            Assert.Contains("QTX-STAY", vehicleManager.ListOfVehicles);
         }
     }
 }
