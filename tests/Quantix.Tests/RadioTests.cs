@@ -44,7 +44,7 @@ namespace Quantix.Tests
             WaitFor(() => peer.AtCommands.Contains("AC") && radioManager.GetRadioCount() == 1, 20);
         }
 
-        private static void WaitFor(Func<bool> condition, int seconds)
+        internal static void WaitFor(Func<bool> condition, int seconds)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
@@ -54,7 +54,7 @@ namespace Quantix.Tests
             }
         }
 
-        private static byte[] Message(int id, params byte[] body)
+        internal static byte[] Message(int id, params byte[] body)
         {
             return new byte[] { 0xFE, 0xF7, 0x00, 0x01, 0x00, (byte)id, (byte)(id >> 8) }.Concat(body).ToArray();
         }
@@ -63,7 +63,7 @@ namespace Quantix.Tests
         /// A heartbeat with the 42-byte body of a vehicle that sends no RSSI: bound address, name,
         /// state (on the ground), picture index, flight times, waypoint, Wi-Fi address.
         /// </summary>
-        private static byte[] Heartbeat(string name, uint boundTo)
+        internal static byte[] Heartbeat(string name, uint boundTo)
         {
             var body = new byte[42];
             BitConverter.GetBytes(boundTo).CopyTo(body, 0);
@@ -78,7 +78,16 @@ namespace Quantix.Tests
         {
             peer.Receive(address, Heartbeat(name, boundTo));
             WaitFor(() => vehicleManager.GetVehicle(name) != null, 20);
-            return vehicleManager.GetVehicle(name);
+            // The vehicle starts listening to its radio on a task of its own: a second heartbeat
+            // that it counts shows it hears the radio.
+            var vehicle = vehicleManager.GetVehicle(name);
+            WaitFor(() =>
+            {
+                peer.Receive(address, Heartbeat(name, boundTo));
+                System.Threading.Thread.Sleep(100);
+                return !"1".Equals(vehicle.GetReceivedDataModelProperty("messages_received"));
+            }, 20);
+            return vehicle;
         }
 
         [Fact]
@@ -168,12 +177,15 @@ namespace Quantix.Tests
         {
             const string address = "0013A200AAAA0003";
             // Bound to this station: the low 32 bits of the local radio's address.
-            Appear(address, "QTX-BOUND", 0x41B2C3D4);
+            var vehicle = Appear(address, "QTX-BOUND", 0x41B2C3D4);
             vehicleManager.SetVehicleRequestedDataModelProperties("QTX-BOUND", new Dictionary<string, object> { { "shutdown", "true" } });
             Assert.Equal(0xFF, NextCommandTo(address));
             peer.Receive(address, Message(0x0205, 0xFF));
             vehicleManager.SetVehicleRequestedDataModelProperties("QTX-BOUND", new Dictionary<string, object> { { "land_now", "true" } });
             WaitFor(() => NextCommandTo(address) == 0x44, 10);
+            // Echoed too, so that no command stays pending for the tests after.
+            peer.Receive(address, Message(0x0205, 0x44));
+            WaitFor(() => vehicle.GetRequestedDataModelProperty("land_now") == null, 10);
         }
 
         private int NextCommandTo(string address)
@@ -187,13 +199,14 @@ namespace Quantix.Tests
         }
 
         [Fact]
-        public void AnAircraftSilentFor30SecondsIsReportedAbsent()
+        public void AnAircraftSilentFor30SecondsIsReportedAbsentUnlessBoundHere()
         {
             var removals = new BlockingCollection<string>();
             VehicleRemovalDetectedByManager handler = (monitor, radio, name) => removals.Add(name);
             radioManager.VehicleRemovalDetected += handler;
             try
             {
+                Appear("0013A200AAAA0005", "QTX-STAY", 0x41B2C3D4);
                 var watch = Stopwatch.StartNew();
                 Appear("0013A200AAAA0004", "QTX-SILENT");
                 string removed = null;
@@ -208,6 +221,8 @@ namespace Quantix.Tests
                 radioManager.VehicleRemovalDetected -= handler;
             }
             Assert.DoesNotContain("QTX-SILENT", vehicleManager.ListOfVehicles);
+            // One bound here stays, silent as it is.
+            Assert.Contains("QTX-STAY", vehicleManager.ListOfVehicles);
         }
     }
 }
