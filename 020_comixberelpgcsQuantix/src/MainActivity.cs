@@ -153,6 +153,16 @@ namespace com.ixberel.pgcs.Quantix
 		private CancellationTokenSource cancellationTokenSource;
 		protected INativeDrive addedSdCard = null;
 
+		protected void OnSdCardAdded( INativeDrive nativeDrive )
+		{
+			HandleNativeDriveAddedPermissions( (IDroidNativeDrive)nativeDrive, GetString( Resource.String.SdCard_IsAdded ) );
+		}
+
+		protected void OnUsbDriveAdded( INativeDrive nativeDrive )
+		{
+			HandleNativeDriveAddedPermissions( (IDroidNativeDrive)nativeDrive, GetString( Resource.String.UsbDrive_IsAdded ) );
+		}
+
 		protected void OnSdCardRemoved( INativeDrive nativeDrive )
 		{
 			controller.ClearFlightHistories();
@@ -637,8 +647,8 @@ namespace com.ixberel.pgcs.Quantix
 		}//setDozeOptimization
 
 		// The guard makes sure parts are composed and the web server is started only once. When
-		// composition returns null, only the disk-space and memory checks run. Note that
-		// hostDevice then stays null and OnResume will throw.
+		// composition returns null, only the memory check runs. Note that hostDevice then stays
+		// null and OnResume will throw.
 		private void Start()
 		{
 			if( !running )
@@ -710,15 +720,19 @@ namespace com.ixberel.pgcs.Quantix
 						}
 					}
 
+					// The host device lays the placed panels out in the flipper, and again on each
+					// dock change.
+					hostDevice.Init( this, viewFlipper );
+
 					// Start GPS and Gyros.
 					hostDevice.InitGpsAndGyros( this );
 
 					// Shows the view that matches the orientation at startup, because
 					// OnConfigurationChanged fires only on later rotations.
 					SetFlipperView( this.Resources.Configuration.Orientation );
-				}
 
-				checkAvailableDiskSpace();
+					checkAvailableDiskSpace();
+				}
 
 				try
 				{

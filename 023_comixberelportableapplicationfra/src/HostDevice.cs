@@ -83,7 +83,8 @@ namespace com.ixberel.portable.application.framework
 
             foreach (IApplication application in applications)
             {
-                if (application.UiControl != null)
+                // Panels the activity has placed already keep their place.
+                if (application.UiControl != null && ((UiControl) application.UiControl).ParentViewGroup == null)
                 {
                     // Assumes every non-null UiControl is this platform's UiControl; any other
                     // implementation throws on the cast.

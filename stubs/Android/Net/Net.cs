@@ -1,4 +1,5 @@
-// Stand-in for Mono.Android: Android.Net.Uri and Android.Net.Wifi. The radio starts on. The networks in
+// Stand-in for Mono.Android: Android.Net.Uri, Android.Net.Wifi, and Android.Net.Http, which the app only
+// names in a using directive. The radio starts on. The networks in
 // range are those of the setting QUANTIX_WIFI_NETWORKS, as "ssid:password" entries separated by commas
 // (an empty password is an open network, any other a WPA2 one); with no setting none is in range. A
 // network is joined when it is in range and its saved configuration holds its password.
@@ -235,5 +236,15 @@ namespace Android.Net.Wifi
 		{
 			return network.Length > 1 ? network[1] : "";
 		}
+	}
+}
+
+namespace Android.Net.Http
+{
+	/// <summary>
+	/// Nothing of this namespace is used; the app only names it in a using directive.
+	/// </summary>
+	internal sealed class SslError
+	{
 	}
 }

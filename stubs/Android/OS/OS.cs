@@ -1,5 +1,6 @@
 // Stand-in for Mono.Android: Android.OS (the main looper as one UI thread that runs posted work in
-// order, Handler, Bundle, IParcelable, Process, Environment) and Android.Util (Log, DisplayMetrics).
+// order, Handler, Bundle, IParcelable, Process, Environment, Build, PowerManager) and Android.Util (Log,
+// DisplayMetrics).
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
@@ -65,6 +66,50 @@ namespace Android.OS
 		{
 			looper.Post(action);
 			return true;
+		}
+
+		public bool Post(Java.Lang.IRunnable runnable)
+		{
+			return Post(runnable.Run);
+		}
+
+		public bool PostDelayed(Action action, long delayMillis)
+		{
+			System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(delayMillis)).ContinueWith(task => looper.Post(action));
+			return true;
+		}
+	}
+
+	public enum BuildVersionCodes
+	{
+		P = 28
+	}
+
+	/// <summary>
+	/// The stand-in device runs Android 9.
+	/// </summary>
+	public static class Build
+	{
+		public static class VERSION
+		{
+			public static BuildVersionCodes SdkInt
+			{
+				get { return BuildVersionCodes.P; }
+			}
+		}
+	}
+
+	/// <summary>
+	/// The app is exempt from battery optimisation when the user has granted its permissions
+	/// (QUANTIX_PERMISSIONS is "granted").
+	/// </summary>
+	public sealed class PowerManager : Java.Lang.Object
+	{
+		internal static readonly PowerManager Instance = new PowerManager();
+
+		public bool IsIgnoringBatteryOptimizations(string packageName)
+		{
+			return Android.StandIn.Setting("QUANTIX_PERMISSIONS") == "granted";
 		}
 	}
 

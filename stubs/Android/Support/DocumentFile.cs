@@ -1,6 +1,6 @@
 // Stand-in for the Android Support Library's Android.Support.V4.Provider.DocumentFile: a document tree
 // is a folder on this machine, named by a file:// tree URI, and its documents are the files and folders
-// in it.
+// in it. Android.Support.V4.Content is here only because the app names it in a using directive.
 using System;
 using System.IO;
 using System.Linq;
@@ -104,5 +104,15 @@ namespace Android.Support.V4.Provider
 			}
 			return true;
 		}
+	}
+}
+
+namespace Android.Support.V4.Content
+{
+	/// <summary>
+	/// Nothing of this namespace is used; the app only names it in a using directive.
+	/// </summary>
+	internal static class ContextCompat
+	{
 	}
 }
