@@ -36,7 +36,7 @@ namespace Quantix.Tests
         {
             RadioTests.WaitFor(() =>
             {
-                peer.Receive(address, RadioTests.Heartbeat(name, boundTo));
+                peer.Receive(address, RadioPeer.Heartbeat(name, boundTo));
                 System.Threading.Thread.Sleep(200);
                 var heard = vehicleManager.GetVehicle(name);
                 return heard != null && !"1".Equals(heard.GetReceivedDataModelProperty("messages_received"));
@@ -71,7 +71,7 @@ namespace Quantix.Tests
             const string address = "0013A200BBBB0001";
             var vehicle = Appear(address, "QTX-AIR1", 0x0000FFFF);
             Assert.IsType<BoomEngGuiVehicle>(vehicle);
-            peer.Receive(address, RadioTests.Message(0x0202, 0x86, 0x07, 0x1F, 0x03, 0, 0, 0, 0, 0xD2, 0x04, 0, 0));
+            peer.Receive(address, RadioPeer.Message(0x0202, 0x86, 0x07, 0x1F, 0x03, 0, 0, 0, 0, 0xD2, 0x04, 0, 0));
             RadioTests.WaitFor(() => "123.4".Equals(vehicle.GetReceivedDataModelProperty("alt")), 10);
 
             controller.EngineeringUserLoggedIn = true;
@@ -126,15 +126,15 @@ namespace Quantix.Tests
                     // The mission goes before the first launch, and is sent again until echoed.
                     Assert.Equal(0x66, NextCommand(address));
                     Assert.Equal(0x66, NextCommand(address));
-                    peer.Receive(address, RadioTests.Message(0x0205, 0x66));
+                    peer.Receive(address, RadioPeer.Message(0x0205, 0x66));
                     RadioTests.WaitFor(() => NextCommand(address) == 0x11, 10);
-                    peer.Receive(address, RadioTests.Message(0x0205, 0x11));
+                    peer.Receive(address, RadioPeer.Message(0x0205, 0x11));
                     RadioTests.WaitFor(() => vehicle.GetRequestedDataModelProperty("launch") == null, 10);
 
                     // A second launch sends no mission.
                     engineering.Send("{\"cmd\":\"click\",\"button\":\"launch\",\"vehicle_name\":\"QTX-AIR2\"}");
                     Assert.Equal(0x11, NextCommand(address));
-                    peer.Receive(address, RadioTests.Message(0x0205, 0x11));
+                    peer.Receive(address, RadioPeer.Message(0x0205, 0x11));
                     RadioTests.WaitFor(() => vehicle.GetRequestedDataModelProperty("launch") == null, 10);
                     engineering.Send("{\"cmd\":\"select_vehicle\",\"vehicle_name\":\"QTX-AIR2\"}");
                     SelectedOn(engineering, "QTX-AIR2");
@@ -149,7 +149,7 @@ namespace Quantix.Tests
             {
                 main.Send("{\"cmd\":\"click\",\"button\":\"land_now\"}");
                 RadioTests.WaitFor(() => NextCommand(address) == 0x44, 10);
-                peer.Receive(address, RadioTests.Message(0x0205, 0x44));
+                peer.Receive(address, RadioPeer.Message(0x0205, 0x44));
             }
         }
 
@@ -164,7 +164,7 @@ namespace Quantix.Tests
                 main.Send("{\"cmd\":\"click\",\"button\":\"bind_to_vehicle\",\"vehicle_name\":\"QTX-AIR3\"}");
                 // GCS heartbeats: header FE F7 00 01 01 01 01.
                 RadioTests.WaitFor(() => peer.Transmitted.TryTake(out var sent, 2000) && sent.Address64 == address && sent.Data.SequenceEqual(new byte[] { 0xFE, 0xF7, 0, 1, 1, 1, 1 }), 10);
-                peer.Receive(address, RadioTests.Heartbeat("QTX-AIR3", BoundHere));
+                peer.Receive(address, RadioPeer.Heartbeat("QTX-AIR3", BoundHere));
                 RadioTests.WaitFor(() => "BOUND_TO_THIS_GCS".Equals(vehicle.GetReceivedDataModelProperty("vehicle_bound_state")), 10);
             }
         }
@@ -181,7 +181,7 @@ namespace Quantix.Tests
                 {
                     engineering.Send("{\"cmd\":\"select_vehicle\",\"vehicle_name\":\"QTX-AIR4\"}");
                     SelectedOn(engineering, "QTX-AIR4");
-                    peer.Receive(address, RadioTests.Message(0x0250, Encoding.ASCII.GetBytes("ENGDATA")));
+                    peer.Receive(address, RadioPeer.Message(0x0250, Encoding.ASCII.GetBytes("ENGDATA")));
                     (int OpCode, string Payload) frame;
                     do
                     {

@@ -99,7 +99,7 @@ namespace Quantix.Tests
             var vehicleManager = Composition.Container.GetInstance<IVehicleManager>();
             var radioManager = (BoomRadioManager)Composition.Container.GetInstance<IRadioManager>();
             RadioTests.WaitFor(() => peer.AtCommands.Contains("AC") && radioManager.GetRadioCount() == 1, 20);
-            peer.Receive("0013A200AAAA0010", RadioTests.Heartbeat("QTX-ENG", 0x0000FFFF));
+            peer.Receive("0013A200AAAA0010", RadioPeer.Heartbeat("QTX-ENG", 0x0000FFFF));
             RadioTests.WaitFor(() => vehicleManager.GetVehicle("QTX-ENG") != null, 20);
             var vehicle = vehicleManager.GetVehicle("QTX-ENG");
             var logged = new BlockingCollection<string>();

@@ -53,6 +53,30 @@ namespace Quantix.Tests
             Write(new byte[] { 0x90 }.Concat(Convert.FromHexString(remote64)).Concat(new byte[] { 0xFF, 0xFE, 0x01 }).Concat(data).ToArray());
         }
 
+        /// <summary>
+        /// An aircraft's message: its header (FE F7, version 0, destination, vehicle type, the
+        /// message id low byte first), then the body.
+        /// </summary>
+        public static byte[] Message(int id, params byte[] body)
+        {
+            return new byte[] { 0xFE, 0xF7, 0x00, 0x01, 0x00, (byte)id, (byte)(id >> 8) }.Concat(body).ToArray();
+        }
+
+        /// <summary>
+        /// A heartbeat with the 42-byte body of a vehicle that sends no RSSI: bound address, name,
+        /// state (on the ground), picture index, flight times, waypoint, Wi-Fi address.
+        /// </summary>
+        public static byte[] Heartbeat(string name, uint boundTo)
+        {
+            var body = new byte[42];
+            BitConverter.GetBytes(boundTo).CopyTo(body, 0);
+            Encoding.ASCII.GetBytes(name).CopyTo(body, 4);
+            body[24] = 0x11;
+            body[25] = 7;
+            new byte[] { 0xAA, 0xBB, 0xCC, 0x01, 0x02, 0x03 }.CopyTo(body, 33);
+            return Message(0x0201, body);
+        }
+
         private void Serve()
         {
             try

@@ -54,36 +54,16 @@ namespace Quantix.Tests
             }
         }
 
-        internal static byte[] Message(int id, params byte[] body)
-        {
-            return new byte[] { 0xFE, 0xF7, 0x00, 0x01, 0x00, (byte)id, (byte)(id >> 8) }.Concat(body).ToArray();
-        }
-
-        /// <summary>
-        /// A heartbeat with the 42-byte body of a vehicle that sends no RSSI: bound address, name,
-        /// state (on the ground), picture index, flight times, waypoint, Wi-Fi address.
-        /// </summary>
-        internal static byte[] Heartbeat(string name, uint boundTo)
-        {
-            var body = new byte[42];
-            BitConverter.GetBytes(boundTo).CopyTo(body, 0);
-            Encoding.ASCII.GetBytes(name).CopyTo(body, 4);
-            body[24] = 0x11;
-            body[25] = 7;
-            new byte[] { 0xAA, 0xBB, 0xCC, 0x01, 0x02, 0x03 }.CopyTo(body, 33);
-            return Message(0x0201, body);
-        }
-
         private IVehicle Appear(string address, string name, uint boundTo = 0x0000FFFF)
         {
-            peer.Receive(address, Heartbeat(name, boundTo));
+            peer.Receive(address, RadioPeer.Heartbeat(name, boundTo));
             WaitFor(() => vehicleManager.GetVehicle(name) != null, 20);
             // The vehicle starts listening to its radio on a task of its own: a second heartbeat
             // that it counts shows it hears the radio.
             var vehicle = vehicleManager.GetVehicle(name);
             WaitFor(() =>
             {
-                peer.Receive(address, Heartbeat(name, boundTo));
+                peer.Receive(address, RadioPeer.Heartbeat(name, boundTo));
                 System.Threading.Thread.Sleep(100);
                 return !"1".Equals(vehicle.GetReceivedDataModelProperty("messages_received"));
             }, 20);
@@ -121,14 +101,14 @@ namespace Quantix.Tests
             radioManager.VehicleAdditionDetected += handler;
             try
             {
-                peer.Receive("0013A200AAAA0001", Heartbeat("QTX-ADD", 0x0000FFFF));
+                peer.Receive("0013A200AAAA0001", RadioPeer.Heartbeat("QTX-ADD", 0x0000FFFF));
                 Assert.True(additions.TryTake(out var addition, 20000));
                 Assert.Equal("QTX-ADD", addition.Name);
                 Assert.Contains("\"vehicle_name\":\"QTX-ADD\"", addition.Json);
                 Assert.Contains("\"remote_device_address64\":\"0013A200AAAA0001\"", addition.Json);
                 Assert.Contains("\"wifi_ssid\":\"Quantix_AABBCC010203\"", addition.Json);
                 // A second heartbeat of a known aircraft is no new addition.
-                peer.Receive("0013A200AAAA0001", Heartbeat("QTX-ADD", 0x0000FFFF));
+                peer.Receive("0013A200AAAA0001", RadioPeer.Heartbeat("QTX-ADD", 0x0000FFFF));
                 Assert.False(additions.TryTake(out _, 1000));
             }
             finally
@@ -145,18 +125,18 @@ namespace Quantix.Tests
             var vehicle = Appear(address, "QTX-DECODE");
             var messages = new[]
             {
-                (Message(0x0202, 0x86, 0x07, 0x1F, 0x03, 0, 0, 0, 0, 0xD2, 0x04, 0x5C, 0x3D), "alt", "123.4"),
-                (Message(0x0203, new byte[43]), "current_picture_index", "0"),
-                (Message(0x0204, 0, 0, 0), "launch_ready", "true"),
+                (RadioPeer.Message(0x0202, 0x86, 0x07, 0x1F, 0x03, 0, 0, 0, 0, 0xD2, 0x04, 0x5C, 0x3D), "alt", "123.4"),
+                (RadioPeer.Message(0x0203, new byte[43]), "current_picture_index", "0"),
+                (RadioPeer.Message(0x0204, 0, 0, 0), "launch_ready", "true"),
                 // An echo without its request is cleared at once; its message id stays until the next.
-                (Message(0x0205, 0x11), "message_id", "205"),
-                (Message(0x0206, 9, 0, 0, 0), "flight_processor_health", "9"),
-                (Message(0x0207, 1, 8, 0), "gps_invalid", "true"),
-                (Message(0x0208, Encoding.ASCII.GetBytes("1.3.0".PadRight(96, '\0'))), "software_installer_version", "1.3.0"),
-                (Message(0x0209, 0, 0, 0, 0, 87, 0, 0, 0, 0, 0, 0), "battery_capacity_pct", "87"),
-                (Message(0x0306, new byte[64]), "eng_gui_wind_speed", "0"),
-                (Message(0x030B, 0, 0, 0, 0, 0, 0, 0, 0, 0, 66), "batt_capacity_percent", "66"),
-                (Message(0x0501, new byte[32].Concat(new byte[] { 12 }).ToArray()), "gps_sv", "12"),
+                (RadioPeer.Message(0x0205, 0x11), "message_id", "205"),
+                (RadioPeer.Message(0x0206, 9, 0, 0, 0), "flight_processor_health", "9"),
+                (RadioPeer.Message(0x0207, 1, 8, 0), "gps_invalid", "true"),
+                (RadioPeer.Message(0x0208, Encoding.ASCII.GetBytes("1.3.0".PadRight(96, '\0'))), "software_installer_version", "1.3.0"),
+                (RadioPeer.Message(0x0209, 0, 0, 0, 0, 87, 0, 0, 0, 0, 0, 0), "battery_capacity_pct", "87"),
+                (RadioPeer.Message(0x0306, new byte[64]), "eng_gui_wind_speed", "0"),
+                (RadioPeer.Message(0x030B, 0, 0, 0, 0, 0, 0, 0, 0, 0, 66), "batt_capacity_percent", "66"),
+                (RadioPeer.Message(0x0501, new byte[32].Concat(new byte[] { 12 }).ToArray()), "gps_sv", "12"),
             };
             foreach (var (message, key, value) in messages)
             {
@@ -168,7 +148,7 @@ namespace Quantix.Tests
 
             // A good magnetometer calibration: equal diagonal, small offsets.
             var matrix = new[] { 1f, 0, 0, 0, 1f, 0, 0, 0, 1f, 0.5f, -0.5f, 1f }.SelectMany(BitConverter.GetBytes).ToArray();
-            peer.Receive(address, Message(0x0316, matrix));
+            peer.Receive(address, RadioPeer.Message(0x0316, matrix));
             WaitFor(() => true.Equals(vehicle.GetReceivedDataModelProperty("magcal_result")), 10);
         }
 
@@ -180,11 +160,11 @@ namespace Quantix.Tests
             var vehicle = Appear(address, "QTX-BOUND", 0x41B2C3D4);
             vehicleManager.SetVehicleRequestedDataModelProperties("QTX-BOUND", new Dictionary<string, object> { { "shutdown", "true" } });
             Assert.Equal(0xFF, NextCommandTo(address));
-            peer.Receive(address, Message(0x0205, 0xFF));
+            peer.Receive(address, RadioPeer.Message(0x0205, 0xFF));
             vehicleManager.SetVehicleRequestedDataModelProperties("QTX-BOUND", new Dictionary<string, object> { { "land_now", "true" } });
             WaitFor(() => NextCommandTo(address) == 0x44, 10);
             // Echoed too, so that no command stays pending for the tests after.
-            peer.Receive(address, Message(0x0205, 0x44));
+            peer.Receive(address, RadioPeer.Message(0x0205, 0x44));
             WaitFor(() => vehicle.GetRequestedDataModelProperty("land_now") == null, 10);
         }
 
