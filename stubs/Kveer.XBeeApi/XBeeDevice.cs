@@ -137,12 +137,21 @@ namespace Kveer.XBeeApi
         }
 
         /// <summary>
-        /// Sends the packet and waits for its transmit status; true when the remote radio took it.
+        /// Sends the packet and waits for its transmit status without holding a thread; true when
+        /// the remote radio took it.
         /// </summary>
-        public bool SendPacket(TransmitPacket packet)
+        public async Task<bool> SendPacketAsync(TransmitPacket packet)
         {
-            var status = Request(packet.FrameId, packet.GetFrameData());
-            return status != null && status[5] == 0;
+            var answer = Send(packet.FrameId, packet.GetFrameData());
+            try
+            {
+                var status = answer != null && await Task.WhenAny(answer.Task, Task.Delay(ReceiveTimeout)) == answer.Task ? answer.Task.Result : null;
+                return status != null && status[5] == 0;
+            }
+            finally
+            {
+                pendingResponses.TryRemove(packet.FrameId, out _);
+            }
         }
 
         private AtCommandResponse SendAtCommand(string parameter, byte[] value)
@@ -155,6 +164,22 @@ namespace Kveer.XBeeApi
 
         private byte[] Request(byte id, byte[] frameData)
         {
+            var answer = Send(id, frameData);
+            try
+            {
+                return answer != null && answer.Task.Wait(ReceiveTimeout) ? answer.Task.Result : null;
+            }
+            finally
+            {
+                pendingResponses.TryRemove(id, out _);
+            }
+        }
+
+        /// <summary>
+        /// Writes the frame and gives what its answer will complete; null when the link failed.
+        /// </summary>
+        private TaskCompletionSource<byte[]> Send(byte id, byte[] frameData)
+        {
             var answer = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
             pendingResponses[id] = answer;
             try
@@ -163,15 +188,11 @@ namespace Kveer.XBeeApi
                 {
                     connection.WriteData(frameReader.Encode(frameData));
                 }
-                return answer.Task.Wait(ReceiveTimeout) ? answer.Task.Result : null;
+                return answer;
             }
             catch (IOException)
             {
                 return null;
-            }
-            finally
-            {
-                pendingResponses.TryRemove(id, out _);
             }
         }
 

@@ -26,10 +26,10 @@ namespace Quantix.Tests
 
         public InternalStorage()
         {
-            Directory.CreateDirectory(Root);
-            DriveTests.Run("mount", "-t tmpfs -o size=200m quantix-internal " + Root);
             Environment.SetEnvironmentVariable(PROBE, "http://127.0.0.1:1/");
             RadioTests.WaitFor(() => !hostDevice.HasInternetConnection, 20);
+            Directory.CreateDirectory(Root);
+            DriveTests.Run("mount", "-t tmpfs -o size=200m quantix-internal " + Root);
         }
 
         public string QuantixFolder => Path.Combine(Root, "0", "quantix");

@@ -157,7 +157,7 @@ namespace com.ixberel.portable.XBee
         }
 
         /// <summary>
-        /// Sends off the caller's thread; a packet the radio does not deliver is sent again after
+        /// Sends off the caller's thread, holding none while it waits; a packet the radio does not deliver is sent again after
         /// a delay that doubles each time, up to the given number of retries. Each delivered
         /// packet counts in messages_sent.
         /// </summary>
@@ -173,7 +173,7 @@ namespace com.ixberel.portable.XBee
                 var delay = retryStartDelayMs;
                 for (var attempt = 0; attempt <= retries; attempt++)
                 {
-                    if (radio.Device.SendPacket(packet))
+                    if (await radio.Device.SendPacketAsync(packet))
                     {
                         UnconditionallyUpdateReceivedDataModel("messages_sent", Interlocked.Increment(ref messagesSent).ToString());
                         return;
