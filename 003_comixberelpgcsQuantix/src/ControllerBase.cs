@@ -32,28 +32,6 @@ namespace com.ixberel.pgcs.Quantix
 		private const int VEHICLE_WATCH_WAIT = 1000;
 		private const string KEY_VEHICLE_NAME = "vehicle_name";
 
-		/// <summary>
-		/// Buttons whose id is also the key the vehicle reads; the others are handled on their own.
-		/// </summary>
-		private static readonly string[] VEHICLE_REQUEST_BUTTONS =
-		{
-			BoomUiKeysAndValues.VALUE_BUTTONID_RETURN_TO_HOME, BoomUiKeysAndValues.VALUE_BUTTONID_LAND_NOW,
-			BoomUiKeysAndValues.VALUE_BUTTONID_SHUTDOWN, BoomUiKeysAndValues.VALUE_BUTTONID_PREFLIGHT,
-			BoomUiKeysAndValues.VALUE_BUTTONID_PREFLIGHT_PITOT, BoomUiKeysAndValues.VALUE_BUTTONID_PREFLIGHT_SERVOS,
-			BoomUiKeysAndValues.VALUE_BUTTONID_PREFLIGHT_HDG_NORTH, BoomUiKeysAndValues.VALUE_BUTTONID_PREFLIGHT_HDG_EAST,
-			BoomUiKeysAndValues.VALUE_BUTTONID_PREFLIGHT_HDG_SOUTH, BoomUiKeysAndValues.VALUE_BUTTONID_PREFLIGHT_HDG_WEST,
-			BoomUiKeysAndValues.VALUE_BUTTONID_LOW_POWER, BoomUiKeysAndValues.VALUE_BUTTONID_SERVO_CMD,
-			BoomUiKeysAndValues.VALUE_BUTTONID_MOTOR_CMD, BoomUiKeysAndValues.VALUE_BUTTONID_GPS_ANT_SWITCH,
-			BoomUiKeysAndValues.VALUE_BUTTONID_ESTOP, BoomUiKeysAndValues.VALUE_BUTTONID_MAG_CAL_START,
-			BoomUiKeysAndValues.VALUE_BUTTONID_MAG_CAL_STOP, BoomUiKeysAndValues.VALUE_BUTTONID_MAG_CAL_GET,
-			BoomUiKeysAndValues.VALUE_BUTTONID_MAG_CAL_SAVE, BoomUiKeysAndValues.VALUE_BUTTONID_IAS_CAL_START,
-			BoomUiKeysAndValues.VALUE_BUTTONID_IAS_CAL_SAVE, BoomUiKeysAndValues.VALUE_BUTTONID_SERVO_CAL,
-			BoomUiKeysAndValues.VALUE_BUTTONID_GPS_LOCKOUT_START, BoomUiKeysAndValues.VALUE_BUTTONID_GPS_LOCKOUT_STOP,
-			BoomUiKeysAndValues.VALUE_BUTTONID_VE_LOL_START, BoomUiKeysAndValues.VALUE_BUTTONID_VE_LOL_STOP,
-			BoomUiKeysAndValues.VALUE_BUTTONID_VERSION_NUMBERS, BoomUiKeysAndValues.VALUE_BUTTONID_AIRCRAFT_STATUS,
-			BoomUiKeysAndValues.VALUE_BUTTONID_SET_XBEE_ID, BoomUiKeysAndValues.VALUE_BUTTONID_SET_COUNTRY_CODE
-		};
-
 		protected readonly IEnumerable<IApplication> applications;
 		protected readonly IWebSocketManager webSocketManager;
 		protected internal readonly IStorageManager storageManager;
@@ -159,7 +137,12 @@ namespace com.ixberel.pgcs.Quantix
 							{
 								vehicleName = appVehicleManager.SelectedVehicleName;
 							}
-							ProcessClick(vehicleName, message[BoomUiKeysAndValues.KEY_BUTTON], message);
+							if (message[BoomUiKeysAndValues.KEY_BUTTON] == BoomUiKeysAndValues.VALUE_BUTTONID_BIND_TO_VEHICLE && vehicleManager.GetVehicle(vehicleName) != null)
+							{
+								// Binding is for the selected vehicle, so the one clicked is selected first.
+								appVehicleManager.SelectVehicle(vehicleName);
+							}
+							ProcessClick(vehicleName, message);
 						}
 						break;
 				}
@@ -170,60 +153,177 @@ namespace com.ixberel.pgcs.Quantix
 			}
 		}
 
-		private void ProcessClick(string vehicleName, string button, IDictionary<string, string> message)
+		/// <summary>
+		/// A click of either page goes to the named vehicle as the requests its button stands for,
+		/// with the button's arguments.
+		/// </summary>
+		protected void ProcessClick(string vehicleName, Dictionary<string, string> jsonObject)
 		{
 			var vehicle = vehicleManager.GetVehicle(vehicleName);
-			if (vehicle == null)
+
+			if (vehicle != null)
 			{
-				LoadMissionSet = false;
-				return;
-			}
-			var dataModel = new Dictionary<string, object>();
-			switch (button)
-			{
-				case BoomUiKeysAndValues.VALUE_BUTTONID_BIND_TO_VEHICLE:
-					// Binding is for the selected vehicle, so the one clicked is selected first.
-					appVehicleManager.SelectVehicle(vehicleName);
-					appVehicleManager.BindVehicle(vehicleName);
-					break;
-				case BoomUiKeysAndValues.VALUE_BUTTONID_LAUNCH:
-					appVehicleManager.BindVehicle(vehicleName);
-					if (!LoadMissionSet)
-					{
-						LoadMissionSet = true;
-						dataModel.Add(BoomUiKeysAndValues.VALUE_BUTTONID_LOAD_MISSION, "true");
-					}
-					dataModel.Add(button, "true");
-					break;
-				case BoomUiKeysAndValues.VALUE_BUTTONID_LOAD_MISSION:
-					appVehicleManager.BindVehicle(vehicleName);
-					LoadMissionSet = true;
-					dataModel.Add(button, "true");
-					break;
-				case BoomUiKeysAndValues.VALUE_BUTTONID_BATT_LOW_SEND:
-					dataModel.Add("batt_low_end", "true");
-					break;
-				case BoomUiKeysAndValues.VALUE_BUTTONID_BATT_CRIT_LOW_SEND:
-					dataModel.Add("batt_crit_low_end", "true");
-					break;
-				default:
-					if (VEHICLE_REQUEST_BUTTONS.Contains(button))
-					{
-						dataModel.Add(button, "true");
-					}
-					break;
-			}
-			for (var i = 0; i < 5; i++)
-			{
-				string arg;
-				if (message.TryGetValue("arg" + i, out arg))
+				var dataModel = new Dictionary<string, object>();
+				// A missing "button" key throws KeyNotFoundException out of this method.
+				// An unrecognised button adds nothing, but its arguments below are still
+				// forwarded.
+				switch (jsonObject["button"])
 				{
-					dataModel["arg" + i] = arg;
+					case "bind_to_vehicle":
+						// Launch and load_mission also bind the vehicle first, so the
+						// request reaches a bound vehicle.
+						appVehicleManager.BindVehicle(vehicleName);
+						break;
+					case "launch":
+						appVehicleManager.BindVehicle(vehicleName);
+						// LoadMissionSet ensures load_mission is requested only once
+						// before the first launch. Later launches send launch alone until
+						// the flag is cleared.
+						if (!LoadMissionSet)
+						{
+							LoadMissionSet = true;
+							dataModel.Add("load_mission", "true");
+						}
+						dataModel.Add("launch", "true");
+						break;
+					case "land_now":
+						dataModel.Add("land_now", "true");
+						break;
+					case "return_to_home":
+						dataModel.Add("return_to_home", "true");
+						break;
+					case "load_mission":
+						appVehicleManager.BindVehicle(vehicleName);
+						dataModel.Add("load_mission", "true");
+						LoadMissionSet = true;
+						break;
+					case "preflight":
+						dataModel.Add("preflight", "true");
+						break;
+					case "preflight_pitot":
+						dataModel.Add("preflight_pitot", "true");
+						break;
+					case "preflight_servos":
+						dataModel.Add("preflight_servos", "true");
+						break;
+					case "preflight_hdg_north":
+						dataModel.Add("preflight_hdg_north", "true");
+						break;
+					case "preflight_hdg_east":
+						dataModel.Add("preflight_hdg_east", "true");
+						break;
+					case "preflight_hdg_south":
+						dataModel.Add("preflight_hdg_south", "true");
+						break;
+					case "preflight_hdg_west":
+						dataModel.Add("preflight_hdg_west", "true");
+						break;
+					case "estop":
+						dataModel.Add("estop", "true");
+						break;
+					case "shutdown":
+						dataModel.Add("shutdown", "true");
+						break;
+					case "low_power":
+						dataModel.Add("low_power", "true");
+						break;
+					case "servo_cal":
+						dataModel.Add("servo_cal", "true");
+						break;
+					case "servo_cmd":
+						dataModel.Add("servo_cmd", "true");
+						break;
+					case "motor_cmd":
+						dataModel.Add("motor_cmd", "true");
+						break;
+					case "gps_ant_switch":
+						dataModel.Add("gps_ant_switch", "true");
+						break;
+					case "start_mag_cal":
+						dataModel.Add("start_mag_cal", "true");
+						break;
+					case "stop_mag_cal":
+						dataModel.Add("stop_mag_cal", "true");
+						break;
+					case "save_mag_cal":
+						dataModel.Add("save_mag_cal", "true");
+						break;
+					case "get_mag_cal":
+						dataModel.Add("get_mag_cal", "true");
+						break;
+					case "start_ias_cal":
+						dataModel.Add("start_ias_cal", "true");
+						break;
+					case "save_ias_cal":
+						dataModel.Add("save_ias_cal", "true");
+						break;
+					case "gps_lk_start":
+						dataModel.Add("gps_lk_start", "true");
+						break;
+					case "gps_lk_stop":
+						dataModel.Add("gps_lk_stop", "true");
+						break;
+					case "ve_lol_start":
+						dataModel.Add("ve_lol_start", "true");
+						break;
+					case "ve_lol_stop":
+						dataModel.Add("ve_lol_stop", "true");
+						break;
+					case "batt_low_send":
+						dataModel.Add("batt_low_end", "true");
+						break;
+					case "batt_crit_low_send":
+						dataModel.Add("batt_crit_low_end", "true");
+						break;
+					case "version_numbers":
+						dataModel.Add("version_numbers", "true");
+						break;
+					case "aircraft_status":
+						dataModel.Add("aircraft_status", "true");
+						break;
+					case "set_xbee_id":
+						dataModel.Add("set_xbee_id", "true");
+						break;
+					case "set_country_code":
+						dataModel.Add("set_country_code", "true");
+						break;
+				}
+
+				// Up to five optional arguments, arg0 to arg4, are copied for every
+				// button, for example a servo or radio setting value.
+				if (jsonObject.ContainsKey("arg0"))
+				{
+					dataModel["arg0"] = jsonObject["arg0"];
+				}
+				if (jsonObject.ContainsKey("arg1"))
+				{
+					dataModel["arg1"] = jsonObject["arg1"];
+				}
+				if (jsonObject.ContainsKey("arg2"))
+				{
+					dataModel["arg2"] = jsonObject["arg2"];
+				}
+				if (jsonObject.ContainsKey("arg3"))
+				{
+					dataModel["arg3"] = jsonObject["arg3"];
+				}
+				if (jsonObject.ContainsKey("arg4"))
+				{
+					dataModel["arg4"] = jsonObject["arg4"];
+				}
+
+				// The vehicle is updated only when something was requested. A click with
+				// an unknown button and no arguments sends nothing.
+				if (dataModel.Count > 0)
+				{
+					vehicle.UpdateRequestedDataModel(dataModel);
 				}
 			}
-			if (dataModel.Count > 0)
+			else
 			{
-				vehicle.UpdateRequestedDataModel(dataModel);
+				// When the target vehicle is not found, the flag is cleared so the next
+				// launch requests load_mission again.
+				LoadMissionSet = false;
 			}
 		}
 
