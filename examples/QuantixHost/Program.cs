@@ -17,14 +17,14 @@ namespace QuantixHost
 		public static void Main(string[] args)
 		{
 			var mapServices = new MapServices.Server(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "quantix-map-services"));
-			var services = "http://127.0.0.1:" + mapServices.Start() + "/";
-			Default("QUANTIX_INTERNET_PROBE_URL", services + "online");
-			Default("QUANTIX_ARCGIS_TOKEN_URL", services + "sharing/rest/generateToken");
-			Default("QUANTIX_ARCGIS_TILE_URL", services + "ArcGIS/rest/services/");
-			Default("QUANTIX_ARCGIS_EXPORT_URL", services + "arcgis/rest/services/");
-			Default("QUANTIX_ARCGIS_GEOCODE_URL", services + "arcgis/rest/services/World/GeocodeServer/findAddressCandidates");
-			Default("QUANTIX_OSM_TILE_URL", services + "osm/");
-			Default("QUANTIX_DTED_URL", services + "dted/");
+			mapServices.Start();
+			foreach (var setting in mapServices.Settings)
+			{
+				if (Environment.GetEnvironmentVariable(setting.Key) == null)
+				{
+					Environment.SetEnvironmentVariable(setting.Key, setting.Value);
+				}
+			}
 
 			var exit = new ManualResetEventSlim();
 			Action<PosixSignalContext> end = context =>
@@ -45,14 +45,6 @@ namespace QuantixHost
 				instrumentation.CallActivityOnPause(activity);
 				instrumentation.CallActivityOnStop(activity);
 				instrumentation.CallActivityOnDestroy(activity);
-			}
-		}
-
-		private static void Default(string setting, string value)
-		{
-			if (Environment.GetEnvironmentVariable(setting) == null)
-			{
-				Environment.SetEnvironmentVariable(setting, value);
 			}
 		}
 	}

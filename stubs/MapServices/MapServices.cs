@@ -46,6 +46,28 @@ namespace MapServices
 
 		public int Port { get; private set; }
 
+		/// <summary>
+		/// The program's settings that point it at this server once started; the internet probe
+		/// succeeds while a file named "online" stands in the root.
+		/// </summary>
+		public Dictionary<string, string> Settings
+		{
+			get
+			{
+				var services = "http://127.0.0.1:" + Port + "/";
+				return new Dictionary<string, string>
+				{
+					["QUANTIX_INTERNET_PROBE_URL"] = services + "online",
+					["QUANTIX_ARCGIS_TOKEN_URL"] = services + "sharing/rest/generateToken",
+					["QUANTIX_ARCGIS_TILE_URL"] = services + "ArcGIS/rest/services/",
+					["QUANTIX_ARCGIS_EXPORT_URL"] = services + "arcgis/rest/services/",
+					["QUANTIX_ARCGIS_GEOCODE_URL"] = services + "arcgis/rest/services/World/GeocodeServer/findAddressCandidates",
+					["QUANTIX_OSM_TILE_URL"] = services + "osm/",
+					["QUANTIX_DTED_URL"] = services + "dted/"
+				};
+			}
+		}
+
 		public static void Main(string[] args)
 		{
 			var server = new Server(args[0]);

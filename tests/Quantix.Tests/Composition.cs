@@ -32,16 +32,13 @@ namespace Quantix.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
             AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(root, true);
             mapServices = new MapServices.Server(Path.Combine(root, "map-services"));
-            var services = "http://127.0.0.1:" + mapServices.Start() + "/";
+            mapServices.Start();
             Directory.CreateDirectory(mapServices.Root);
             File.WriteAllText(Path.Combine(mapServices.Root, "online"), "");
-            Environment.SetEnvironmentVariable("QUANTIX_INTERNET_PROBE_URL", services + "online");
-            Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_TOKEN_URL", services + "sharing/rest/generateToken");
-            Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_TILE_URL", services + "ArcGIS/rest/services/");
-            Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_EXPORT_URL", services + "arcgis/rest/services/");
-            Environment.SetEnvironmentVariable("QUANTIX_ARCGIS_GEOCODE_URL", services + "arcgis/rest/services/World/GeocodeServer/findAddressCandidates");
-            Environment.SetEnvironmentVariable("QUANTIX_OSM_TILE_URL", services + "osm/");
-            Environment.SetEnvironmentVariable("QUANTIX_DTED_URL", services + "dted/");
+            foreach (var setting in mapServices.Settings)
+            {
+                Environment.SetEnvironmentVariable(setting.Key, setting.Value);
+            }
             var composed = DistributedComposition.ConditionallyComposeParts();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
