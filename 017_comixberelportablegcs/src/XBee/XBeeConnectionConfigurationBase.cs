@@ -54,12 +54,10 @@ namespace com.ixberel.portable.serial
                 }
 
                 Logger.Instance.LogMessage("XBee: radio " + device.Get64BitAddress() + " at " + (int)baudRate + " baud");
-                WriteSettings(device);
-                if (PreferredBaudRate != AvBaudRate.Unknown && PreferredBaudRate != baudRate)
+                var changeBaudRate = PreferredBaudRate != AvBaudRate.Unknown && PreferredBaudRate != baudRate;
+                WriteSettings(device, changeBaudRate);
+                if (changeBaudRate)
                 {
-                    Write(device, "BD", new[] { (byte)Array.IndexOf(BaudRateCodes, PreferredBaudRate) });
-                    Write(device, "WR", new byte[0]);
-                    Write(device, "AC", new byte[0]);
                     connection.BaudRate = (int)PreferredBaudRate;
                 }
                 return device;
@@ -67,7 +65,10 @@ namespace com.ixberel.portable.serial
             return null;
         }
 
-        private void WriteSettings(XBeeDevice device)
+        /// <summary>
+        /// The radio takes the new baud rate, if any, with the other settings when they are applied.
+        /// </summary>
+        private void WriteSettings(XBeeDevice device, bool changeBaudRate)
         {
             var hexUtils = new HexUtils();
             Write(device, "AP", new[] { (byte)PreferredOperatingMode });
@@ -84,6 +85,10 @@ namespace com.ixberel.portable.serial
             }
             Write(device, "CE", new[] { (byte)Role });
             Write(device, "TO", new[] { (byte)TransmitOptions });
+            if (changeBaudRate)
+            {
+                Write(device, "BD", new[] { (byte)Array.IndexOf(BaudRateCodes, PreferredBaudRate) });
+            }
             Write(device, "WR", new byte[0]);
             Write(device, "AC", new byte[0]);
         }
