@@ -112,19 +112,16 @@ namespace com.ixberel.portable.serial
     public void SetRts(bool state) => this.SendControl(FTDI_SIO_MODEM_CTRL, state ? FTDI_SIO_SET_RTS_HIGH : FTDI_SIO_SET_RTS_LOW, 0);
 
     /// <summary>
-    /// A transfer may hold several packets of MaxPacketSize bytes, each led by its status bytes.
+    /// Each transfer is one packet (the base reads MaxPacketSize bytes), led by its status bytes.
     /// Example: a 64-byte packet gives 62 bytes of data, a 2-byte one only status.
     /// </summary>
     public override void OnUsbDataReceived(byte[] buffer, int offset, int count)
     {
-      int packetSize = this.inEndpoint.MaxPacketSize;
-      for (int packet = offset; packet + FTDI_STATUS_LENGTH <= offset + count; packet += packetSize)
-      {
-        int length = Math.Min(packetSize, offset + count - packet);
-        this.OnStatus(buffer[packet], buffer[packet + 1]);
-        if (length > FTDI_STATUS_LENGTH)
-          this.listener.OnInEndpointDataReceived(buffer, packet + FTDI_STATUS_LENGTH, length - FTDI_STATUS_LENGTH);
-      }
+      if (count < FTDI_STATUS_LENGTH)
+        return;
+      this.OnStatus(buffer[offset], buffer[offset + 1]);
+      if (count > FTDI_STATUS_LENGTH)
+        this.listener.OnInEndpointDataReceived(buffer, offset + FTDI_STATUS_LENGTH, count - FTDI_STATUS_LENGTH);
     }
 
     /// <summary>
@@ -169,8 +166,7 @@ namespace com.ixberel.portable.serial
     private void SendLineSettings()
     {
       int parityCode = this.parity == AvParity.Odd ? PARITY_ODD : this.parity == AvParity.Even ? PARITY_EVEN : this.parity == AvParity.Mark ? PARITY_MARK : this.parity == AvParity.Space ? PARITY_SPACE : PARITY_NONE;
-      int stopCode = this.stopBits == AvStopBits.OnePointFive ? STOP_BITS_15 : this.stopBits == AvStopBits.Two ? STOP_BITS_2 : STOP_BITS_1;
-      int ftdiStopBits = stopCode == STOP_BITS_15 ? 1 : stopCode == STOP_BITS_2 ? 2 : 0;
+      int ftdiStopBits = this.stopBits == AvStopBits.OnePointFive ? 1 : this.stopBits == AvStopBits.Two ? 2 : 0;
       this.SendControl(FTDI_SIO_SET_DATA, this.dataBits | parityCode << 8 | ftdiStopBits << 11, 0);
     }
 
@@ -180,9 +176,9 @@ namespace com.ixberel.portable.serial
     /// </summary>
     private void SendFlowControl()
     {
-      int flow = this.handshake == AvHandShake.XonXOff ? FLOW_CONTROL_XON_XOFF : this.handshake == AvHandShake.None ? FLOW_CONTROL_OFF : FLOW_CONTROL_RTS_CTS;
-      int ftdiFlow = flow == FLOW_CONTROL_XON_XOFF ? 4 : flow;
-      this.SendControl(FTDI_SIO_SET_FLOW_CTRL, flow == FLOW_CONTROL_XON_XOFF ? FTDI_XOFF << 8 | FTDI_XON : 0, ftdiFlow << 8);
+      bool xonXoff = this.handshake == AvHandShake.XonXOff;
+      int ftdiFlow = xonXoff ? 4 : this.handshake == AvHandShake.None ? 0 : 1;
+      this.SendControl(FTDI_SIO_SET_FLOW_CTRL, xonXoff ? FTDI_XOFF << 8 | FTDI_XON : 0, ftdiFlow << 8);
     }
 
     /// <summary>
