@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Kveer.XBeeApi
 {
-    internal class ApiFrameReader
+    public class ApiFrameReader
     {
         private const byte START = 0x7E;
         private const byte ESCAPE = 0x7D;

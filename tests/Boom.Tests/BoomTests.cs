@@ -72,7 +72,7 @@ namespace Quantix.Tests
                 WaitFor(() => "87".Equals(vehicle.GetReceivedDataModelProperty("battery_capacity_pct")));
 
                 vehicleManager.SetVehicleRequestedDataModelProperties("BOOM-1", new Dictionary<string, object> { { "return_to_home", "true" } });
-                WaitFor(() => radio.Transmitted.TryTake(out var sent, 1000) && sent.Address64 == address && sent.Data.Length > 7 && sent.Data[5] == 0x02 && sent.Data[7] == 0x22);
+                WaitFor(() => radio.NextCommandTo(address) == 0x22);
                 Environment.SetEnvironmentVariable("QUANTIX_USB_DEVICES", null);
             }
             EwsComposer.OnAppClosing();

@@ -44,15 +44,6 @@ namespace Quantix.Tests
             return vehicleManager.GetVehicle(name);
         }
 
-        private int NextCommand(string address)
-        {
-            while (peer.Transmitted.TryTake(out var sent, 5000))
-            {
-                if (sent.Address64 == address && sent.Data.Length > 7 && sent.Data[5] == 0x02) return sent.Data[7];
-            }
-            return -1;
-        }
-
         private static WebSocketTests.Client EngineeringPage() => new WebSocketTests.Client("/av.pgcs.quantix/pgcs_eng/");
 
         /// <summary>
@@ -124,16 +115,16 @@ namespace Quantix.Tests
                 {
                     engineering.Send("{\"cmd\":\"click\",\"button\":\"launch\",\"vehicle_name\":\"QTX-AIR2\"}");
                     // The mission goes before the first launch, and is sent again until echoed.
-                    Assert.Equal(0x66, NextCommand(address));
-                    Assert.Equal(0x66, NextCommand(address));
+                    Assert.Equal(0x66, peer.NextCommandTo(address));
+                    Assert.Equal(0x66, peer.NextCommandTo(address));
                     peer.Receive(address, RadioPeer.Message(0x0205, 0x66));
-                    RadioTests.WaitFor(() => NextCommand(address) == 0x11, 10);
+                    RadioTests.WaitFor(() => peer.NextCommandTo(address) == 0x11, 10);
                     peer.Receive(address, RadioPeer.Message(0x0205, 0x11));
                     RadioTests.WaitFor(() => vehicle.GetRequestedDataModelProperty("launch") == null, 10);
 
                     // A second launch sends no mission.
                     engineering.Send("{\"cmd\":\"click\",\"button\":\"launch\",\"vehicle_name\":\"QTX-AIR2\"}");
-                    Assert.Equal(0x11, NextCommand(address));
+                    Assert.Equal(0x11, peer.NextCommandTo(address));
                     peer.Receive(address, RadioPeer.Message(0x0205, 0x11));
                     RadioTests.WaitFor(() => vehicle.GetRequestedDataModelProperty("launch") == null, 10);
                     engineering.Send("{\"cmd\":\"select_vehicle\",\"vehicle_name\":\"QTX-AIR2\"}");
@@ -148,7 +139,7 @@ namespace Quantix.Tests
             using (var main = new WebSocketTests.Client("/av.pgcs.boomerang/boom/"))
             {
                 main.Send("{\"cmd\":\"click\",\"button\":\"land_now\"}");
-                RadioTests.WaitFor(() => NextCommand(address) == 0x44, 10);
+                RadioTests.WaitFor(() => peer.NextCommandTo(address) == 0x44, 10);
                 peer.Receive(address, RadioPeer.Message(0x0205, 0x44));
             }
         }

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using Kveer.XBeeApi;
 
 namespace Quantix.Tests
 {
@@ -20,6 +21,7 @@ namespace Quantix.Tests
         public const string Address64 = "0013A20041B2C3D4";
 
         private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly ApiFrameReader codec = new ApiFrameReader(true);
         private Stream stream;
 
         public RadioPeer()
@@ -57,6 +59,19 @@ namespace Quantix.Tests
         /// An aircraft's message: its header (FE F7, version 0, destination, vehicle type, the
         /// message id low byte first), then the body.
         /// </summary>
+        /// <summary>
+        /// The next operator command sent to the aircraft; -1 when nothing is sent for 5 s.
+        /// </summary>
+        public int NextCommandTo(string address)
+        {
+            while (Transmitted.TryTake(out var sent, 5000))
+            {
+                // Operator commands: header FE F7 00 01 01 02 01, then the command.
+                if (sent.Address64 == address && sent.Data.Length > 7 && sent.Data[5] == 0x02) return sent.Data[7];
+            }
+            return -1;
+        }
+
         public static byte[] Message(int id, params byte[] body)
         {
             return new byte[] { 0xFE, 0xF7, 0x00, 0x01, 0x00, (byte)id, (byte)(id >> 8) }.Concat(body).ToArray();
@@ -86,9 +101,14 @@ namespace Quantix.Tests
                     using (var client = listener.AcceptTcpClient())
                     {
                         stream = client.GetStream();
-                        foreach (var frame in ReadFrames(stream))
+                        var received = new byte[512];
+                        int count;
+                        while ((count = stream.Read(received, 0, received.Length)) > 0)
                         {
-                            Answer(frame);
+                            foreach (var frame in codec.Read(received, count))
+                            {
+                                Answer(frame);
+                            }
                         }
                     }
                 }
@@ -116,44 +136,11 @@ namespace Quantix.Tests
             }
         }
 
-        private static IEnumerable<byte[]> ReadFrames(Stream input)
-        {
-            while (true)
-            {
-                int b;
-                while ((b = input.ReadByte()) != 0x7E)
-                {
-                    if (b < 0) yield break;
-                }
-                var length = (ReadUnescaped(input) << 8) | ReadUnescaped(input);
-                var frame = new byte[length];
-                for (var i = 0; i < length; i++) frame[i] = (byte)ReadUnescaped(input);
-                ReadUnescaped(input);
-                yield return frame;
-            }
-        }
-
-        private static int ReadUnescaped(Stream input)
-        {
-            var b = input.ReadByte();
-            if (b < 0) throw new EndOfStreamException();
-            return b == 0x7D ? input.ReadByte() ^ 0x20 : b;
-        }
-
         private void Write(byte[] frameData)
         {
-            var body = new List<byte> { (byte)(frameData.Length >> 8), (byte)frameData.Length };
-            body.AddRange(frameData);
-            body.Add((byte)(0xFF - frameData.Sum(x => x)));
-            var encoded = new List<byte> { 0x7E };
-            foreach (var b in body)
-            {
-                if (b == 0x7E || b == 0x7D || b == 0x11 || b == 0x13) encoded.AddRange(new[] { (byte)0x7D, (byte)(b ^ 0x20) });
-                else encoded.Add(b);
-            }
             lock (listener)
             {
-                stream.Write(encoded.ToArray());
+                stream.Write(codec.Encode(frameData));
             }
         }
 

@@ -159,23 +159,13 @@ namespace Quantix.Tests
             // Bound to this station: the low 32 bits of the local radio's address.
             var vehicle = Appear(address, "QTX-BOUND", 0x41B2C3D4);
             vehicleManager.SetVehicleRequestedDataModelProperties("QTX-BOUND", new Dictionary<string, object> { { "shutdown", "true" } });
-            Assert.Equal(0xFF, NextCommandTo(address));
+            Assert.Equal(0xFF, peer.NextCommandTo(address));
             peer.Receive(address, RadioPeer.Message(0x0205, 0xFF));
             vehicleManager.SetVehicleRequestedDataModelProperties("QTX-BOUND", new Dictionary<string, object> { { "land_now", "true" } });
-            WaitFor(() => NextCommandTo(address) == 0x44, 10);
+            WaitFor(() => peer.NextCommandTo(address) == 0x44, 10);
             // Echoed too, so that no command stays pending for the tests after.
             peer.Receive(address, RadioPeer.Message(0x0205, 0x44));
             WaitFor(() => vehicle.GetRequestedDataModelProperty("land_now") == null, 10);
-        }
-
-        private int NextCommandTo(string address)
-        {
-            while (peer.Transmitted.TryTake(out var sent, 5000))
-            {
-                // Operator commands: header FE F7 00 01 01 02 01, then the command.
-                if (sent.Address64 == address && sent.Data.Length > 7 && sent.Data[5] == 0x02) return sent.Data[7];
-            }
-            return -1;
         }
 
         [Fact]
