@@ -168,8 +168,7 @@ namespace com.ixberel.portable.EmbeddedWebServer
 										try
 										{
 											// After Wait, the antecedent has completed; a faulted
-											// accept throws from Result in the inner task and is
-											// logged there.
+											// accept throws from Result here and is logged below.
 											// A closed listener accepts no connection.
 											if (!antecedent.IsCompleted || antecedent.Result == null)
 											{
@@ -182,7 +181,7 @@ namespace com.ixberel.portable.EmbeddedWebServer
 												try
 												{
 													// The using disposes the socket when the connection
-													// ends, and also when Result is null.
+													// ends.
 													using (ITcpClientSocket tcpClientSocket = antecedent.Result)
 													{
 														connections++;

@@ -38,11 +38,11 @@ namespace Quantix.Tests
         [Fact]
         public void BothAppsAreUnpackedWhenTheServerFirstRunsAndTheirPagesServed()
         {
-            var main = Http.Send($"GET /av.pgcs.boomerang/index.html HTTP/1.1\r\nHost: localhost:{Composition.Port}\r\n\r\n");
+            var main = Http.Get("/av.pgcs.boomerang/index.html");
             Assert.Contains("200 OK", main.Head);
             Assert.Contains("/av.ews.ws/av.pgcs.boomerang/boom/", main.Body);
 
-            var engineering = Http.Send($"GET /av.pgcs.quantix/pgcs_eng/pgcs_eng.html HTTP/1.1\r\nHost: localhost:{Composition.Port}\r\n\r\n");
+            var engineering = Http.Get("/av.pgcs.quantix/pgcs_eng/pgcs_eng.html");
             Assert.Contains("200 OK", engineering.Head);
             Assert.Contains("/av.ews.ws/av.pgcs.quantix/pgcs_eng/", engineering.Body);
         }

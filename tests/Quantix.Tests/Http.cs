@@ -29,6 +29,11 @@ namespace Quantix.Tests
             }
         }
 
+        public static (string Head, string Body) Get(string url)
+        {
+            return Send($"GET {url} HTTP/1.1\r\nHost: localhost:{Composition.Port}\r\n\r\n");
+        }
+
         public static (string Head, string Body) Post(string url, string json)
         {
             return Send($"POST {url} HTTP/1.1\r\nHost: localhost:{Composition.Port}\r\nContent-Type: application/json\r\nContent-Length: {json.Length}\r\n\r\n{json}");

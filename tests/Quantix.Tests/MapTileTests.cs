@@ -27,11 +27,6 @@ namespace Quantix.Tests
 
         private static IIsolatedAppStorage Storage => Composition.Container.GetInstance<IIsolatedAppStorage>();
 
-        private static (string Head, string Body) Get(string url)
-        {
-            return Http.Send($"GET {url} HTTP/1.1\r\nHost: localhost:{Composition.Port}\r\n\r\n");
-        }
-
         /// <summary>
         /// Writes a tile of the given service on the replacement server; its text makes it more than
         /// the 100 bytes the providers take for a bad tile.
@@ -72,7 +67,7 @@ namespace Quantix.Tests
         [Fact]
         public void TheOverlaysPluginListsTheBaseMapProviders()
         {
-            var reply = Get("/av.pgcs.overlays/api/?cmd=get_map_tile_providers");
+            var reply = Http.Get("/av.pgcs.overlays/api/?cmd=get_map_tile_providers");
             Assert.StartsWith("HTTP/1.1 200 OK", reply.Head);
             var providers = (JArray)JObject.Parse(reply.Body)["tile_providers"];
             Assert.Equal(new[] { "esri world imagery", "esri world boundaries and places", "esri world streets" },
@@ -93,21 +88,21 @@ namespace Quantix.Tests
             {
                 writer.Write(cached);
             }
-            Assert.Equal(cached, Get(Tiles + "world_street_map/3/2/5").Body);
+            Assert.Equal(cached, Http.Get(Tiles + "world_street_map/3/2/5").Body);
 
             // A tile not cached is downloaded with a token (the server refuses a request without one),
             // answered at once and kept in the cache.
             var served = ServeTile("World_Imagery", 4, 5, 6);
             Assert.Equal(498, (int)new HttpClient().GetAsync($"http://127.0.0.1:{Composition.MapServices.Port}/ArcGIS/rest/services/World_Imagery/MapServer/tile/4/5/6").Result.StatusCode);
-            var reply = Get(Tiles + "world_imagery/4/5/6");
+            var reply = Http.Get(Tiles + "world_imagery/4/5/6");
             Assert.StartsWith("HTTP/1.1 200 OK", reply.Head);
             Assert.Equal(served, reply.Body);
             for (var i = 0; i < 50 && !Storage.FileExists(Tiles + "world_imagery/4/5/6"); i++) Thread.Sleep(100);
             Assert.True(Storage.FileExists(Tiles + "world_imagery/4/5/6"));
 
             // A tile the server lacks is not found, and so is a tile of no provider.
-            Assert.Contains(" 404 ", Get(Tiles + "world_imagery/4/5/7").Head.Split('\n')[0]);
-            Assert.Contains(" 404 ", Get("/av.pgcs.overlays/api/tiles/nowhere/4/5/6").Head.Split('\n')[0]);
+            Assert.Contains(" 404 ", Http.Get(Tiles + "world_imagery/4/5/7").Head.Split('\n')[0]);
+            Assert.Contains(" 404 ", Http.Get("/av.pgcs.overlays/api/tiles/nowhere/4/5/6").Head.Split('\n')[0]);
         }
 
         [Fact]
@@ -130,7 +125,7 @@ namespace Quantix.Tests
 
             // The tile now comes from the package, though the server no longer has it.
             File.Delete(Path.Combine(Composition.MapServices.Root, "arcgis", "World_Street_Map", "12", "1550", "850"));
-            Assert.Equal(served, Get(Tiles + "world_street_map/12/1550/850.png").Body);
+            Assert.Equal(served, Http.Get(Tiles + "world_street_map/12/1550/850.png").Body);
             // The box is covered: a second request downloads nothing.
             Assert.Equal(EnsureCoverageStatus.ESRI_COVERED, EnsureCoverage(box, true, "esri world streets", EnsureCoverageStatus.ESRI_COVERED).Single().Status);
 

@@ -9,17 +9,8 @@ using Xunit;
 namespace Quantix.Tests
 {
     /// <summary>
-    /// One test restarts the web server, so these run alone.
-    /// </summary>
-    [CollectionDefinition("Storage", DisableParallelization = true)]
-    public class StorageCollection
-    {
-    }
-
-    /// <summary>
     /// The document store and its HTTP API (parts 008, 037) through the running web server.
     /// </summary>
-    [Collection("Storage")]
     public class StorageTests
     {
         private const string Api = "/av.pgcs.storage/api/";
@@ -32,7 +23,7 @@ namespace Quantix.Tests
 
         private static (string Head, string Body) Get(string query)
         {
-            return Http.Send($"GET {Api}?{query} HTTP/1.1\r\nHost: localhost:{Composition.Port}\r\n\r\n");
+            return Http.Get($"{Api}?{query}");
         }
 
         private static string Save(string cmd, string account, string id, string type, string content)
