@@ -105,8 +105,8 @@ namespace com.ixberel.portable.application.framework
 
                 case EnumRequestType.POST:
                     // The body is read up to its Content-Length; the connection stays open after it.
-                    var postBuffer = new char[webRequest.ContentLength];
-                    var postContent = new string(postBuffer, 0, webRequest.InputStreamReader.ReadBlock(postBuffer, 0, postBuffer.Length));
+                    var postBuffer = new byte[webRequest.ContentLength];
+                    var postContent = System.Text.Encoding.UTF8.GetString(postBuffer, 0, webRequest.InputStreamReader.BaseStream.ReadAtLeast(postBuffer, postBuffer.Length, false));
                     if (!string.IsNullOrEmpty(postContent))
                     {
                         // The body must be a flat JSON object of string values. Any other shape
@@ -273,8 +273,7 @@ namespace com.ixberel.portable.application.framework
 
             if (httpStatus == EnumHttpStatusCode.OK)
             {
-                // Length counts chars, not bytes; the JSON here is ASCII.
-                WriteSuccessHeader(webRequest.OutputStreamWriter, json.Length.ToString(), "application/json");
+                WriteSuccessHeader(webRequest.OutputStreamWriter, System.Text.Encoding.UTF8.GetByteCount(json).ToString(), "application/json");
                 webRequest.OutputStreamWriter.Write(json, true);
             }
             else

@@ -100,23 +100,22 @@ namespace com.ixberel.portable.http
                             var requestContentLength = webRequest.ContentLength;
                             try
                             {
-                                var requestBodyBuilder = new StringBuilder();
-                                var readBuffer = new char[4096];
-                                // Reads at most ContentLength characters, in chunks of up to 4096.
-                                // A body of 10000 takes reads of 4096, 4096 and 1808. The loop
+                                var requestBodyBuilder = new System.IO.MemoryStream();
+                                var readBuffer = new byte[4096];
+                                // Reads at most ContentLength bytes, in chunks of up to 4096, and
                                 // stops early if the stream ends first.
                                 var remaining = requestContentLength;
                                 while (remaining > 0)
                                 {
-                                    var charsRead = inputStreamReader.ReadBlock(readBuffer, 0, (int)Math.Min(readBuffer.Length, remaining));
-                                    if (charsRead <= 0)
+                                    var bytesRead = inputStreamReader.BaseStream.Read(readBuffer, 0, (int)Math.Min(readBuffer.Length, remaining));
+                                    if (bytesRead <= 0)
                                     {
                                         break;
                                     }
-                                    requestBodyBuilder.Append(readBuffer, 0, charsRead);
-                                    remaining -= charsRead;
+                                    requestBodyBuilder.Write(readBuffer, 0, bytesRead);
+                                    remaining -= bytesRead;
                                 }
-                                var requestBodyString = requestBodyBuilder.ToString();
+                                var requestBodyString = Encoding.UTF8.GetString(requestBodyBuilder.ToArray());
                             
                                 if (!string.IsNullOrEmpty(requestBodyString))
                                 {

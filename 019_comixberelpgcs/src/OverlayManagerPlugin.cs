@@ -218,8 +218,8 @@ namespace com.ixberel.pgcs
                     {
                         result = EnumHttpStatusCode.OK;
                         string jsonString = maptileProviderManager.GetMaptileProvidersForBaseMapLayersJson();
-                        // The header length is the string's character count.
-                        base.WriteSuccessHeader(webRequest.OutputStreamWriter, jsonString.Length.ToString(), "application/json");
+                        // The header length is the string's UTF-8 byte count.
+                        base.WriteSuccessHeader(webRequest.OutputStreamWriter, System.Text.Encoding.UTF8.GetByteCount(jsonString).ToString(), "application/json");
                         webRequest.OutputStreamWriter.Write(jsonString);
                         webRequest.OutputStreamWriter.Flush();
                     }

@@ -101,7 +101,7 @@ namespace com.ixberel.pgcs
                         string docString = JsonConvert.SerializeObject(document.Properties, Formatting.Indented);
                         if (string.IsNullOrEmpty(docString) == false)
                         {
-                            WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, docString.Length.ToString(), "application/json");
+                            WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, Encoding.UTF8.GetByteCount(docString).ToString(), "application/json");
                             simpleWebRequest.OutputStreamWriter.Write(docString);
                             simpleWebRequest.OutputStreamWriter.Flush();
                         }
@@ -227,7 +227,7 @@ namespace com.ixberel.pgcs
                     var schemaJson = storageManager.MissionSupportedSchemaJson;
                     
                     status = EnumHttpStatusCode.OK;
-                    WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, schemaJson.Length.ToString(), "application/json");
+                    WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, Encoding.UTF8.GetByteCount(schemaJson).ToString(), "application/json");
                     simpleWebRequest.OutputStreamWriter.Write(schemaJson);
                     simpleWebRequest.OutputStreamWriter.Flush();
                 }
@@ -271,7 +271,7 @@ namespace com.ixberel.pgcs
                     string jsonListOfMissions = stringBuilderJson.ToString();
 
                     status = EnumHttpStatusCode.OK;
-                    WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, jsonListOfMissions.Length.ToString(), "application/json");
+                    WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, Encoding.UTF8.GetByteCount(jsonListOfMissions).ToString(), "application/json");
                     simpleWebRequest.OutputStreamWriter.Write(jsonListOfMissions);
                     simpleWebRequest.OutputStreamWriter.Flush();
                 }
@@ -314,7 +314,7 @@ namespace com.ixberel.pgcs
                     string jsonListOfMissions = stringBuilderJson.ToString();
 
                     status = EnumHttpStatusCode.OK;
-                    WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, jsonListOfMissions.Length.ToString(), "application/json");
+                    WriteSuccessHeader(simpleWebRequest.OutputStreamWriter, Encoding.UTF8.GetByteCount(jsonListOfMissions).ToString(), "application/json");
                     simpleWebRequest.OutputStreamWriter.Write(jsonListOfMissions);
                     simpleWebRequest.OutputStreamWriter.Flush();
                 }

@@ -36,7 +36,7 @@ namespace Quantix.Tests
 
         public static (string Head, string Body) Post(string url, string json)
         {
-            return Send($"POST {url} HTTP/1.1\r\nHost: localhost:{Composition.Port}\r\nContent-Type: application/json\r\nContent-Length: {json.Length}\r\n\r\n{json}");
+            return Send($"POST {url} HTTP/1.1\r\nHost: localhost:{Composition.Port}\r\nContent-Type: application/json\r\nContent-Length: {Encoding.UTF8.GetByteCount(json)}\r\n\r\n{json}");
         }
 
         public static void Write(Stream stream, string text)

@@ -50,6 +50,14 @@ namespace Quantix.Tests
         }
 
         [Fact]
+        public void TextBeyondAsciiTravelsWholeBothWays()
+        {
+            // The body and the answer hold more UTF-8 bytes than characters; both are counted in bytes.
+            Assert.StartsWith("HTTP/1.1 200 OK", Save("doc_save", Account, "Field-Prairie", "field", "Prairie d\u00e9t\u00e9"));
+            Assert.Equal("Prairie d\u00e9t\u00e9", (string)Load(Account, "Field-Prairie")["content"]);
+        }
+
+        [Fact]
         public void UpdatesOnlyTheNamedKeysOfAnExistingDocument()
         {
             Save("doc_save", Account, "Plan-7", "flight_plan", "{\"legs\":1}");

@@ -14,7 +14,7 @@ namespace Quantix.Tests
             Logger.Instance.OnMessage += handler;
             try
             {
-                var reply = Http.Post("/av.pgcs.logger/", "{\"cmd\":\"log\",\"debug\":\"map shown\",\"error\":\"tile missing\"}");
+                var reply = Http.Post("/av.pgcs.logger/", "{\"cmd\":\"log\",\"debug\":\"map shown ünï\",\"error\":\"tile missing\"}");
                 Assert.StartsWith("HTTP/1.1 200 OK", reply.Head);
             }
             finally
@@ -23,7 +23,7 @@ namespace Quantix.Tests
             }
             lock (messages)
             {
-                Assert.Contains("TSDebug: map shown", messages);
+                Assert.Contains("TSDebug: map shown ünï", messages);
                 Assert.Contains("TSError: tile missing", messages);
             }
             // Logging takes a POST; an unknown command is not found.
