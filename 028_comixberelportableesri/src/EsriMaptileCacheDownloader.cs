@@ -30,9 +30,10 @@ namespace com.ixberel.portable.esri
 
         private readonly BlockingCollection<EsriMaptileDownloadRequest> queue = new BlockingCollection<EsriMaptileDownloadRequest>();
         /// <summary>
-        /// Ids of the requests queued or in work, so a second request for the same box is refused.
+        /// Providers and ids of the requests queued or in work, so a second request of the same
+        /// provider for the same box is refused.
         /// </summary>
-        private readonly ConcurrentDictionary<int, bool> requestIds = new ConcurrentDictionary<int, bool>();
+        private readonly ConcurrentDictionary<(EsriMaptileProviderBase, int), bool> requestIds = new ConcurrentDictionary<(EsriMaptileProviderBase, int), bool>();
         private readonly HttpClient httpClient = new HttpClient();
         private CancellationTokenSource cancellationTokenSource;
         private volatile bool pause;
@@ -80,11 +81,12 @@ namespace com.ixberel.portable.esri
         }
 
         /// <summary>
-        /// Returns false when a request for the same box is already queued or in work.
+        /// Returns false when a request of the same provider for the same box is already queued or
+        /// in work.
         /// </summary>
         public bool QueueRequest(EsriMaptileDownloadRequest request)
         {
-            if (!requestIds.TryAdd(request.ID, true))
+            if (!requestIds.TryAdd((request.EsriMaptileProvider, request.ID), true))
             {
                 return false;
             }
@@ -118,7 +120,7 @@ namespace com.ixberel.portable.esri
                     }
                     finally
                     {
-                        requestIds.TryRemove(request.ID, out _);
+                        requestIds.TryRemove((request.EsriMaptileProvider, request.ID), out _);
                     }
                 }
             }
@@ -205,8 +207,10 @@ namespace com.ixberel.portable.esri
             }
             var packSize = config.Descendants(CONFIG_PACKET_SIZE).Select(element => (int?)element).FirstOrDefault() ?? 128;
             var allLayersPath = unZipResult.PathOfConfigFile.Substring(0, unZipResult.PathOfConfigFile.LastIndexOf('/') + 1) + ALL_LAYERS_FOLDER;
-            request.EsriMaptileProvider.EsriTpkMaptileProviderAdded(request.MaptileProviderManager,
+            // The package covers the padded box; the manager is told of the box that was asked for.
+            request.EsriMaptileProvider.EsriTpkMaptileProviderAdded(null,
                 new EsriTpkMaptileProvider(storage, unZipResult.DestPath, allLayersPath, box, packSize));
+            Report(request, EnsureCoverageStatus.Ready);
         }
 
         /// <summary>

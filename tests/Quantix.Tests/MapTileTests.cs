@@ -1,3 +1,5 @@
+using com.ixberel.pgcs;
+using com.ixberel.pgcs.Quantix;
 using com.ixberel.portable.application.framework;
 using com.ixberel.portable.esri;
 using com.ixberel.portable.IsolatedStorage;
@@ -139,6 +141,30 @@ namespace Quantix.Tests
             // A box of more tiles than a package may hold is refused after the estimate.
             var large = EnsureCoverage(Tuple.Create(41.0, 40.0, -104.0, -105.0), true, "esri world streets", EnsureCoverageStatus.FailureBoundingBoxTooLarge);
             Assert.True(large.Last().Estimate.TotalTilesToDownload > EsriMaptileProviderKeys.DOWNLOAD_MAX_COUNT_FOR_TPK);
+        }
+
+        [Fact]
+        public void AFieldsMapCoverageIsReadyOnceEachQuarterHasThePackagesOfAllThreeProviders()
+        {
+            var hostDevice = Composition.Container.GetInstance<IHostDevice>();
+            RadioTests.WaitFor(() => hostDevice.HasInternetConnection, 20);
+            foreach (var service in new[] { "World_Imagery", "Reference/World_Transportation", "World_Street_Map" })
+            {
+                ServeTile(service, 12, 1632, 696);
+            }
+            var fieldManager = ((EngGUIController)Composition.Container.GetInstance<IAppController>()).fieldManager;
+            var field = (AreaDefinition)FlightPlanningTests.Field(34.308, -118.803);
+            fieldManager.AddOrUpdateField(field);
+            try
+            {
+                // The three providers ask for the same quarter boxes; each gets its own package.
+                fieldManager.EnsureDtedAndMaptileProviderCoverage(field.ID);
+                RadioTests.WaitFor(() => fieldManager.GetMaptileProviderCoverageStatus(field.ID) == EnsureCoverageStatus.Ready, 120);
+            }
+            finally
+            {
+                fieldManager.DeleteField(field.ID);
+            }
         }
 
         [Fact]
