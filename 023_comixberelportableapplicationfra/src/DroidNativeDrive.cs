@@ -257,9 +257,13 @@ namespace com.ixberel.portable.application.framework
             return PathInDrive(path).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
+        /// <summary>
+        /// An enumerated path begins with "/", so a caller that joins it to its folder with
+        /// Path.Combine gets it unchanged; a folder given from the drive's root keeps that root.
+        /// </summary>
         private static string Combine(string folder, string name)
         {
-            return folder.TrimEnd('/') + "/" + name;
+            return ("/" + folder.TrimStart('/')).TrimEnd('/') + "/" + name;
         }
 
         private static FileMode ToFileMode(EnumFileMode fileMode)

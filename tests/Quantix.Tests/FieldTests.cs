@@ -102,6 +102,22 @@ namespace Quantix.Tests
         }
 
         [Fact]
+        public void LoadingTheFieldsDeletesTempFilesOlderThanThirtyDays()
+        {
+            var temp = Directory.CreateDirectory(Path.Combine(internalStorage.QuantixFolder, "temp")).FullName;
+            var old = Path.Combine(temp, "old_app.log");
+            var recent = Path.Combine(temp, "recent_app.log");
+            File.WriteAllText(old, "old");
+            File.WriteAllText(recent, "recent");
+            // On Linux the creation time is set as the last write time, which it then reads.
+            File.SetCreationTime(old, DateTime.Now.AddDays(-40));
+
+            fieldManager.LoadAreasOfInterest();
+            RadioTests.WaitFor(() => !File.Exists(old), 20);
+            Assert.True(File.Exists(recent));
+        }
+
+        [Fact]
         public void AStoredFieldGetsAFlightPlanAndItsCoverageChecked()
         {
             _ = FlightPlanningTests.Terrain;
