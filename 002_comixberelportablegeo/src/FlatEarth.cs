@@ -74,14 +74,13 @@ namespace com.ixberel.portable.geo
 
         public static LatLon ProjectLocationAlongBearing(LatLon start, double bearing, double meters)
         {
-            // Latitude is offset by sin(angle) and longitude by cos(angle), which is polar-angle
-            // order, unlike the bearing convention where north uses cos. Example: bearing 0 moves
-            // east, not north.
+            // Latitude is offset by cos(angle) and longitude by sin(angle), matching the bearing
+            // convention where north uses cos. Example: bearing 0 moves north.
             double polarCoordinateAngle = Degrees.ToRadians(bearing % 360);
 
             LatLon projected = new LatLon(
-                Latitude.FromMeters(Latitude.ToMeters(start.Lat) + meters * System.Math.Sin(polarCoordinateAngle), start.Lat),
-                Longitude.FromMeters(Longitude.ToMeters(start.Lon, start.Lat) + meters * System.Math.Cos(polarCoordinateAngle), start.Lat)
+                Latitude.FromMeters(Latitude.ToMeters(start.Lat) + meters * System.Math.Cos(polarCoordinateAngle), start.Lat),
+                Longitude.FromMeters(Longitude.ToMeters(start.Lon, start.Lat) + meters * System.Math.Sin(polarCoordinateAngle), start.Lat)
             );
 
             return projected;
