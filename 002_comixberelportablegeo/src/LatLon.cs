@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 
@@ -7,11 +8,12 @@ namespace com.ixberel.portable.geo
     public struct LatLon
     {
         /// <summary>
-        /// Formatting uses the current culture, so a decimal comma yields invalid JSON.
+        /// Formatting uses the invariant culture, so numbers always use a decimal point.
         /// </summary>
         public string ToJson()
         {
             return string.Format(
+                CultureInfo.InvariantCulture,
                 "{{ \"{0}\": {1}, \"{2}\": {3} }}",
                 nameof(Lat),
                 Lat,
