@@ -67,10 +67,7 @@ namespace com.ixberel.portable.geo
         /// </summary>
         public static double WrapAngleRad(double val)
         {
-            if (val > 0)
-                return mod(val + Math.PI, 2 * Math.PI) - Math.PI;
-            else
-                return mod(val - Math.PI, 2 * Math.PI) + Math.PI;
+            return mod(val + Math.PI, 2 * Math.PI) - Math.PI;
         }
 
         public static double mod(double a, double b)
@@ -137,12 +134,12 @@ namespace com.ixberel.portable.geo
             double d = 0;
             if (Math.Abs(x2) < TOLERANCE)
             {
-                // Vertical case: the offset in y is taken as the distance.
-                d = Math.Abs(dy);
+                // Vertical case: the offset in x is taken as the distance.
+                d = Math.Abs(x1);
             }
             else if (Math.Abs(dy) < TOLERANCE)
             {
-                d = Math.Abs(x2);
+                d = Math.Abs(y1);
             }
             else 
             {
