@@ -63,7 +63,7 @@ namespace com.ixberel.pgcs.Quantix
 			}
 		}
 
-		[JsonProperty]
+		[JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
 		public List<int> WaypointIndicesVisited { get; set; }
 
 		[JsonProperty]
