@@ -197,8 +197,8 @@ namespace com.ixberel.pgcs.Quantix
             // Samples are about 0.2 rad apart, with the count truncated. A 1.0 rad sweep gives 5
             // points with a 0.2 rad step. The loop stops at count - 1, so the last sample is one
             // step short of end.
-            int numPointsWanted = Math.Abs((int)(dist/0.2));
-            double dRots = dist / numPointsWanted;
+            int numPointsWanted = Math.Max(1, Math.Abs((int)(dist/0.2)));
+            double dRots = Math.Abs(dist) < 0.2 ? (dist < 0 ? -0.2 : 0.2) : dist / numPointsWanted;
             // With a step near 0.2 rad, 31 points span about 6.2 rad, close to one full turn.
             int numPointsOfArc = Math.Abs(31);
 
