@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -95,7 +96,7 @@ namespace com.ixberel.pgcs.Quantix
         /// </summary>
         override public string ToJson()
         {
-            return string.Format(@"{{ ""ID"": ""{0}"", 
+            return string.Format(CultureInfo.InvariantCulture, @"{{ ""ID"": ""{0}"", 
                          ""Name"": ""{1}"", 
                          ""PreviousName"": ""{2}"", 
                          ""OriginalBoundingBox"": ""{3}"",
@@ -104,7 +105,7 @@ namespace com.ixberel.pgcs.Quantix
                          ""CropType"": ""{6}"", 
                          ""LastFlown"": ""{7}"", 
                          ""Coordinates"": [ {8} ] }}",
-                ID, Name, PreviousName, OriginalBoundingBox, Acres, DssDatabaseId, CropType, LastFlown, string.Join(",", this.Coordinates.Select(x => x.ToJson()))
+                JsonText(ID), JsonText(Name), JsonText(PreviousName), JsonText(OriginalBoundingBox), Acres, DssDatabaseId, JsonText(CropType), JsonText(LastFlown), string.Join(",", this.Coordinates.Select(x => x.ToJson()))
             );
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using com.ixberel.portable;
 using com.ixberel.portable.geo;
@@ -40,6 +41,16 @@ namespace com.ixberel.pgcs.Quantix
         public GeometryType geometryType { get; protected set; }
 
         abstract public string ToJson();
+
+        /// <summary>
+        /// The text as it stands between the quotes of a JSON string, so that quotes, backslashes
+        /// and line breaks survive a ToJson; null gives an empty string.
+        /// </summary>
+        protected static string JsonText(string value)
+        {
+            var quoted = JsonConvert.ToString(value ?? "");
+            return quoted.Substring(1, quoted.Length - 2);
+        }
 
         public string GetFileSystemSafeName(string name)
         {
