@@ -66,6 +66,11 @@ namespace com.ixberel.pgcs.Quantix
             for (int i = 0; i < count; i++)
             {
                 List<RouteSegment> scan = GetScanLinesAtGivenAngle(angle);
+                if (scan.Count == 0)
+                {
+                    angle += increment;
+                    continue;
+                }
                 List<RouteSegment> route = ConnectRoute(this.takeOff, scan, this.land);
                 double length = MissionRouter.GetRouteLength(route);
 
