@@ -7,6 +7,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using System.Runtime.Serialization;
 using System.Text;
+using System.Globalization;
 
 namespace com.ixberel.pgcs.Quantix
 {
@@ -98,8 +99,8 @@ namespace com.ixberel.pgcs.Quantix
 		}
 
         /// <summary>
-        /// Reads CropType and ID only when the stored schema equals SCHEMA. Any other schema, or a
-        /// null result, leaves both unset.
+        /// Reads CropType, ID and FieldID only when the stored schema equals SCHEMA. Any other schema, or a
+        /// null result, leaves them unset.
         /// </summary>
         private void DeserializeFlightPlan(string json)
         {
@@ -111,13 +112,14 @@ namespace com.ixberel.pgcs.Quantix
                 {
                     CropType = oldVersion.CropType;
                     ID = oldVersion.ID;
+                    FieldID = oldVersion.FieldID;
                 }
             }
         }
 
 		internal static string LocationToJson(Location location)
 		{
-			return string.Format("{{ \"Lat\": {0}, \"Lon\": {1}, \"Alt\": {2} ,  \"Dted\": {3}}}", location.Lat, location.Lon, location.Alt, location.Dted);
+			return string.Format(CultureInfo.InvariantCulture, "{{ \"Lat\": {0}, \"Lon\": {1}, \"Alt\": {2} ,  \"Dted\": {3}}}", location.Lat, location.Lon, location.Alt, location.Dted);
         }
 
         /// <summary>
