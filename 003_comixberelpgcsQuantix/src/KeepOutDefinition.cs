@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -55,12 +56,12 @@ namespace com.ixberel.pgcs.Quantix
 
         override public string ToJson()
         {
-            return string.Format(@"{{ ""ID"": ""{0}"", 
+            return string.Format(CultureInfo.InvariantCulture, @"{{ ""ID"": ""{0}"", 
                         ""Name"": ""{1}"", 
                         ""PreviousName"": ""{2}"", 
                         ""Acres"": {3}, 
                         ""Coordinates"": [ {4} ] }}",
-                ID, Name, PreviousName, Acres, string.Join(",", this.Coordinates.Select(x => x.ToJson()))
+                ID, JsonText(Name), JsonText(PreviousName), Acres, string.Join(",", this.Coordinates.Select(x => x.ToJson()))
             );
         }
 
