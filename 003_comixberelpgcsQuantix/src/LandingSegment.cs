@@ -12,11 +12,13 @@ namespace com.ixberel.pgcs.Quantix
         #region Constructors
 
         /// <summary>
-        /// Both ends are rebuilt from latitude and longitude alone, so the caller's waypoints are
+        /// Both ends are rebuilt from latitude, longitude and altitude, so the caller's waypoints are
         /// not retyped here.
         /// </summary>
         public LandingSegment(Waypoint start, Waypoint end) : base(new Waypoint(start.Location.LatLon, "", ""), new Waypoint(end.Location.LatLon, "", ""))
         {
+            this.start.Location.Alt = start.Location.Alt;
+            this.end.Location.Alt = end.Location.Alt;
             configure();
         }
 
