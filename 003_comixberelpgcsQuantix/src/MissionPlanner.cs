@@ -162,8 +162,8 @@ namespace com.ixberel.pgcs.Quantix
 
         /// <summary>
         /// Splits one area route into numPartitions plans, each stitched to the same takeoff and
-        /// land. numPartitions must be at least 1. An entry is null when its route is not shorter
-        /// than VehicleMaxDistance.
+        /// land. numPartitions must be at least 1. An entry is null when its partition holds no
+        /// imaging leg or its route is not shorter than VehicleMaxDistance.
         /// </summary>
         public List<FlightPlan> GetMissions(GeometryDefinition geometry, LatLon takeOff, LatLon land, ZoneRouteConstraints constraints, IDtedProvider dtedProvider, int numPartitions, string gcsVersion = "", string imagingUserType = "")
         {
@@ -198,7 +198,7 @@ namespace com.ixberel.pgcs.Quantix
 
                 // Skips forward to an imaging leg so a partition never starts on a turnaround or
                 // the takeoff line.
-                while (route[lower_segmant_index].imagingEnabled == false)
+                while (lower_segmant_index < route.Count && route[lower_segmant_index].imagingEnabled == false)
                 {
                     lower_segmant_index++;
                 }
@@ -225,10 +225,16 @@ namespace com.ixberel.pgcs.Quantix
 
                 // Drops trailing turnaround or landing segments so the partition ends on an
                 // imaging leg before stitching.
-                while (subroutes[i][upper_segment_index].imagingEnabled == false)
+                while (upper_segment_index >= 0 && subroutes[i][upper_segment_index].imagingEnabled == false)
                 {
                     subroutes[i].RemoveAt(upper_segment_index);
                     upper_segment_index--;
+                }
+
+                if (subroutes[i].Count == 0)
+                {
+                    flightPlans.Add(null);
+                    continue;
                 }
 
 
