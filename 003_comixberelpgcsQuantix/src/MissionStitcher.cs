@@ -223,9 +223,10 @@ namespace com.ixberel.pgcs.Quantix
 				deltaAlt = GetDeltaAltitude(segments[landSegIndex - index], segment_alt, final_alt, zoneRouteConstraints.VehicleMaxGrade);
 				segments[landSegIndex - index].end.Location.Alt = segment_alt;
 				segments[landSegIndex - index].mid.Location.Alt = segment_alt + deltaAlt / 2;
+				segment_alt += deltaAlt;
 				// Each added revolution counts as 2 * deltaAlt. The value is clamped so it never
 				// passes final_alt.
-				while ((max_achievable = Math.Abs(final_alt - segment_alt - deltaAlt) * 100 / zoneRouteConstraints.VehicleMaxGrade) > total_length)
+				while ((max_achievable = Math.Abs(final_alt - segment_alt) * 100 / zoneRouteConstraints.VehicleMaxGrade) > total_length)
 				{
 					segments[landSegIndex - index].numRevs++;
 					segment_alt += 2 * deltaAlt;
