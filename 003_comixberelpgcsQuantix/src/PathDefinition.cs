@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -72,14 +73,14 @@ namespace com.ixberel.pgcs.Quantix
 
         override public string ToJson()
         {
-            return string.Format(@"{{ ""ID"": ""{0}"", 
+            return string.Format(CultureInfo.InvariantCulture, @"{{ ""ID"": ""{0}"", 
                         ""Name"": ""{1}"", 
                         ""PreviousName"": ""{2}"", 
                         ""Acres"": {3}, 
                         ""DssDatabaseId"": {4}, 
                         ""LastFlown"": ""{5}"", 
                         ""Coordinates"": [ {6} ] }}",
-                ID, Name, PreviousName, Acres, DssDatabaseId, LastFlown, string.Join(",", this.Coordinates.Select(x => x.ToJson()))
+                ID, JsonText(Name), JsonText(PreviousName), Acres, DssDatabaseId, LastFlown, string.Join(",", this.Coordinates.Select(x => x.ToJson()))
             );
         }
     }
