@@ -89,8 +89,6 @@ namespace com.ixberel.pgcs.Quantix
     private string newFileDirectory = "";
 
     private readonly DateTime creationTime;
-    private readonly byte[] timeBuffer;
-    private readonly byte[] lenBuffer;
 
     private Dictionary<string, Dictionary<string, string>> imageCorners;
     public Dictionary<string, Dictionary<string, string>> ImageCorners
@@ -138,8 +136,6 @@ namespace com.ixberel.pgcs.Quantix
       this.messageCountLatch = 0;
 
       this.creationTime = DateTime.UtcNow;
-      this.timeBuffer = new byte[4];
-      this.lenBuffer = new byte[2];
 
       this.imageCorners = new Dictionary<string, Dictionary<string, string>>();
 
@@ -178,6 +174,8 @@ namespace com.ixberel.pgcs.Quantix
         // Milliseconds since this object was created; only the low 32 bits are written, so the
         // stored value wraps after about 49.7 days.
         long time = (long)(DateTime.UtcNow - creationTime).TotalMilliseconds;
+        byte[] timeBuffer = new byte[4];
+        byte[] lenBuffer = new byte[2];
 
         // Convert to Little Endian because that's what the FlightDataAnalysis sw wants.
         timeBuffer[0] = (byte)(0xFF & time);
@@ -232,6 +230,8 @@ namespace com.ixberel.pgcs.Quantix
       if (size >= 2)
       {
         long time = (long)(DateTime.UtcNow - creationTime).TotalMilliseconds;
+        byte[] timeBuffer = new byte[4];
+        byte[] lenBuffer = new byte[2];
 
         // Convert to Little Endian because that's what the FlightDataAnalysis sw wants.
         timeBuffer[0] = (byte)(0xFF & time);
@@ -293,9 +293,8 @@ namespace com.ixberel.pgcs.Quantix
           this.fdrStream.Dispose();
 
           this.fdrStream = newFdrStream;
+          drive.DeleteFile(oldFilePath);
         }
-
-      drive.DeleteFile(oldFilePath);
            
       // The request is cleared here, so a move is attempted once per call to markFDRFileforMoving.
       this.moveFDR = false;
@@ -565,7 +564,9 @@ namespace com.ixberel.pgcs.Quantix
       this.newFileDirectory = "";
       this.moveFDR = false;
 
-      this.OpenFdrFile();
+      Stream oldFdrStream = this.fdrStream;
+      this.fdrStream = this.OpenFdrFile();
+      oldFdrStream?.Dispose();
     }
 
     /// <summary>
@@ -922,11 +923,11 @@ namespace com.ixberel.pgcs.Quantix
 
         // Arguments are shared by all commands and are read as decimal integer strings; only their
         // low 16 bits reach the packet.
-        newOp.arg0 = this.requestedDataModel.TryGetValue("arg0", out argStr) ? int.Parse(argStr as string) : 0;
-        newOp.arg1 = this.requestedDataModel.TryGetValue("arg1", out argStr) ? int.Parse(argStr as string) : 0;
-        newOp.arg2 = this.requestedDataModel.TryGetValue("arg2", out argStr) ? int.Parse(argStr as string) : 0;
-        newOp.arg3 = this.requestedDataModel.TryGetValue("arg3", out argStr) ? int.Parse(argStr as string) : 0;
-        newOp.arg4 = this.requestedDataModel.TryGetValue("arg4", out argStr) ? int.Parse(argStr as string) : 0;
+        newOp.arg0 = this.requestedDataModel.TryGetValue("arg0", out argStr) ? ParseArg(argStr) : 0;
+        newOp.arg1 = this.requestedDataModel.TryGetValue("arg1", out argStr) ? ParseArg(argStr) : 0;
+        newOp.arg2 = this.requestedDataModel.TryGetValue("arg2", out argStr) ? ParseArg(argStr) : 0;
+        newOp.arg3 = this.requestedDataModel.TryGetValue("arg3", out argStr) ? ParseArg(argStr) : 0;
+        newOp.arg4 = this.requestedDataModel.TryGetValue("arg4", out argStr) ? ParseArg(argStr) : 0;
 
         object rx_val = null;
         if (this.receivedDataModel.TryGetValue(commandKey, out rx_val) &&
@@ -969,7 +970,8 @@ namespace com.ixberel.pgcs.Quantix
         // For example, arg0 = 258 gives 02 01.
         int bindex = 7;
 
-        // The array is static, so it holds whatever the last send on any instance wrote into it.
+        // Each send fills its own copy of the static template.
+        byte[] OperatorCommandBytes = (byte[])BoomVehicleBase.OperatorCommandBytes.Clone();
         OperatorCommandBytes[bindex] = (byte)operatorCommand;
         OperatorCommandBytes[bindex + 1] = System.Convert.ToByte(newOp.arg0 & 0x00FF);
         OperatorCommandBytes[bindex + 2] = System.Convert.ToByte((newOp.arg0 >> 8) & 0x00FF);
@@ -1006,6 +1008,12 @@ namespace com.ixberel.pgcs.Quantix
       }
 
       return sendCmd;
+    }
+
+    private static int ParseArg(object argStr)
+    {
+      int result;
+      return int.TryParse(argStr as string, out result) ? result : 0;
     }
 
     protected void StartHeartbeatTask()
