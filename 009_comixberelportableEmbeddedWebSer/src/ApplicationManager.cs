@@ -21,7 +21,7 @@ namespace com.ixberel.portable.EmbeddedWebServer
             Applications = applications;
             // ToDictionary throws if two applications share a MenuName or one has a null MenuName,
             // so menu names must be unique and non-null.
-            ApplicationLookup = Applications.ToDictionary(application => application.MenuName);
+            applicationLookup = ApplicationLookup = Applications.ToDictionary(application => application.MenuName);
         }
         #endregion Constructors
 
