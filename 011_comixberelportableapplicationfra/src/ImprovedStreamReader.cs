@@ -66,6 +66,7 @@ namespace com.ixberel.portable.application.framework
 
             var readLine = string.Empty;
             var startTime = DateTime.UtcNow;
+            var lastByteTime = startTime;
             var haveResponse = false;
             while (!haveResponse)
             {
@@ -89,9 +90,13 @@ namespace com.ixberel.portable.application.framework
                             break;
                         }
                         // TimeSpan.Seconds is only the seconds part of the span, not the total, so
-                        // this check can miss a wait of a minute or more. It only bails out when
-                        // nothing but whitespace has been read yet.
+                        // this check can miss a wait of a minute or more. While nothing but whitespace
+                        // has been read it counts from the start; after that, from the last byte read.
                         if (string.IsNullOrEmpty(readLine.Trim()) && (DateTime.UtcNow - startTime).Seconds >= TCP_PARSER_TIMEOUT_SECONDS) // we are stuck at the beginning for some reason - bail out
+                        {
+                            break;
+                        }
+                        if (!string.IsNullOrEmpty(readLine.Trim()) && (DateTime.UtcNow - lastByteTime).Seconds >= TCP_PARSER_TIMEOUT_SECONDS)
                         {
                             break;
                         }
@@ -101,6 +106,7 @@ namespace com.ixberel.portable.application.framework
                     }
 
                     readLine += Convert.ToChar(nextChar).ToString();
+                    lastByteTime = DateTime.UtcNow;
                 }
                 catch (Exception)
                 {
