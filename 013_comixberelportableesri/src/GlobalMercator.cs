@@ -74,12 +74,12 @@ namespace com.ixberel.portable.esri
 			Tuple<double, double, double, double> boundingBox)
 		{
 			var nsew = boundingBox;
-			// For a box lying on one side of the equator and the prime meridian, both returned
-			// corners equal the center. For example, N=2 m and S=0 m give newN=newS=1 m.
+			// Both returned corners equal the center. For example, N=2 m and S=0 m give
+			// newN=newS=1 m.
 			var nw = ConvertLatLonEpsg4326ToEpsg900913(nsew.Item1, nsew.Item4); // outer, vert, horz
 			var se = ConvertLatLonEpsg4326ToEpsg900913(nsew.Item2, nsew.Item3);
-			var vert = Math.Abs(Math.Abs(nw.Y) - Math.Abs(se.Y));
-			var horz = Math.Abs(Math.Abs(se.X) - Math.Abs(nw.X));
+			var vert = Math.Abs(nw.Y - se.Y);
+			var horz = Math.Abs(se.X - nw.X);
 			var newN = nw.Y - vert/2;
 			var newS = se.Y + vert/2;
 			var newW = se.X - horz/2;
@@ -306,7 +306,7 @@ namespace com.ixberel.portable.esri
 		/// <param name="zoom">Zoom.</param>
 		public XYPairInt ConvertTmsTileToGoogleTile(int tx, int ty, int zoom)
 		{
-			return new XYPairInt(tx, (int) Math.Pow(2, zoom - 1) - ty);
+			return new XYPairInt(tx, (int) Math.Pow(2, zoom) - 1 - ty);
 		}
 
 		/// <summary>
