@@ -136,14 +136,13 @@ namespace com.ixberel.portable.application.framework
         /// </summary>
         protected void StartMonitorTask()
         {
+            cancelTokenSource = new System.Threading.CancellationTokenSource();
             monitorTask = System.Threading.Tasks.Task.Factory.StartNew(
                 () =>
                 {
                     Logger.Instance.LogMessage("DroidFileSystemMonitorCommon:  Monitor task starting.");
-                    // A new token source replaces the one whose token was given to StartNew.
-                    // Because of that, StopMonitoring cancels this new source, which is the one
-                    // the loop checks.
-                    cancelTokenSource = new System.Threading.CancellationTokenSource();
+                    // The token source is created before the task starts, so StopMonitoring
+                    // cancels the same source that the loop checks.
                     usbBroadcastReceiver.usbDeviceAdded += DeviceInsertedEvent;
                     usbBroadcastReceiver.usbDeviceRemoved += DeviceRemovedEvent;
                     usbBroadcastReceiver.usbPermissionGranted += DevicePermissionGrantedEvent;
@@ -182,7 +181,7 @@ namespace com.ixberel.portable.application.framework
                     usbBroadcastReceiver.usbPermissionGranted -= DevicePermissionGrantedEvent;
                     permissionGranted -= OnPermissionGranted;
                     Logger.Instance.LogMessage("DroidFileSystemMonitorCommon: Monitor task ending.");
-                }, cancelTokenSource.Token, System.Threading.Tasks.TaskCreationOptions.LongRunning, System.Threading.Tasks.TaskScheduler.Default);
+                }, System.Threading.CancellationToken.None, System.Threading.Tasks.TaskCreationOptions.LongRunning, System.Threading.Tasks.TaskScheduler.Default);
         }
 
         private void DevicePermissionGrantedEvent(UsbDevice usbDevice)
