@@ -216,7 +216,7 @@ namespace com.ixberel.portable.application.framework
                             break;
                         case EnumDock.RIGHT:
                             FrameLayout.LayoutParams rightLayoutParams = new FrameLayout.LayoutParams(uiControl.Width,
-                                rootHeight) {Gravity = GravityFlags.FillVertical | GravityFlags.Right};
+                                rootHeight) {Gravity = GravityFlags.FillVertical | GravityFlags.Left};
                             // Right panels are positioned with a left margin measured from the
                             // root's left edge. Example: root 1000, width 100, with 100 already
                             // used on the right gives 800.
@@ -243,7 +243,7 @@ namespace com.ixberel.portable.application.framework
                             break;
                         case EnumDock.BOTTOM:
                             FrameLayout.LayoutParams bottomLayoutParams = new FrameLayout.LayoutParams(innerWidth,
-                                uiControl.Height) {Gravity = GravityFlags.Bottom};
+                                uiControl.Height) {Gravity = GravityFlags.Top};
                             bottomLayoutParams.LeftMargin = leftPadding;
                             // Bottom panels stack upward from the bottom edge. Example: root 600,
                             // height 50, with 50 already used gives a top margin of 500.
@@ -254,7 +254,9 @@ namespace com.ixberel.portable.application.framework
                             break;
                         case EnumDock.FILL:
                             FrameLayout.LayoutParams fillLayoutParams = new FrameLayout.LayoutParams(innerWidth,
-                                innerHeight) {Gravity = GravityFlags.Center};
+                                innerHeight) {Gravity = GravityFlags.Top | GravityFlags.Left};
+                            fillLayoutParams.LeftMargin = leftPadding;
+                            fillLayoutParams.TopMargin = topPadding;
                             view.LayoutParameters = fillLayoutParams;
                             break;
                     }
