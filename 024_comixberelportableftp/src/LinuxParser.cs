@@ -70,9 +70,7 @@ namespace com.ixberel.portable.ftp
                     item.Size = 0;
                 }
 
-                // Spaces are removed so "Jan  1  1970" becomes "Jan011970"-style text only when
-                // the day is zero-padded; "Jan 1 12:30" becomes "Jan112:30".
-                var dateStr = line.Substring(DATE_OFFSET_START, DATE_OFFSET_END - DATE_OFFSET_START).Trim().Replace(" ", "");
+                var dateStr = DateText(line, DATE_OFFSET_START);
                 try
                 {
                     // The format has no year, so ParseExact fills in the current year.
@@ -84,7 +82,7 @@ namespace com.ixberel.portable.ftp
                 {
                     // Retries one column to the right to tolerate listings whose date field is
                     // shifted by a character.
-                    var dateStr2 = line.Substring(DATE_OFFSET_START + 1, DATE_OFFSET_END - DATE_OFFSET_START).Trim().Replace(" ", "");
+                    var dateStr2 = DateText(line, DATE_OFFSET_START + 1);
                     try
                     {
                         item.Date = dateStr2.Equals(LINUX_DATE_EPOCH)
@@ -103,6 +101,17 @@ namespace com.ixberel.portable.ftp
             }
 
             return items;
+        }
+
+        /// <summary>
+        /// The date column from the given start, with its spaces removed and a one-digit day
+        /// zero-padded, so "Jan  1  1970" becomes "Jan011970" and "Jan 1 12:30" becomes "Jan0112:30".
+        /// </summary>
+        private static String DateText(String line, int start)
+        {
+            return String.Join("", line.Substring(start, DATE_OFFSET_END - DATE_OFFSET_START).Trim()
+                .Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select((part, index) => index == 1 ? part.PadLeft(2, '0') : part));
         }
     }
 }
