@@ -51,8 +51,8 @@ namespace com.ixberel.portable.esri
                 files.Add(filePath);
               }
 
-              // On an OTG device the source is deleted whether or not the copy verified.
-              if (nativeDrive.DriveType == EnumDriveType.OtgDevice)
+              // On an OTG device the source is deleted only once the copy verified.
+              if (nativeDrive.DriveType == EnumDriveType.OtgDevice && files.Contains(filePath))
               {
                 nativeDrive.DeleteFile(filePath);
               }
