@@ -29,8 +29,8 @@ namespace com.ixberel.portable.mef
         protected const string REGEX_VALID_URL = @"http(s)?://([\w-]+\.)+[\w-]+(/[\w- ./?%&=]*)?";
 
         /// <summary>
-        /// One token source for the life of the provider; once Run is set false it stays cancelled,
-        /// so later downloads stop at once even after Run is set true again.
+        /// Setting Run false cancels the current token source; setting Run true again replaces a
+        /// cancelled one, so later downloads can proceed.
         /// </summary>
         protected CancellationTokenSource cancellationTokenSource;
         protected IIsolatedAppStorage isolatedAppStorage;
@@ -99,6 +99,10 @@ namespace com.ixberel.portable.mef
                     {
                         //run is being set to false
                         cancellationTokenSource.Cancel();
+                    }
+                    else if (cancellationTokenSource.IsCancellationRequested)
+                    {
+                        cancellationTokenSource = new CancellationTokenSource();
                     }
                 }
                 run = value;
@@ -234,6 +238,10 @@ namespace com.ixberel.portable.mef
 
                 if (needToRefetch)
                 {
+                    if (null != fileStream)
+                    {
+                        fileStream.Dispose();
+                    }
                     isolatedAppStorage.DeleteFile(isolatedStorageUrl);
                 }
             }
@@ -329,7 +337,7 @@ namespace com.ixberel.portable.mef
 
         /// <summary>
         /// Returns null on any error or a status other than 200. If cancelled part way through, it
-        /// returns the partial data, which is then saved as if complete.
+        /// returns null.
         /// </summary>
         protected MemoryStream DownloadSmallFileFromInternet(string downloadUrl)
         {
@@ -340,7 +348,7 @@ namespace com.ixberel.portable.mef
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(downloadUrl);
                 request.Method = "GET";
 
-                HttpWebResponse response = (HttpWebResponse)GetResponse(request);
+                using (HttpWebResponse response = (HttpWebResponse)GetResponse(request))
                 // A status other than 2xx normally throws from EndGetResponse, which is logged and
                 // gives null.
                 if ((null != response) && (response.StatusCode == HttpStatusCode.OK))
@@ -361,6 +369,12 @@ namespace com.ixberel.portable.mef
                             //slow things down a bit
                             Sleep(DELAY_BETWEEN_READ_BUFFER_BLOCKS_MS);
                         }
+                    }
+
+                    if (bytesRead != 0)
+                    {
+                        memoryStream.Dispose();
+                        memoryStream = null;
                     }
                 }
             }
@@ -433,8 +447,13 @@ namespace com.ixberel.portable.mef
                                 }
 
                                 outputStream.Flush();
-                                // Also returns true when stopped by cancellation, leaving a
-                                // partial file.
+                                // When stopped by cancellation, the partial file is removed.
+                                if (bytesRead != 0)
+                                {
+                                    outputStream.Dispose();
+                                    isolatedAppStorage.DeleteFile(isolatedStorageUrl);
+                                    return false;
+                                }
                                 return true;
                             }
                         }
