@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -128,7 +129,7 @@ namespace com.ixberel.portable.geo
                 else if (k.Value is bool)
                     props.Add("\"" + k.Key + "\": " + k.Value.ToString().ToLower());
                 else if (k.Value is double || k.Value is int || k.Value is float || k.Value is short || k.Value is byte)
-                    props.Add(string.Format("\"{0}\": {1}", k.Key, k.Value));
+                    props.Add(string.Format(CultureInfo.InvariantCulture, "\"{0}\": {1}", k.Key, k.Value));
                 else
                     props.Add(string.Format("\"{0}\": \"{1}\"", k.Key, k.Value));
             }
@@ -260,9 +261,8 @@ namespace com.ixberel.portable.geo
 
         private static string ToJson(Location location)
         {
-            // Numbers are formatted with the current culture, so a culture that uses a decimal
-            // comma produces invalid JSON.
             return string.Format(
+                CultureInfo.InvariantCulture,
                 "{{ \"{0}\": {1}, \"{2}\": {3}, \"{4}\": {5}, \"{6}\": {7} }}",
                 nameof(Location.Lat),
                 location.Lat,
