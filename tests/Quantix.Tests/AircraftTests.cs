@@ -127,6 +127,13 @@ namespace Quantix.Tests
                     Assert.Equal(0x11, peer.NextCommandTo(address));
                     peer.Receive(address, RadioPeer.Message(0x0205, 0x11));
                     RadioTests.WaitFor(() => vehicle.GetRequestedDataModelProperty("launch") == null, 10);
+
+                    // An argument typed with a decimal point does not stop the commands.
+                    engineering.Send("{\"cmd\":\"click\",\"button\":\"servo_cmd\",\"vehicle_name\":\"QTX-AIR2\",\"arg0\":\"1.5\"}");
+                    // Other frames keep coming, so the wait for the command is bounded from outside.
+                    Assert.True(System.Threading.Tasks.Task.Run(() => RadioTests.WaitFor(() => peer.NextCommandTo(address) == 0x70, 10)).Wait(30000));
+                    peer.Receive(address, RadioPeer.Message(0x0205, 0x70));
+                    RadioTests.WaitFor(() => vehicle.GetRequestedDataModelProperty("servo_cmd") == null, 10);
                     engineering.Send("{\"cmd\":\"select_vehicle\",\"vehicle_name\":\"QTX-AIR2\"}");
                     SelectedOn(engineering, "QTX-AIR2");
                 }

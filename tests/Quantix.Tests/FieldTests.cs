@@ -75,7 +75,10 @@ namespace Quantix.Tests
         {
             var kept = Field(47.5, "Kept #1");
             var exported = Field(47.51, "Exported #1");
+            // A name with quotes, stored on a device that writes a decimal comma.
+            var quoted = Field(47.52, "Pivot \"B\"");
             Assert.True(fieldManager.AddOrUpdateField(kept));
+            Assert.True(FlightPlanningTests.OnGermanDevice(() => fieldManager.AddOrUpdateField(quoted)));
             Assert.True(fieldManager.AddOrUpdateField(exported));
             exported.Name = "Exported #2";
             fieldManager.AddOrUpdateField(exported);
@@ -91,6 +94,7 @@ namespace Quantix.Tests
             storage.DeleteDocument(storage.AccountTokenDefault, exported.ID);
             fieldManager.LoadAreasOfInterest();
             Assert.Equal("Kept #1", fieldManager.GetField(kept.ID).Name);
+            Assert.Equal("Pivot \"B\"", fieldManager.GetField(quoted.ID).Name);
             RadioTests.WaitFor(() => fieldManager.GetField(exported.ID) != null && Stored(exported), 20);
             Assert.Equal("Exported #2", fieldManager.GetField(exported.ID).Name);
 
@@ -99,6 +103,7 @@ namespace Quantix.Tests
             Assert.False(Stored(exported));
             Assert.False(Directory.Exists(folder));
             fieldManager.DeleteField(kept.ID);
+            fieldManager.DeleteField(quoted.ID);
         }
 
         [Fact]

@@ -3,9 +3,11 @@ using com.ixberel.portable;
 using com.ixberel.portable.geo;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Quantix.Tests
@@ -87,6 +89,23 @@ namespace Quantix.Tests
             return new MissionPlanner().GetMission(field, Home, Home, Terrain, "1.0", "farmer", 100, 70);
         }
 
+        /// <summary>
+        /// Runs the work as on a device whose numbers are written with a decimal comma.
+        /// </summary>
+        internal static T OnGermanDevice<T>(Func<T> work)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            try
+            {
+                return work();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         private static bool Imaging(IWaypoint waypoint)
         {
             return waypoint.Properties.TryGetValue(RouteSegment.IMAGING_ENABLED, out var value) && (bool)value;
@@ -123,6 +142,14 @@ namespace Quantix.Tests
             }
             Assert.Equal(Terrain.GetDted(Home.Lat, Home.Lon), plan.Waypoints.Last().Location.Alt, 3);
             Assert.All(plan.Waypoints, w => Assert.True(w.Location.Alt >= Terrain.GetDted(w.Location.Lat, w.Location.Lon) - 0.001));
+
+            // Landing 450 m east of the field leaves too little room to come down from the rows,
+            // so the let-down takes a lap of the orbit.
+            var landing = Earth.ProjectLocationAlongBearing(new LatLon(47.50135, 8.50265), 90, 650);
+            var planning = Task.Run(() => new MissionPlanner().GetMission(field, Home, landing, Terrain, "1.0", "farmer", 100, 70));
+            Assert.True(planning.Wait(TimeSpan.FromSeconds(60)));
+            AssertLaunchAndLanding(planning.Result);
+            Assert.Contains(planning.Result.Waypoints, w => w.Properties.TryGetValue(RouteSegment.ARC_NUM_REVS, out var laps) && 1.Equals(laps));
         }
 
         [Fact]
@@ -176,6 +203,7 @@ namespace Quantix.Tests
 
             Assert.Equal("1.1.0.0", back.Schema);
             Assert.Equal(plan.ID, back.ID);
+            Assert.Equal(plan.FieldID, back.FieldID);
             Assert.Equal("North #2", back.Name);
             Assert.Equal(plan.Waypoints.Select(w => (w.ID, w.Type, w.Location.Lat, w.Location.Lon, w.Location.Alt)),
                 back.Waypoints.Select(w => (w.ID, w.Type, w.Location.Lat, w.Location.Lon, w.Location.Alt)));
@@ -183,6 +211,9 @@ namespace Quantix.Tests
             var mid = Location.FromJson(plan.Waypoints.First(w => w.Type == "Arc").Properties[RouteSegment.MIDPOINT].ToString());
             var midBack = Location.FromJson(back.Waypoints.First(w => w.Type == "Arc").Properties[RouteSegment.MIDPOINT].ToString());
             Assert.Equal((mid.Lat, mid.Lon, mid.Alt), (midBack.Lat, midBack.Lon, midBack.Alt));
+
+            // A device that writes a decimal comma writes the same JSON.
+            Assert.Equal(plan.ToJson(), OnGermanDevice(plan.ToJson));
         }
 
         [Fact]
