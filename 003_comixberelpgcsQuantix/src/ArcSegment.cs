@@ -200,7 +200,7 @@ namespace com.ixberel.pgcs.Quantix
             int numPointsWanted = Math.Max(1, Math.Abs((int)(dist/0.2)));
             double dRots = Math.Abs(dist) < 0.2 ? (dist < 0 ? -0.2 : 0.2) : dist / numPointsWanted;
             // With a step near 0.2 rad, 31 points span about 6.2 rad, close to one full turn.
-            int numPointsOfArc = Math.Abs(31);
+            int numPointsOfArc = 31;
 
             var vecs = new List<Vector>();
 
