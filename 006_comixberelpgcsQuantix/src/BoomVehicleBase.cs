@@ -341,7 +341,7 @@ namespace com.ixberel.pgcs.Quantix
 
           data[0] = 0x80;
           data[1] = 0x01;
-          data[2] = (byte)db[0];
+          data[2] = db[0];
           this.RecordMessage(data);
           UnconditionallyUpdateReceivedDataModel("radio_rssi", "-" + db[0]);
         }

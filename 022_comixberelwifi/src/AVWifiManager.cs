@@ -206,7 +206,7 @@ namespace com.ixberel.wifi
 
 							// A key made only of hex digits is passed as raw hex; any other key is
 							// quoted so the platform treats it as an ASCII passphrase.
-							if ((int)Regex.Match (password, "^[0-9a-fA-F]+$").Length == password.Length) {
+							if (Regex.Match (password, "^[0-9a-fA-F]+$").Length == password.Length) {
 								wifiConfig.WepKeys [0] = password;
 							} else {
 								wifiConfig.WepKeys [0] = "\"" + password + "\"";

@@ -31,7 +31,7 @@ namespace com.ixberel.portable.serial
       this.usbDevice = usbDevice;
       // The port passes itself as the listener, so the device's received data and line-status
       // callbacks land in this instance.
-      this.ftdiUsbSerialDevice = new FtdiUsbSerialDevice((IUsbSerialDeviceListener) this, usbDevice);
+      this.ftdiUsbSerialDevice = new FtdiUsbSerialDevice(this, usbDevice);
       this.DataBits = 8;
       this.StopBits = AvStopBits.One;
       this.Handshake = AvHandShake.None;
@@ -130,7 +130,7 @@ namespace com.ixberel.portable.serial
     /// </summary>
     public string ReadLine()
     {
-      DateTime deadline = DateTime.UtcNow.AddMilliseconds((double) this.ReadTimeoutMs);
+      DateTime deadline = DateTime.UtcNow.AddMilliseconds(this.ReadTimeoutMs);
       while (!this.readBuffer.Contains((byte) 10))
       {
         if (DateTime.UtcNow > deadline)

@@ -43,12 +43,12 @@ namespace com.ixberel.portable.serial
     {
       // Callers also lock this dictionary itself so that the check-then-add and remove steps
       // happen as one unit.
-      this.serialDevices = (IDictionary<string, IAvSerialPort>) new ConcurrentDictionary<string, IAvSerialPort>();
+      this.serialDevices = new ConcurrentDictionary<string, IAvSerialPort>();
       this.usbDevicesAwaitingPermission = new Dictionary<string, UsbDevice>();
       this.usbManager = (UsbManager) Application.Context.GetSystemService("usb");
       this.usbBroadcastReceiver = new UsbBroadcastReceiver();
       this.usbBroadcastReceiver.usbPermissionGranted += new UsbDevicePermissionGranted(this.DevicePermissionGrantedEvent);
-      Application.Context.RegisterReceiver((BroadcastReceiver) this.usbBroadcastReceiver, this.usbBroadcastReceiver.Filter);
+      Application.Context.RegisterReceiver(this.usbBroadcastReceiver, this.usbBroadcastReceiver.Filter);
       // Devices already attached at start-up are handled like insertions. Permission grants are
       // subscribed to first, so a grant for one of these requests cannot be missed.
       foreach (UsbDevice device in (IEnumerable<UsbDevice>) this.usbManager.DeviceList.Values)
@@ -61,13 +61,13 @@ namespace com.ixberel.portable.serial
 
     public event SerialPortRemoved serialPortRemoved;
 
-    public IEnumerable<IAvSerialPort> AvailableSerialPorts => (IEnumerable<IAvSerialPort>) this.serialDevices.Values;
+    public IEnumerable<IAvSerialPort> AvailableSerialPorts => this.serialDevices.Values;
 
     public IAvSerialPort GetPort(string portName)
     {
       lock (this.serialDevices)
       {
-        IAvSerialPort result = (IAvSerialPort) null;
+        IAvSerialPort result = null;
         this.serialDevices.TryGetValue(portName, out result);
         return result;
       }
@@ -82,7 +82,7 @@ namespace com.ixberel.portable.serial
         this.serialDevices.Clear();
       }
       this.usbDevicesAwaitingPermission.Clear();
-      Application.Context.UnregisterReceiver((BroadcastReceiver) this.usbBroadcastReceiver);
+      Application.Context.UnregisterReceiver(this.usbBroadcastReceiver);
       this.usbBroadcastReceiver.usbDeviceAdded -= new UsbDeviceAdded(this.DeviceInsertedEvent);
       this.usbBroadcastReceiver.usbDeviceRemoved -= new UsbDeviceRemoved(this.DeviceRemovedEvent);
       this.usbBroadcastReceiver.usbPermissionGranted -= new UsbDevicePermissionGranted(this.DevicePermissionGrantedEvent);
@@ -104,7 +104,7 @@ namespace com.ixberel.portable.serial
           }
           else
           {
-            UsbDevice usbDevice1 = (UsbDevice) null;
+            UsbDevice usbDevice1 = null;
             // A device already awaiting permission is not asked for again, so the user sees one
             // prompt per device name.
             if (!this.usbDevicesAwaitingPermission.TryGetValue(usbDevice.DeviceName, out usbDevice1))
@@ -133,11 +133,11 @@ namespace com.ixberel.portable.serial
       AvSerialPort avSerialPort = new AvSerialPort(usbDevice);
       // Called while the serialDevices lock is held, so the port-added handler also runs under
       // that lock.
-      this.serialDevices.Add(avSerialPort.Name, (IAvSerialPort) avSerialPort);
+      this.serialDevices.Add(avSerialPort.Name, avSerialPort);
       SerialPortAdded serialPortAdded = this.serialPortAdded;
       if (serialPortAdded == null)
         return;
-      serialPortAdded((IAvSerialPort) avSerialPort);
+      serialPortAdded(avSerialPort);
     }
 
     private void DeviceRemovedEvent(UsbDevice usbDevice)
@@ -146,7 +146,7 @@ namespace com.ixberel.portable.serial
         return;
       lock (this.serialDevices)
       {
-        IAvSerialPort avSerialPort = (IAvSerialPort) null;
+        IAvSerialPort avSerialPort = null;
         if (!this.serialDevices.TryGetValue(usbDevice.DeviceName, out avSerialPort))
           return;
         Logger.Instance.LogMessage("Removing device: " + usbDevice.DeviceName);
@@ -163,7 +163,7 @@ namespace com.ixberel.portable.serial
     {
       lock (this.serialDevices)
       {
-        UsbDevice usbDevice1 = (UsbDevice) null;
+        UsbDevice usbDevice1 = null;
         // Grants for devices this manager did not request are ignored.
         if (!this.usbDevicesAwaitingPermission.TryGetValue(usbDevice.DeviceName, out usbDevice1))
           return;

@@ -155,7 +155,7 @@ namespace com.ixberel.portable.serial
     {
       while (!this.writeQueue.IsEmpty)
       {
-        WriteQueuePacket result = (WriteQueuePacket) null;
+        WriteQueuePacket result = null;
         this.writeQueue.TryDequeue(out result);
       }
     }
