@@ -378,55 +378,55 @@ namespace com.ixberel.pgcs.Quantix
                             {
                                 // NUL padding is removed before the text is trimmed. A field made
                                 // only of NULs or spaces becomes "".
-                                SwInstVer = System.Text.Encoding.UTF8.GetString(npayload, 0, 12).Replace("\0", "").Trim();
+                                SwInstVer = System.Text.Encoding.UTF8.GetString(npayload, 0, VERSION_NUMBER_LENGTH).Replace("\0", "").Trim();
                                 break;
                             }
 
                         case 24:
                             {
-                                VehExecVer = System.Text.Encoding.UTF8.GetString(npayload, 0, 12).Replace("\0", "").Trim();
+                                VehExecVer = System.Text.Encoding.UTF8.GetString(npayload, 0, VERSION_NUMBER_LENGTH).Replace("\0", "").Trim();
                                 break;
                             }
 
                         case 36:
                             {
-                                CamMgrVer = System.Text.Encoding.UTF8.GetString(npayload, 0, 12).Replace("\0", "").Trim();
+                                CamMgrVer = System.Text.Encoding.UTF8.GetString(npayload, 0, VERSION_NUMBER_LENGTH).Replace("\0", "").Trim();
                                 break;
                             }
 
                         case 48:
                             {
-                                LxKerVer = System.Text.Encoding.UTF8.GetString(npayload, 0, 12).Replace("\0", "").Trim();
+                                LxKerVer = System.Text.Encoding.UTF8.GetString(npayload, 0, VERSION_NUMBER_LENGTH).Replace("\0", "").Trim();
                                 break;
                             }
 
                         case 60:
                             {
-                                FpgaVer = System.Text.Encoding.UTF8.GetString(npayload, 0, 12).Replace("\0", "").Trim();
+                                FpgaVer = System.Text.Encoding.UTF8.GetString(npayload, 0, VERSION_NUMBER_LENGTH).Replace("\0", "").Trim();
                                 break;
                             }
 
                         case 72:
                             {
-                                FlProcVer = System.Text.Encoding.UTF8.GetString(npayload, 0, 12).Replace("\0", "").Trim();
+                                FlProcVer = System.Text.Encoding.UTF8.GetString(npayload, 0, VERSION_NUMBER_LENGTH).Replace("\0", "").Trim();
                                 break;
                             }
 
                         case 84:
                             {
-                                McSwVer = System.Text.Encoding.UTF8.GetString(npayload, 0, 12).Replace("\0", "").Trim();
+                                McSwVer = System.Text.Encoding.UTF8.GetString(npayload, 0, VERSION_NUMBER_LENGTH).Replace("\0", "").Trim();
                                 break;
                             }
 
                         case 96:
                             {
-                                McKerVer = System.Text.Encoding.UTF8.GetString(npayload, 0, 12).Replace("\0", "").Trim();
+                                McKerVer = System.Text.Encoding.UTF8.GetString(npayload, 0, VERSION_NUMBER_LENGTH).Replace("\0", "").Trim();
                                 break;
                             }
 
                         case 108:
                             {
-                                tempCountryCode = System.Text.Encoding.UTF8.GetString(npayload, 0, 12).Replace("\0", "").Trim();
+                                tempCountryCode = System.Text.Encoding.UTF8.GetString(npayload, 0, VERSION_NUMBER_LENGTH).Replace("\0", "").Trim();
                                 break;
                             }
 

@@ -239,20 +239,20 @@ namespace com.ixberel.portable.esri
         try
         {
           int res = 0;
-          var offsetBuffer = new byte[5];
+          var offsetBuffer = new byte[OFFSET_BUFFER_LENGTH];
 
           lock (bundlexLock)
           {
             var bundlexStream = isolatedAppStorage.OpenFile(bundlxPath,
               EnumFileMode.Open);
             // The index has a 16-byte header, then one 5-byte entry per tile.
-            bundlexStream.Seek(16 + 5*index, SeekOrigin.Begin);
-            res = bundlexStream.Read(offsetBuffer, 0, 5);
+            bundlexStream.Seek(16 + OFFSET_BUFFER_LENGTH*index, SeekOrigin.Begin);
+            res = bundlexStream.Read(offsetBuffer, 0, OFFSET_BUFFER_LENGTH);
             bundlexStream.Dispose();
           }
 
 
-          if (res == 5)
+          if (res == OFFSET_BUFFER_LENGTH)
           {
             // Little-endian 40-bit offset; the last byte is cast to long so the shift past 32 bits
             // does not overflow int.
@@ -264,15 +264,15 @@ namespace com.ixberel.portable.esri
 
             lock (bundleLock)
             {
-              var lengthBuffer = new byte[4];
+              var lengthBuffer = new byte[LENGTH_BUFFER_LENGTH];
 
               var bundleStream = isolatedAppStorage.OpenFile(bundlePath, EnumFileMode.Open);
               var bundleStreamLength = bundleStream.Length;
 
               bundleStream.Seek(offset, SeekOrigin.Begin);
-              res = bundleStream.Read(lengthBuffer, 0, 4);
+              res = bundleStream.Read(lengthBuffer, 0, LENGTH_BUFFER_LENGTH);
 
-              if (res == 4)
+              if (res == LENGTH_BUFFER_LENGTH)
               {
                 var length = (lengthBuffer[0] & 0xFF) +
                              ((lengthBuffer[1] & 0xFF)*256) +

@@ -38,8 +38,8 @@ namespace com.ixberel.portable.serial
       this.BaudRate = AvBaudRate.B_9600;
       // These timeouts are stored here but are not passed to the device object, whose own timeouts
       // stay separate.
-      this.ReadTimeoutMs = 3000;
-      this.WriteTimeoutMs = 3000;
+      this.ReadTimeoutMs = READ_TIMEOUT_DEFAULT_MS;
+      this.WriteTimeoutMs = WRITE_TIMEOUT_DEFAULT_MS;
     }
 
     public event SerialDataReceived OnSerialDataReceived;
