@@ -27,8 +27,8 @@ namespace Quantix.Tests
             {
                 storage.DeleteFile(SAF_DRIVE_LIST);
             }
-            // The container builds the monitor once a document manager is exported (storage
-            // issue); it takes none here, which it only keeps.
+            // The container builds the monitor once a document manager is exported; it takes
+            // none here, which it only keeps.
             var monitor = new BoomNativeFileSystemMonitor(null, storage);
             var mountPoint = Directory.CreateTempSubdirectory("quantix-usb-").FullName;
             var events = new BlockingCollection<string>();
