@@ -1,4 +1,4 @@
-// Replacement of the Couchbase Lite 1.x members that part 008 calls. A database is a folder under
+// Replacement of the Couchbase Lite 1.x members that the document store calls. A database is a folder under
 // the manager's directory and each saved document one JSON file in it, its properties with "_id"
 // and "_rev". Views are indexed in memory from their map delegate, again after every change.
 using System;

@@ -13,7 +13,7 @@ using Xunit;
 namespace Quantix.Tests
 {
     /// <summary>
-    /// Aircraft heard on the attached radio, through the program's vehicle creator (part 005), the
+    /// Aircraft heard on the attached radio, through the program's vehicle creator, the
     /// engineering controller and both pages.
     /// </summary>
     public class AircraftTests : IClassFixture<AttachedRadio>, IClassFixture<InternalStorage>

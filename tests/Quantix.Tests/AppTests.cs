@@ -16,7 +16,7 @@ namespace Quantix.Tests
 {
     /// <summary>
     /// The two web apps and their pages, served by the program's web server, and the controller on
-    /// the main page's socket (parts 003, 004).
+    /// the main page's socket.
     /// </summary>
     public class AppTests
     {

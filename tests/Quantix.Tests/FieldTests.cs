@@ -43,7 +43,7 @@ namespace Quantix.Tests
     }
 
     /// <summary>
-    /// Fields through the controller's field manager (part 003).
+    /// Fields through the controller's field manager.
     /// </summary>
     public class FieldTests : IClassFixture<InternalStorage>
     {

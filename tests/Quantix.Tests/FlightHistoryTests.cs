@@ -12,7 +12,7 @@ namespace Quantix.Tests
 {
     /// <summary>
     /// Flight histories from an aircraft's SD card and the quick-look images of a flight, through
-    /// the controller (parts 003, 004).
+    /// the controller.
     /// </summary>
     public class FlightHistoryTests : IClassFixture<InternalStorage>
     {

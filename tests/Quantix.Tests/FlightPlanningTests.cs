@@ -13,7 +13,7 @@ using Xunit;
 namespace Quantix.Tests
 {
     /// <summary>
-    /// Flight planning (part 003) through MissionPlanner as FieldManager calls it, over terrain
+    /// Flight planning through MissionPlanner as FieldManager calls it, over terrain
     /// from DTED cells that the composed DTED provider fetches from the map-services replacement.
     /// </summary>
     public class FlightPlanningTests

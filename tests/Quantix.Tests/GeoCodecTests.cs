@@ -5,7 +5,7 @@ using Xunit;
 namespace Quantix.Tests
 {
     /// <summary>
-    /// The geocoder the program composes (parts 013, 015), on the replacement geocoding service.
+    /// The geocoder the program composes, on the replacement geocoding service.
     /// </summary>
     public class GeoCodecTests
     {

@@ -18,7 +18,7 @@ using Xunit;
 namespace Quantix.Tests
 {
     /// <summary>
-    /// Map tiles and tile packages (parts 013, 019, 028, 030) through the running overlays plugin
+    /// Map tiles and tile packages through the running overlays plugin
     /// and the composed provider manager, with the outside servers replaced on this machine.
     /// </summary>
     public class MapTileTests

@@ -10,7 +10,7 @@ using Xunit;
 namespace Quantix.Tests
 {
     /// <summary>
-    /// The program's start (part 020): the host example runs MainActivity in a process of its own,
+    /// The program's start: the host example runs MainActivity in a process of its own,
     /// since this one has composed the program already.
     /// </summary>
     public class StartTests

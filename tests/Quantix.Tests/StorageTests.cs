@@ -9,7 +9,7 @@ using Xunit;
 namespace Quantix.Tests
 {
     /// <summary>
-    /// The document store and its HTTP API (parts 008, 037) through the running web server.
+    /// The document store and its HTTP API through the running web server.
     /// </summary>
     public class StorageTests
     {
