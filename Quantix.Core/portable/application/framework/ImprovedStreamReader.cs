@@ -92,11 +92,8 @@ namespace com.ixberel.portable.application.framework
                         // TimeSpan.Seconds is only the seconds part of the span, not the total, so
                         // this check can miss a wait of a minute or more. While nothing but whitespace
                         // has been read it counts from the start; after that, from the last byte read.
-                        if (string.IsNullOrEmpty(readLine.Trim()) && (DateTime.UtcNow - startTime).Seconds >= TCP_PARSER_TIMEOUT_SECONDS) // we are stuck at the beginning for some reason - bail out
-                        {
-                            break;
-                        }
-                        if (!string.IsNullOrEmpty(readLine.Trim()) && (DateTime.UtcNow - lastByteTime).Seconds >= TCP_PARSER_TIMEOUT_SECONDS)
+                        var waitingSince = string.IsNullOrEmpty(readLine.Trim()) ? startTime : lastByteTime;
+                        if ((DateTime.UtcNow - waitingSince).Seconds >= TCP_PARSER_TIMEOUT_SECONDS) // we are stuck at the beginning, or the peer stopped mid-line - bail out
                         {
                             break;
                         }
