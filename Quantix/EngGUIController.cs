@@ -83,14 +83,15 @@ namespace com.ixberel.pgcs.Quantix
             	// A fresh token source is created on every start, so a previous cancellation does
             	// not stop the new tasks.
             	cancellationTokenSource = new CancellationTokenSource();
+            	var cancellationToken = cancellationTokenSource.Token;
                 // Create a new thread which will pass all messages to the UI
-                Task.Factory.StartNew(PushVehicleStatusToUi, cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                Task.Factory.StartNew(() => PushVehicleStatusToUi(cancellationToken), cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 
                 // Create a thread which will pull messages from the queue and send to ground station
                 // This way we don't slow down if we can't send
                 Task.Factory.StartNew(() =>
                 {
-                    while (!cancellationTokenSource.IsCancellationRequested)
+                    while (!cancellationToken.IsCancellationRequested)
                     {
 						try
 						{ 
@@ -99,7 +100,7 @@ namespace com.ixberel.pgcs.Quantix
 							{
 								// This sleeps 10 ms, or less if Run is set to false, so an idle
 								// queue costs at most one wake-up per 10 ms.
-								cancellationTokenSource.Token.WaitHandle.WaitOne(10);
+								cancellationToken.WaitHandle.WaitOne(10);
 							}
 							else
 							{
@@ -232,11 +233,11 @@ namespace com.ixberel.pgcs.Quantix
         /// Send vehicle status in fixed intervals (UI_UPDATE_WAIT).
         /// The vehicle status is sent only if there is a vehicle selected. Then send the selected vehicle information.
         /// </summary>
-        private void PushVehicleStatusToUi()
+        private void PushVehicleStatusToUi(CancellationToken cancellationToken)
         {
             // WaitOne returns true once cancelled, which ends the loop. The first push comes
             // UI_UPDATE_WAIT (1000 ms) after start, not immediately.
-            while (!cancellationTokenSource.Token.WaitHandle.WaitOne(UI_UPDATE_WAIT))
+            while (!cancellationToken.WaitHandle.WaitOne(UI_UPDATE_WAIT))
             {
                 try
                 {

@@ -65,14 +65,14 @@ namespace com.ixberel.pgcs.Quantix
 
 
 		/// <summary>
-		/// WaitOne returns true once the token is cancelled, which ends the loop. Otherwise each
-		/// pass starts after a 250 ms wait.
+		/// WaitOne returns true once the token this loop was started with is cancelled, which ends
+		/// the loop. Otherwise each pass starts after a 250 ms wait.
 		/// </summary>
-		private void PushVehicleStatusToUi() {
+		private void PushVehicleStatusToUi(CancellationToken cancellationToken) {
 			int modulus16Cnt = 0;
 			int modulus4Cnt = 0; 
 
-			while (!cancellationTokenSource.Token.WaitHandle.WaitOne(UI_UPDATE_WAIT)) {
+			while (!cancellationToken.WaitHandle.WaitOne(UI_UPDATE_WAIT)) {
 				try {
 					lock (syncLock) {
 						// With no vehicles left, the selection and LoadMissionSet are cleared, so
@@ -364,11 +364,12 @@ finally
 			    if (value != isRunning) {
 			       	if (value) {
 						cancellationTokenSource = new CancellationTokenSource ();
+						var cancellationToken = cancellationTokenSource.Token;
 						// Each start replaces both state objects, discarding anything assigned or
 						// loaded before.
 						appVehicleState = new AppVehicleState ();
 						appVehicleFlightData = new AppVehicleFlightData ();
-						Task.Factory.StartNew (PushVehicleStatusToUi, cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+						Task.Factory.StartNew (() => PushVehicleStatusToUi (cancellationToken), cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 	       		    } else {
 						// The loop exits at its next wait, within 250 ms. The previous token
 						// source is not reused.
