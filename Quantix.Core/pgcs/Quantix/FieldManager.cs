@@ -1045,13 +1045,13 @@ namespace com.ixberel.pgcs.Quantix
 								{
 									directoriesToDelete.Add(dir);
 								}
-
-								line = sr.ReadLine();
 							}
 							catch (Exception ex)
 							{
 								Logger.Instance.LogException(ex);
 							}
+
+							line = sr.ReadLine();
 						}
 
 						foreach (var dir in directoriesToDelete)
@@ -1570,6 +1570,7 @@ namespace com.ixberel.pgcs.Quantix
 			if (state)
 			{
 				cancellationTokenSource = new CancellationTokenSource();
+				var cancellationToken = cancellationTokenSource.Token;
 
 				maptileProviderManager.ensureCoverageUpdate += MaptileProviderManagerOnEnsureCoverageUpdate;
 				DtedProvider.ensureDtedCoverageUpdate += DtedProviderOnEnsureCoverageUpdate;
@@ -1579,9 +1580,9 @@ namespace com.ixberel.pgcs.Quantix
 					var fieldIdsAlreadyChecked = new List<string>();
 					// The first pass starts after 500 ms. Later passes run every 3 s. Cancelling
 					// wakes both waits at once.
-					cancellationTokenSource.Token.WaitHandle.WaitOne(500);
+					cancellationToken.WaitHandle.WaitOne(500);
 
-					while (!cancellationTokenSource.IsCancellationRequested)
+					while (!cancellationToken.IsCancellationRequested)
 					{
 						try
 						{
@@ -1657,16 +1658,16 @@ namespace com.ixberel.pgcs.Quantix
 							{
 								Logger.Instance.LogMessage("Coverage Checking: disabled for all fields.");
 							}
-							cancellationTokenSource.Token.WaitHandle.WaitOne(3000);
 						}
 						catch (Exception ex)
 						{
 							Logger.Instance.LogException(ex);
 						}
+						cancellationToken.WaitHandle.WaitOne(3000);
 					}
 					Logger.Instance.LogMessage("FieldManager.EnsureCoverageTask ending.");
 
-				}, cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+				}, cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 			}
 			else
 			{
