@@ -592,16 +592,18 @@ namespace com.ixberel.pgcs.Quantix
 					try
 					{
 						// Messages appended between ToString and Clear are dropped, since Clear
-						// empties the whole buffer and not just the text that was written.
+						// empties the whole buffer and not just the text that was written. Text
+						// that could not be written is dropped too, so a failing file neither
+						// grows the buffer nor skips the wait.
 						WriteToSdCardLog( logMessages.ToString() );
-						logMessages.Clear();
-						cancellationTokenSource.Token.WaitHandle.WaitOne( UI_UPDATE_RATE_MS );
 					}
 					catch( Exception ex )
 					{
 						Logger.Instance.LogMessage( "MainActivity:  Failed to write log to filesystem." );
 						Logger.Instance.LogException( ex );
 					}
+					logMessages.Clear();
+					cancellationTokenSource.Token.WaitHandle.WaitOne( UI_UPDATE_RATE_MS );
 				}
 			}, cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default );
 		}//OnPostCreate
