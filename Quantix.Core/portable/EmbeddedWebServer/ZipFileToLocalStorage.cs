@@ -278,7 +278,9 @@ namespace com.ixberel.portable.EmbeddedWebServer
                                             {
                                                 int numberOfCounts = 0;
                                                 // Up to three attempts. If all fail, numberOfCounts
-                                                // ends at 3 and the failure is logged.
+                                                // ends at 3, the failure is logged and the stale or
+                                                // partial file is removed, so that the next run
+                                                // copies it again whatever date was stored.
                                                 for (numberOfCounts = 0; numberOfCounts < 3; numberOfCounts++)
                                                 {
                                                     if (CopyFromZipArchiveToLocalStorageAndVerify(isolatedAppStorage, zae, fileFullName))
@@ -288,7 +290,10 @@ namespace com.ixberel.portable.EmbeddedWebServer
                                                     }
                                                 }
                                                 if (numberOfCounts >= 3)
+                                                {
                                                     Logger.Instance.LogMessage("Unable to copy " + fileFullName + " to local storage.");
+                                                    isolatedAppStorage.DeleteFile(fileFullName);
+                                                }
                                             }
                                         }
                                     }
