@@ -43,7 +43,7 @@ namespace Quantix.Tests
         }
 
         private static List<(EnsureCoverageStatus Status, IDownloadTilesEstimate Estimate)> EnsureCoverage(
-            Tuple<double, double, double, double> box, bool online, string provider, EnsureCoverageStatus last)
+            Tuple<double, double, double, double> box, bool online, string provider, EnsureCoverageStatus last, bool estimateOnly = false)
         {
             var updates = new List<(EnsureCoverageStatus, IDownloadTilesEstimate)>();
             var done = new ManualResetEventSlim();
@@ -56,7 +56,7 @@ namespace Quantix.Tests
             Manager.ensureCoverageUpdate += handler;
             try
             {
-                Manager.EnsureCoverage(box, online, false, provider, 200);
+                Manager.EnsureCoverage(box, online, estimateOnly, provider, 200);
                 Assert.True(done.Wait(30000), string.Join(", ", updates.Select(u => u.Item1)));
             }
             finally
@@ -114,6 +114,12 @@ namespace Quantix.Tests
             var box = Tuple.Create(40.0200, 40.0150, -105.2650, -105.2700);
             var served = ServeTile("World_Street_Map", 12, 1550, 850);
 
+            // An estimate alone is reported and downloads nothing; the provider's requests are
+            // taken in turn, so the box is still not covered once the next one is done.
+            var estimateBox = Tuple.Create(40.0300, 40.0250, -105.2650, -105.2700);
+            Assert.Equal(new[] { EnsureCoverageStatus.DOWNLOADING, EnsureCoverageStatus.Estimated },
+                EnsureCoverage(estimateBox, true, "esri world streets", EnsureCoverageStatus.Estimated, true).Select(u => u.Status));
+
             var updates = EnsureCoverage(box, true, "esri world streets", EnsureCoverageStatus.ESRI_COVERED);
             Assert.Equal(new[] { EnsureCoverageStatus.DOWNLOADING, EnsureCoverageStatus.Estimated, EnsureCoverageStatus.ESRI_COVERED },
                 updates.Select(u => u.Status));
@@ -128,6 +134,7 @@ namespace Quantix.Tests
             // The tile now comes from the package, though the server no longer has it.
             File.Delete(Path.Combine(Composition.MapServices.Root, "arcgis", "World_Street_Map", "12", "1550", "850"));
             Assert.Equal(served, Http.Get(Tiles + "world_street_map/12/1550/850.png").Body);
+            Assert.False(Manager.GetMaptileProvider("esri world streets").CheckExistingCoverage(estimateBox));
             // The box is covered: a second request downloads nothing.
             Assert.Equal(EnsureCoverageStatus.ESRI_COVERED, EnsureCoverage(box, true, "esri world streets", EnsureCoverageStatus.ESRI_COVERED).Single().Status);
 

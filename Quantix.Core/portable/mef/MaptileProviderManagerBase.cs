@@ -178,8 +178,7 @@ namespace com.ixberel.portable.mef
             {
                 foreach(IMaptileProvider provider in GetMaptileProvidersForBaseMapLayers())
                 {
-                    // estimateOnly is not passed on; providers are always called with false.
-                    provider.EnsureCoverage(this, northSouthEastWest, isInternetConnectionAvailable, false, padMeters);
+                    provider.EnsureCoverage(this, northSouthEastWest, isInternetConnectionAvailable, estimateOnly, padMeters);
                 }
             }
             else
@@ -187,7 +186,7 @@ namespace com.ixberel.portable.mef
                 IMaptileProvider provider = GetMaptileProvider(maptileProvider);
                 if(null != provider)
                 {
-                    provider.EnsureCoverage(this, northSouthEastWest, isInternetConnectionAvailable, false, padMeters);
+                    provider.EnsureCoverage(this, northSouthEastWest, isInternetConnectionAvailable, estimateOnly, padMeters);
                 }
             }
         }
@@ -198,7 +197,7 @@ namespace com.ixberel.portable.mef
             {
                 foreach(IMaptileProvider provider in GetMaptileProvidersForBaseMapLayers())
                 {
-                    provider.EnsureCoverage(this, northSouthEastWest, padMeters, isInternetConnectionAvailable, false);
+                    provider.EnsureCoverage(this, northSouthEastWest, padMeters, isInternetConnectionAvailable, estimateOnly);
                 }
             }
             else
@@ -206,7 +205,7 @@ namespace com.ixberel.portable.mef
                 IMaptileProvider provider = GetMaptileProvider(maptileProvider);
                 if(null != provider)
                 {
-                    provider.EnsureCoverage(this, northSouthEastWest, padMeters, isInternetConnectionAvailable, false);
+                    provider.EnsureCoverage(this, northSouthEastWest, padMeters, isInternetConnectionAvailable, estimateOnly);
                 }
             }
         }
