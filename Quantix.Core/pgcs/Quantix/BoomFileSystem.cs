@@ -213,21 +213,21 @@ namespace com.ixberel.pgcs.Quantix
 
                 FlightHistories.Clear();
 
-                var drive = GetDrive();
-
-                // Blocks this background thread, re-querying GetSDDrive on each spin, until write
-                // permission is granted; the drive is then fetched again.
-                if (!sdCard.Permissions.HasFlag(Permissions.Write))
-                {
-                    // Just wait until the user acts on the permission dialog box.
-                    SpinWait.SpinUntil(() => this.GetSDDrive().Permissions.HasFlag(Permissions.Write));
-                    sdCard = this.GetSDDrive();
-                }
-                var driveRoot = TrunkPortFixDrive(sdCard);
-
-                    var dirs = sdCard.EnumerateDirectories(driveRoot);
                 try
                 {
+                    var drive = GetDrive();
+
+                    // Blocks this background thread, re-querying GetSDDrive on each spin, until write
+                    // permission is granted; the drive is then fetched again.
+                    if (!sdCard.Permissions.HasFlag(Permissions.Write))
+                    {
+                        // Just wait until the user acts on the permission dialog box.
+                        SpinWait.SpinUntil(() => this.GetSDDrive().Permissions.HasFlag(Permissions.Write));
+                        sdCard = this.GetSDDrive();
+                    }
+                    var driveRoot = TrunkPortFixDrive(sdCard);
+
+                    var dirs = sdCard.EnumerateDirectories(driveRoot);
                     // Directories are visited, and histories added, in reverse enumeration order.
                     dirs = dirs.Reverse();
 
