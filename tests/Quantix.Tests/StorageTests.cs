@@ -77,6 +77,12 @@ namespace Quantix.Tests
             Assert.StartsWith("HTTP/1.1 200 OK", Save("doc_save_mission", Account, "Mission-A", "mission_manifest", "{\"rows\":12}"));
             Save("doc_save_mission", Account, "Package-A", "mission_pkg", "{\"mission\":\"mission-a\"}");
             Save("doc_save", Account, "Field-South", "field", "{}");
+            // A document made and not yet filled has no doc_id, and one made without a type has a
+            // null type; neither stops a list.
+            var storageManager = Composition.Container.GetInstance<IStorageManager>();
+            storageManager.GetOrCreateDocument(Account, "Field-West", "field");
+            storageManager.GetOrCreateDocument(Account, "Untyped-1", null);
+            Assert.Contains(storageManager.GetExistingDocumentsOfTypes(Account, new List<string> { "field" }), document => document.Id == "field-west");
 
             var missions = (JArray)JObject.Parse(Get($"cmd=doc_get_missions&account_token={Account}").Body)["missions"];
             var mission = Assert.Single(missions);
@@ -84,6 +90,16 @@ namespace Quantix.Tests
 
             var packages = (JArray)JObject.Parse(Get($"cmd=doc_get_mission_packages&account_token={Account}").Body)["mission_pkgs"];
             Assert.Equal("Package-A", (string)Assert.Single(packages)["doc_id"]);
+
+            // A query of the type view takes its order, skip and limit: the second type from the end.
+            var query = storageManager.GetOrCreateDocumentDatabase(Account).GetView("doc_type").CreateQuery();
+            query.Descending = "true";
+            query.Skip = 1;
+            query.Limit = 1;
+            using (var rows = query.Run())
+            {
+                Assert.Equal("mission_manifest", Assert.Single(rows).Key);
+            }
         }
 
         [Fact]

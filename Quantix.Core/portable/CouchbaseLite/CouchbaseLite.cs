@@ -180,13 +180,13 @@ namespace com.ixberel.portable.CouchbaseLite
                         {
                             if (!string.IsNullOrEmpty(type))
                             {
-                                // The doc_type view emits doc_type as key and doc_id as value. The
+                                // The doc_type view emits doc_type as key and the id as value. The
                                 // whole view is run once per requested type and filtered in
                                 // memory, and each row's value is resolved back to a document by
                                 // id.
                                 var query = db.GetView("doc_type").CreateQuery().Run();
                                 docs.AddRange(query
-                                    .Where(row => row.Key.ToString().Equals(type))
+                                    .Where(row => Equals(row.Key, type))
                                     .Select(row => db.GetExistingDocument(row.Value.ToString())));
                             }
                         }
@@ -211,9 +211,11 @@ namespace com.ixberel.portable.CouchbaseLite
             documents = new Dictionary<string, IDocument>();
 
             // Couchbase Lite rebuilds a view index only when its version string changes. If either
-            // map function is edited, "1" must be bumped, or old index rows stay in use.
-            database.GetView("doc_type").SetMap((doc, emit) => emit(doc["doc_type"], doc["doc_id"]), "1");
-            database.GetView("doc_id").SetMap((doc, emit) => emit(doc["doc_id"], doc["doc_type"]), "1");
+            // map function is edited, its version must be bumped, or old index rows stay in use.
+            // The id is the stored "_id", which every document has, also one saved without
+            // "doc_id".
+            database.GetView("doc_type").SetMap((doc, emit) => emit(doc["doc_type"], doc["_id"]), "2");
+            database.GetView("doc_id").SetMap((doc, emit) => emit(doc["_id"], doc["doc_type"]), "2");
         }
         
         public string Name => database.Name;
@@ -376,7 +378,7 @@ namespace com.ixberel.portable.CouchbaseLite
                     // Every document is scanned and matched on its stored "doc_type". The view
                     // index is not used here.
                     foreach (var row in query.Where(t =>
-                                t.Document.GetProperty("doc_type").Equals(type)))
+                                Equals(t.Document.GetProperty("doc_type"), type)))
                     {
                         docs.Add(new CbDocument(row.Document));
                     }
@@ -392,7 +394,7 @@ namespace com.ixberel.portable.CouchbaseLite
                 using (var query = database.CreateAllDocumentsQuery().Run())
                 {
                     foreach (var row in query.Where(t =>
-                                t.Document.GetProperty("doc_type").Equals(type)))
+                                Equals(t.Document.GetProperty("doc_type"), type)))
                     {
                         row.Document.Delete();
                         // The cached wrapper for each matched id is dropped too, so later lookups
@@ -730,11 +732,23 @@ namespace com.ixberel.portable.CouchbaseLite
             set => query.EndKeyDocId = value; 
         }
 
-        public string Descending { get; set; }
+        public string Descending 
+        {
+            get => query.Descending.ToString();
+            set => query.Descending = Convert.ToBoolean(value); 
+        }
 
-        public int Limit { get; set; }
+        public int Limit 
+        {
+            get => query.Limit;
+            set => query.Limit = value; 
+        }
 
-        public int Skip { get; set; }
+        public int Skip 
+        {
+            get => query.Skip;
+            set => query.Skip = value; 
+        }
 
         public IQueryEnumerator Run()
         {
