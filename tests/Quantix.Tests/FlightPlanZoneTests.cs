@@ -86,10 +86,12 @@ namespace Quantix.Tests
             Assert.Equal(3, copy.Polygon.Count);
             Assert.Equal(5, copy.Waypoints.Count);
             Assert.Equal(300, copy.Waypoints[2].Location.Alt);
-            // Cylinder zones are written but not read back.
-            var zone = Assert.IsType<PolygonZone>(Assert.Single(copy.KeepOutZones));
+            // Each zone is read back as its own kind.
+            Assert.Equal(2, copy.KeepOutZones.Count());
+            var zone = Assert.IsType<PolygonZone>(copy.KeepOutZones.First());
             Assert.Equal(keepOut.Polygon, zone.Polygon);
             Assert.False(zone.SatisfiesConstraint(At(30, 40)));
+            Assert.Equal(tower.ToJson(), Assert.IsType<CylinderZone>(copy.KeepOutZones.Last()).ToJson());
             Assert.Equal(plan.KeepInZone.ToJson(), copy.KeepInZone.ToJson());
             var flightZone = Assert.IsType<PolygonZone>(copy.FlightZone);
             Assert.Equal(300, flightZone.AltMax);

@@ -287,8 +287,8 @@ namespace com.ixberel.pgcs.FlightPlanManager
         }
 
         /// <summary>
-        /// Cylinder zones are recognised but yield null, which callers skip; an unknown type
-        /// throws.
+        /// Cylinder zones become CylinderZone, polygon and flight zones PolygonZone; an unknown
+        /// type throws.
         /// </summary>
         private IZone CreateNewZone(JToken obj)
         {
@@ -299,6 +299,7 @@ namespace com.ixberel.pgcs.FlightPlanManager
             {
                 case (ZoneType.Cylinder):
                 {
+                    result = JsonConvert.DeserializeObject<CylinderZone>(obj.ToString());
                     break;
                 }
                 case (ZoneType.Polygon):
