@@ -284,9 +284,10 @@ namespace com.ixberel.wifi
 		{
 			var limit = DateTime.UtcNow + TimeSpan.FromMilliseconds (timeout);
 			// Polls once a second until the flag is set or the timeout passes, so it can overshoot
-			// by up to a second.
+			// by up to a second. Connect holds managerLock, which each pause gives up, so that the
+			// scan task can take it and set the flag.
 			while (!AVWifiManager.firstScanCompleted && (DateTime.UtcNow < limit)) {
-				cancellationTokenSource.Token.WaitHandle.WaitOne (1 * 1000);
+				Monitor.Wait (managerLock, 1 * 1000);
 			}
 
 			return AVWifiManager.firstScanCompleted;  
