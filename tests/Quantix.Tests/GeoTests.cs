@@ -19,6 +19,9 @@ namespace Quantix.Tests
             Assert.Equal(-100.0, north.Lon, 9);
             // Bearings come back wrapped into 0..360.
             Assert.Equal(270, Earth.BearingDegBetween(east, start), 1);
+
+            // On the flat earth a degree of latitude near 40.5 degrees is about 111.04 km.
+            Assert.InRange(FlatEarth.DistanceBetween(start, new LatLon(41.0, -100.0)), 111000, 111100);
         }
 
         [Fact]

@@ -97,12 +97,12 @@ namespace com.ixberel.portable.geo
                 }
             }
 
-            // Longitude is converted at the mean latitude so both endpoints share one
-            // meters-per-degree scale.
+            // Latitude and longitude are converted at the mean latitude so both endpoints share
+            // one meters-per-degree scale.
             var lat = (start.Lat + end.Lat) / 2;
 
-            var lat1 = Latitude.ToMeters(end.Lat);
-            var lat0 = Latitude.ToMeters(start.Lat);
+            var lat1 = Latitude.MetersPerDegree(lat) * end.Lat;
+            var lat0 = Latitude.MetersPerDegree(lat) * start.Lat;
             var dy = lat1 - lat0;
 
             var lon1 = Longitude.ToMeters(end.Lon, lat);
