@@ -42,6 +42,9 @@ namespace Quantix.Tests
             var client = manager.GetNewClientSocket(Loopback, port);
             var peer = await accepted;
             Assert.NotNull(peer);
+            // The socket comes connected, and connecting it as the interface says keeps it so.
+            Assert.True(await (Task<bool>)client.Connect(CancellationToken.None));
+            await client.ConnectAsync(CancellationToken.None);
 
             client.OutputStream.Write(Encoding.ASCII.GetBytes("ping"), 0, 4);
             var buffer = new byte[4];

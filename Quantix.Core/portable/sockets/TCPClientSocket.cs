@@ -106,9 +106,10 @@ namespace com.ixberel.portable.sockets
 
         public Task ConnectAsync(CancellationToken cancellationToken)
         {
-            if (cancellationToken.IsCancellationRequested)
+            if (cancellationToken.IsCancellationRequested || this.backingTcpClient.Connected)
             {
-                // A cancelled token yields an already completed task rather than a cancelled one.
+                // A cancelled token yields an already completed task rather than a cancelled one;
+                // so does a socket that its constructor has already connected.
                 return Task.FromResult(-1);
             }
 
@@ -142,7 +143,8 @@ namespace com.ixberel.portable.sockets
 
         public Task Connect(CancellationToken cancellationToken)
         {
-            if (!cancellationToken.IsCancellationRequested)
+            // A socket that its constructor has already connected is not connected again.
+            if (!cancellationToken.IsCancellationRequested && !this.backingTcpClient.Connected)
             {
                 this.backingTcpClient.Connect(this.Host, this.Port);
             }
