@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace com.ixberel.portable.application.framework
 {
@@ -59,20 +60,15 @@ namespace com.ixberel.portable.application.framework
             }
         }
 
-        /// <summary>
-        /// Declared async void, so callers cannot await it and exceptions are not returned to the
-        /// caller.
-        /// </summary>
-        public async void WriteAsync(string value)
+        public async Task WriteAsync(string value)
         {
             await WriteAsync(value.ToCharArray());
         }
 
         /// <summary>
-        /// The flush runs only after the asynchronous write finishes. Being async void, the caller
-        /// returns before that.
+        /// The flush runs only after the asynchronous write finishes.
         /// </summary>
-        public async void WriteLineAsync(string value, bool flushAtfter)
+        public async Task WriteLineAsync(string value, bool flushAtfter)
         {
             await WriteLineAsync(value.ToCharArray());
             if (flushAtfter)
