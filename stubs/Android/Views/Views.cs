@@ -158,6 +158,13 @@ namespace Android.Views
 		{
 		}
 
+		/// <summary>
+		/// No layout pass runs, so there is nothing to schedule.
+		/// </summary>
+		public void RequestLayout()
+		{
+		}
+
 		internal virtual View FindViewById(int id)
 		{
 			return Id == id ? this : null;

@@ -339,6 +339,8 @@ namespace com.ixberel.portable.application.framework
             // parent is laid out that width is 0.
             int newWidth = Math.Max(0, Math.Min(ParentViewGroup.Width, width));
             NativeView.LayoutParameters.Width = newWidth;
+            // Parameters changed in place take effect only at a layout pass, which is asked for.
+            NativeView.RequestLayout();
         }
 
 
@@ -346,6 +348,7 @@ namespace com.ixberel.portable.application.framework
         {
             int newHeight = Math.Max(0, Math.Min(ParentViewGroup.Height, height));
             NativeView.LayoutParameters.Height = newHeight;
+            NativeView.RequestLayout();
         }
 
 
