@@ -30,15 +30,26 @@ namespace Quantix.Tests
 
             public string Handshake { get; }
 
-            public void Send(int opCode, byte[] payload)
+            /// <summary>
+            /// A split frame arrives a byte at a time up to its payload, as a slow network may deliver it.
+            /// </summary>
+            public void Send(int opCode, byte[] payload, bool split = false)
             {
                 var mask = new byte[] { 0x12, 0x34, 0x56, 0x78 };
                 var frame = new MemoryStream();
                 frame.WriteByte((byte)(0x80 | opCode));
-                frame.WriteByte((byte)(0x80 | payload.Length));
+                frame.WriteByte((byte)(0x80 | Math.Min(payload.Length, 126)));
+                if (payload.Length >= 126) frame.Write(new[] { (byte)(payload.Length >> 8), (byte)payload.Length });
                 frame.Write(mask);
+                var header = (int)frame.Length;
                 for (var i = 0; i < payload.Length; i++) frame.WriteByte((byte)(payload[i] ^ mask[i % 4]));
-                Stream.Write(frame.ToArray());
+                Tcp.NoDelay = true;
+                for (var i = 0; split && i < header; i++)
+                {
+                    Stream.WriteByte(frame.GetBuffer()[i]);
+                    System.Threading.Thread.Sleep(50);
+                }
+                Stream.Write(frame.ToArray(), split ? header : 0, (int)frame.Length - (split ? header : 0));
             }
 
             public void Send(string text) => Send(Text, Encoding.UTF8.GetBytes(text));
@@ -91,6 +102,12 @@ namespace Quantix.Tests
                 var ack = client.Receive();
                 Assert.Equal(Text, ack.OpCode);
                 Assert.Contains("\"cmd\": \"internal_ack\", \"hash\": \"99162322\"", ack.Payload);
+
+                // A frame whose length and mask key come in pieces still reads whole.
+                var longText = new string('q', 200);
+                client.Send(Text, Encoding.UTF8.GetBytes(longText), split: true);
+                Assert.Equal(longText, Next(events).TextData);
+                Assert.Equal(Text, client.Receive().OpCode);
 
                 // The page's own acknowledgement is neither raised nor acknowledged again.
                 client.Send("{\"cmd\":\"internal_ack\",\"hash\":\"99162322\"}");

@@ -145,7 +145,7 @@ namespace com.ixberel.portable.EmbeddedWebServer
                         ulong payloadLength = GetPayloadLength(byte2, stream);
 
                         // read masking key
-                        stream.Read(maskKeyBuffer, 0, MASK_KEY_LEN);
+                        stream.ReadExactly(maskKeyBuffer, 0, MASK_KEY_LEN);
 
                         // read payload
                         byte[] data = ReadPayload(stream, payloadLength);
@@ -336,14 +336,14 @@ namespace com.ixberel.portable.EmbeddedWebServer
                 if (returned == 126)
                 {
                     byte[] buffer = new byte[2];
-                    stream.Read(buffer, 0, 2);
+                    stream.ReadExactly(buffer, 0, 2);
                     Array.Reverse(buffer);
                     returned = BitConverter.ToUInt16(buffer, 0);
                 }
                 else if (returned == 127)
                 {
                     byte[] buffer = new byte[8];
-                    stream.Read(buffer, 0, 8);
+                    stream.ReadExactly(buffer, 0, 8);
                     Array.Reverse(buffer);
                     returned = Math.Min(BitConverter.ToUInt64(buffer, 0), 0x80000000);
                 }
