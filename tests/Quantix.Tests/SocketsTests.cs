@@ -1,4 +1,6 @@
 using com.ixberel.portable.sockets;
+using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -55,6 +57,11 @@ namespace Quantix.Tests
             Assert.Equal(4, client.InputStream.ReadAtLeast(buffer, 4));
             Assert.Equal("pong", Encoding.ASCII.GetString(buffer));
 
+            // A receive timeout set on the client is the one its reads keep.
+            client.ReceiveTimeout = 200;
+            var read = Task.Run(() => client.InputStream.Read(buffer, 0, 4));
+            await Assert.ThrowsAsync<IOException>(() => read.WaitAsync(TimeSpan.FromSeconds(5)));
+
             client.Close();
             peer.Close();
             server.Close();
@@ -63,6 +70,13 @@ namespace Quantix.Tests
             var again = manager.GetNewServerSocket(port);
             Assert.True(again.Bind());
             again.Close();
+        }
+
+        [Fact]
+        public async Task AwaitedConnectFailsWhenNothingListens()
+        {
+            var client = new TcpClientSocket(new TcpClient()) { Host = "127.0.0.1", Port = FreeTcpPort() };
+            await Assert.ThrowsAsync<SocketException>(() => client.ConnectAsync(CancellationToken.None));
         }
 
         [Fact]

@@ -75,20 +75,16 @@ namespace com.ixberel.portable.sockets
             set { this.backingTcpClient.SendBufferSize = value; }
         }
 
-        /// <summary>
-        /// These values are only stored; they are never applied to the backing TcpClient, whose own
-        /// timeouts come from the constructor.
-        /// </summary>
         public int ReceiveTimeout
         {
-            get;
-            set;
+            get { return this.backingTcpClient.ReceiveTimeout; }
+            set { this.backingTcpClient.ReceiveTimeout = value; }
         }
 
         public int SendTimeout
         {
-            get;
-            set;
+            get { return this.backingTcpClient.SendTimeout; }
+            set { this.backingTcpClient.SendTimeout = value; }
         }
 
         /// <summary>
@@ -113,9 +109,7 @@ namespace com.ixberel.portable.sockets
                 return Task.FromResult(-1);
             }
 
-            // The returned task completes at once and wraps the connect task, so awaiting it does
-            // not wait for the connection.
-            return Task.FromResult(backingTcpClient.ConnectAsync(this.Host, this.Port));
+            return backingTcpClient.ConnectAsync(this.Host, this.Port);
         }
 
         public Task CloseAsync()
