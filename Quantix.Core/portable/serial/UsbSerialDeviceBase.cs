@@ -91,7 +91,7 @@ namespace com.ixberel.portable.serial
             this.outEndpoint = endpoint1;
             this.inEndpoint = endpoint2;
           }
-          if (this.outEndpoint == null || this.inEndpoint == null)
+          if (!this.isUsbSerialDeviceOpen || this.outEndpoint == null || this.inEndpoint == null)
             throw new IOException();
           // LongRunning gives the polling loop its own thread, so it does not hold a thread-pool
           // worker for the life of the port.
@@ -100,6 +100,7 @@ namespace com.ixberel.portable.serial
         catch (Exception ex)
         {
           this.isUsbSerialDeviceOpen = false;
+          this.usbDeviceConnection?.Close();
           Logger.Instance.LogException(ex);
         }
       }
