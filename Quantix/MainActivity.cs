@@ -615,8 +615,8 @@ namespace com.ixberel.pgcs.Quantix
 			Log.Debug( TAG, "OnResume" );
 
 			this.RegisterReceiver( usbBroadcastReceiver, usbBroadcastReceiver.Filter );
-			hostDevice.StartLocationUpdates();
-			hostDevice.StartGyroscopeMeasurements();
+			hostDevice?.StartLocationUpdates();
+			hostDevice?.StartGyroscopeMeasurements();
 		}
 
 		// Android API 23+ sets new Power Use options
@@ -649,8 +649,7 @@ namespace com.ixberel.pgcs.Quantix
 		}//setDozeOptimization
 
 		// The guard makes sure parts are composed and the web server is started only once. When
-		// composition returns null, only the memory check runs. Note that hostDevice then stays
-		// null and OnResume will throw.
+		// composition returns null, only the memory check runs, and hostDevice stays null.
 		private void Start()
 		{
 			if( !running )
@@ -865,8 +864,8 @@ namespace com.ixberel.pgcs.Quantix
 			Log.Debug( TAG, "OnPause" );
 
 			this.UnregisterReceiver( usbBroadcastReceiver );
-			hostDevice.StopLocationUpdates();
-			hostDevice.StopGyroscopeMeasurements();
+			hostDevice?.StopLocationUpdates();
+			hostDevice?.StopGyroscopeMeasurements();
 
 			// Do not stop web server here or we will loose logins (native connector)
 		}
